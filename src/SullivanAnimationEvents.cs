@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public sealed class SullivanAnimationEvents : MonoBehaviour
+{
+    [SerializeField] SullivanNeighborEvent encounter;
+    public void Knock() { encounter?.PlayKnock(); }
+}
