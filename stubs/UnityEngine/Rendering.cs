@@ -1,0 +1,215 @@
+// Stand-in for the Unity engine's rendering types (renderers, materials, shaders, sprites,
+// textures, meshes, lights, cameras, particles, gradients, curves): value holders; nothing is drawn.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        private static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
+        public static int PropertyToID(string name) { if (!_ids.TryGetValue(name, out var id)) _ids[name] = id = _ids.Count + 1; return id; }
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        [SerializeField] private Color _color = Color.white;
+        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
+        private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+        public Material() { }
+        public Material(Material source) { if (source != null) { name = source.name; _color = source._color; shader = source.shader; } }
+        public Material(Shader shader) { this.shader = shader; }
+        public Shader shader { get; set; }
+        public Color color { get => _color; set => _color = value; }
+        public bool HasProperty(int id) => true;
+        public bool HasProperty(string name) => true;
+        public void SetFloat(int id, float v) => _floats[id] = v;
+        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
+        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public void SetColor(int id, Color c) => _colors[id] = c;
+        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
+        public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public void SetTexture(int id, Texture t) => _textures[id] = t;
+        public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
+    }
+
+    public class MaterialPropertyBlock
+    {
+        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
+        public void Clear() { _floats.Clear(); _colors.Clear(); }
+        public void SetFloat(int id, float v) => _floats[id] = v;
+        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
+        public void SetColor(int id, Color c) => _colors[id] = c;
+        public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
+        public bool isEmpty => _floats.Count == 0 && _colors.Count == 0;
+        internal void CopyTo(MaterialPropertyBlock o) { o.Clear(); foreach (var p in _floats) o._floats[p.Key] = p.Value; foreach (var p in _colors) o._colors[p.Key] = p.Value; }
+    }
+
+    public class Renderer : Component
+    {
+        [SerializeField] private bool _enabled = true;
+        [SerializeField] private Material[] _materials = { new Material() };
+        private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        public bool enabled { get => _enabled; set => _enabled = value; }
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value; }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public void GetPropertyBlock(MaterialPropertyBlock block) => _block.CopyTo(block);
+        public void SetPropertyBlock(MaterialPropertyBlock block) { if (block == null) _block.Clear(); else block.CopyTo(_block); }
+    }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+    public class SpriteRenderer : Renderer { [field: SerializeField] public Sprite sprite { get; set; } [field: SerializeField] public Color color { get; set; } = Color.white; }
+    public class LineRenderer : Renderer { }
+
+    public class Texture : Object { public int width { get; set; } = 1; public int height { get; set; } = 1; }
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public static Texture2D whiteTexture => new Texture2D(1, 1);
+    }
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; set; } = new Texture2D(1, 1);
+        public Rect rect => new Rect(0, 0, texture.width, texture.height);
+        public Rect textureRect => rect;
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(texture.width, texture.height, 0));
+        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) => new Sprite { texture = t };
+    }
+    public class Mesh : Object { public Bounds bounds { get; set; } }
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
+
+    public enum LightType { Spot, Directional, Point }
+    public class Light : Behaviour
+    {
+        [field: SerializeField] public float intensity { get; set; } = 1f;
+        [field: SerializeField] public Color color { get; set; } = Color.white;
+        [field: SerializeField] public float range { get; set; } = 10f;
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => Object.FindAnyObjectByType<Camera>();
+        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
+        [field: SerializeField] public bool orthographic { get; set; }
+        [field: SerializeField] public float orthographicSize { get; set; } = 5f;
+        public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3(p.x * 100 + Screen.width / 2f, p.y * 100 + Screen.height / 2f, p.z);
+        public Vector3 ScreenToWorldPoint(Vector3 p) => new Vector3((p.x - Screen.width / 2f) / 100, (p.y - Screen.height / 2f) / 100, p.z);
+        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
+    }
+
+    public enum GradientMode { Blend, Fixed }
+    [Serializable]
+    public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
+    [Serializable]
+    public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float a, float t) { alpha = a; time = t; } }
+    [Serializable]
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
+        public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
+        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
+        public Color Evaluate(float t)
+        {
+            Color c = Color.white; float a = 1;
+            for (int i = 0; i < colorKeys.Length; i++)
+            {
+                if (i == colorKeys.Length - 1 || t <= colorKeys[i].time) { c = i == 0 || t >= colorKeys[i].time ? colorKeys[i].color : Color.Lerp(colorKeys[i - 1].color, colorKeys[i].color, Mathf.InverseLerp(colorKeys[i - 1].time, colorKeys[i].time, t)); break; }
+            }
+            for (int i = 0; i < alphaKeys.Length; i++)
+            {
+                if (i == alphaKeys.Length - 1 || t <= alphaKeys[i].time) { a = i == 0 || t >= alphaKeys[i].time ? alphaKeys[i].alpha : Mathf.Lerp(alphaKeys[i - 1].alpha, alphaKeys[i].alpha, Mathf.InverseLerp(alphaKeys[i - 1].time, alphaKeys[i].time, t)); break; }
+            }
+            c.a = a;
+            return c;
+        }
+    }
+
+    [Serializable]
+    public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
+    [Serializable]
+    public class AnimationCurve
+    {
+        public Keyframe[] keys = new Keyframe[0];
+        public AnimationCurve() { }
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
+        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1)) { _smooth = true };
+        [SerializeField] private bool _smooth;
+        public int length => keys.Length;
+        public Keyframe this[int i] => keys[i];
+        public float Evaluate(float t)
+        {
+            if (keys.Length == 0) return 0;
+            if (t <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++)
+                if (t <= keys[i].time)
+                {
+                    float u = Mathf.InverseLerp(keys[i - 1].time, keys[i].time, t);
+                    return _smooth ? Mathf.SmoothStep(keys[i - 1].value, keys[i].value, u) : Mathf.Lerp(keys[i - 1].value, keys[i].value, u);
+                }
+            return keys[keys.Length - 1].value;
+        }
+    }
+
+    public class ParticleSystem : Component
+    {
+        [SerializeField] private bool _playing;
+        public bool isPlaying => _playing;
+        public bool isEmitting => _playing;
+        public int particleCount => 0;
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule();
+        public void Play() => Play(true);
+        public void Play(bool withChildren) { _playing = true; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) p._playing = true; }
+        public void Stop() => Stop(true);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { _playing = false; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) p._playing = false; }
+        public void Clear() => Clear(true);
+        public void Clear(bool withChildren) { }
+        public void Emit(int count) { }
+        public void Pause() => _playing = false;
+
+        public struct MinMaxCurve
+        {
+            public float constant;
+            public MinMaxCurve(float c) { constant = c; }
+            public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
+        }
+        public struct MinMaxGradient
+        {
+            public Color color;
+            public MinMaxGradient(Color c) { color = c; }
+            public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
+        }
+        public struct MainModule
+        {
+            private readonly ParticleSystem _ps;
+            internal MainModule(ParticleSystem ps) { _ps = ps; }
+            public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
+            public MinMaxCurve startSize { get => _ps._startSize; set => _ps._startSize = value; }
+            public MinMaxCurve startLifetime { get => _ps._startLifetime; set => _ps._startLifetime = value; }
+            public MinMaxCurve startSpeed { get => _ps._startSpeed; set => _ps._startSpeed = value; }
+            public float duration => 1f;
+            public bool loop { get => _ps._loop; set => _ps._loop = value; }
+            public ParticleSystemStopAction stopAction { get => _ps._stopAction; set => _ps._stopAction = value; }
+            public bool useUnscaledTime { get => _ps._unscaled; set => _ps._unscaled = value; }
+        }
+        public struct EmissionModule { public bool enabled { get; set; } public MinMaxCurve rateOverTime { get; set; } }
+        private MinMaxGradient _startColor = Color.white;
+        private MinMaxCurve _startSize = 1f, _startLifetime = 1f, _startSpeed = 1f;
+        private bool _loop, _unscaled;
+        private ParticleSystemStopAction _stopAction;
+    }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+}

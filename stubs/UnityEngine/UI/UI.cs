@@ -1,0 +1,437 @@
+// Stand-in for Unity's UI (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events):
+// graphics and canvas groups keep their values; buttons, sliders and events fire their
+// listeners; the event system keeps the selected object. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    [Serializable]
+    public class UnityEventBase
+    {
+        /// <summary>Listeners set in the scene (persistent): a target and its method name.</summary>
+        [SerializeField] internal List<PersistentCall> persistent = new List<PersistentCall>();
+        public int GetPersistentEventCount() => persistent.Count;
+        public void AddPersistentListener(Object target, string method) => persistent.Add(new PersistentCall { target = target, method = method });
+        internal void InvokePersistent(object arg)
+        {
+            foreach (var call in persistent.ToArray())
+                if (call.target != null) StandIn.World.SendMessage(call.target, call.method, arg);
+        }
+    }
+
+    [Serializable]
+    public class PersistentCall { public Object target; public string method; }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        private readonly List<UnityAction> _listeners = new List<UnityAction>();
+        public void AddListener(UnityAction a) => _listeners.Add(a);
+        public void RemoveListener(UnityAction a) => _listeners.Remove(a);
+        public void RemoveAllListeners() => _listeners.Clear();
+        public void Invoke() { InvokePersistent(null); foreach (var l in _listeners.ToArray()) l(); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> a) => _listeners.Add(a);
+        public void RemoveListener(UnityAction<T0> a) => _listeners.Remove(a);
+        public void RemoveAllListeners() => _listeners.Clear();
+        public void Invoke(T0 arg) { InvokePersistent(arg); foreach (var l in _listeners.ToArray()) l(arg); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+        public GameObject selectedObject { get; set; }
+        public bool used { get; private set; }
+        public void Use() => used = true;
+    }
+    public enum MoveDirection { Left, Up, Right, Down, None }
+    public class AxisEventData : BaseEventData
+    {
+        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 moveVector { get; set; }
+        public MoveDirection moveDir { get; set; }
+    }
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
+    }
+
+    public interface IEventSystemHandler { }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+    public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
+    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+
+    public class BaseInputModule : UIBehaviour { }
+
+    public class EventSystem : UIBehaviour
+    {
+        private static EventSystem _current;
+        public static EventSystem current { get => _current != null ? _current : Object.FindAnyObjectByType<EventSystem>(); set => _current = value; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public GameObject firstSelectedGameObject { get; set; }
+        public bool sendNavigationEvents { get; set; } = true;
+        public bool alreadySelecting { get; private set; }
+        private void OnEnable() { if (_current == null) _current = this; }
+        private void OnDisable() { if (_current == this) _current = null; }
+        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
+        public void SetSelectedGameObject(GameObject selected, BaseEventData data)
+        {
+            if (alreadySelecting || selected == currentSelectedGameObject) return;
+            alreadySelecting = true;
+            try
+            {
+                var old = currentSelectedGameObject;
+                if (old != null) foreach (var h in old.GetComponents<IDeselectHandler>()) h.OnDeselect(data);
+                currentSelectedGameObject = selected;
+                if (selected != null) foreach (var h in selected.GetComponents<ISelectHandler>()) h.OnSelect(data);
+            }
+            finally { alreadySelecting = false; }
+        }
+        public bool IsPointerOverGameObject() => false;
+    }
+}
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public class Canvas : Behaviour
+    {
+        public delegate void WillRenderCanvases();
+        public static event WillRenderCanvases willRenderCanvases;
+        public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
+        [field: SerializeField] public RenderMode renderMode { get; set; }
+        [field: SerializeField] public int sortingOrder { get; set; }
+        [field: SerializeField] public bool overrideSorting { get; set; }
+        [field: SerializeField] public Camera worldCamera { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public Canvas rootCanvas { get { var c = this; foreach (var p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        [field: SerializeField] public float alpha { get; set; } = 1f;
+        [field: SerializeField] public bool interactable { get; set; } = true;
+        [field: SerializeField] public bool blocksRaycasts { get; set; } = true;
+        [field: SerializeField] public bool ignoreParentGroups { get; set; }
+    }
+
+    public class CanvasRenderer : Component
+    {
+        public float GetAlpha() => 1f;
+        public void SetAlpha(float a) { }
+        public bool cull { get; set; }
+    }
+
+    public struct UIVertex { public Vector3 position; public Color32 color; public Vector4 uv0; }
+
+    public static class RectTransformUtility
+    {
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 point) => false;
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screen, Camera cam, out Vector2 local) { local = rect.InverseTransformPoint(screen); return true; }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class VertexHelper : IDisposable
+    {
+        private readonly List<UIVertex> _verts = new List<UIVertex>();
+        private readonly List<int> _indices = new List<int>();
+        public int currentVertCount => _verts.Count;
+        public int currentIndexCount => _indices.Count;
+        public void Clear() { _verts.Clear(); _indices.Clear(); }
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0, 0));
+        public void AddVert(UIVertex v) => _verts.Add(v);
+        public void AddTriangle(int a, int b, int c) { _indices.Add(a); _indices.Add(b); _indices.Add(c); }
+        public void PopulateUIVertex(ref UIVertex v, int i) => v = _verts[i];
+        public void SetUIVertex(UIVertex v, int i) => _verts[i] = v;
+        public void Dispose() { }
+    }
+
+    public interface ICanvasElement { }
+    public interface IMaskable { }
+    public interface IMaterialModifier { }
+    public interface ILayoutElement { }
+
+    public class Graphic : UIBehaviour, ICanvasElement
+    {
+        [SerializeField] protected Color m_Color = Color.white;
+        [field: SerializeField] public bool raycastTarget { get; set; } = true;
+        [field: SerializeField] public virtual Material material { get; set; }
+        public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
+        public RectTransform rectTransform => transform as RectTransform;
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public virtual Material materialForRendering => material;
+        public virtual Texture mainTexture => null;
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
+        public virtual void SetLayoutDirty() { }
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
+        public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => color = target;
+        protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
+        protected virtual void OnRectTransformDimensionsChange() { }
+        protected virtual void OnEnable() { }
+        protected virtual void OnDisable() { }
+        protected virtual void Awake() { }
+        protected virtual void OnDestroy() { }
+        protected virtual void Start() { }
+        protected virtual void OnValidate() { }
+    }
+
+    public class MaskableGraphic : Graphic, IMaskable, IMaterialModifier
+    {
+        [field: SerializeField] public bool maskable { get; set; } = true;
+    }
+
+    public class Image : MaskableGraphic, ILayoutElement
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum OriginHorizontal { Left, Right }
+        public enum OriginVertical { Bottom, Top }
+        public enum Origin360 { Bottom, Right, Top, Left }
+        [field: SerializeField] public Sprite sprite { get; set; }
+        [field: SerializeField] public Sprite overrideSprite { get; set; }
+        [field: SerializeField] public Type type { get; set; }
+        [field: SerializeField] public float fillAmount { get; set; } = 1f;
+        [field: SerializeField] public FillMethod fillMethod { get; set; }
+        [field: SerializeField] public int fillOrigin { get; set; }
+        [field: SerializeField] public bool fillClockwise { get; set; } = true;
+        [field: SerializeField] public bool preserveAspect { get; set; }
+        [field: SerializeField] public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public void SetNativeSize() { }
+    }
+
+    public class RawImage : MaskableGraphic { [field: SerializeField] public Texture texture { get; set; } [field: SerializeField] public Rect uvRect { get; set; } }
+
+    public struct Navigation
+    {
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public bool wrapAround { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
+        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+    }
+
+    [Serializable]
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.gray, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1, fadeDuration = 0.1f };
+    }
+
+    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler, IMoveHandler, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        [SerializeField] private bool m_Interactable = true;
+        [field: SerializeField] public Navigation navigation { get; set; } = Navigation.defaultNavigation;
+        [field: SerializeField] public Transition transition { get; set; } = Transition.ColorTint;
+        [field: SerializeField] public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        [field: SerializeField] public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public virtual bool IsInteractable() => m_Interactable && GetComponentsInParent<CanvasGroup>().All(g => g.interactable);
+        public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
+        public virtual void OnMove(AxisEventData eventData) { }
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
+        public virtual void OnPointerDown(PointerEventData eventData) { }
+        public virtual void OnPointerUp(PointerEventData eventData) { }
+        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
+        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
+        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
+        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
+        protected virtual void DoStateTransition(int state, bool instant) { }
+    }
+
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable] public class ButtonClickedEvent : Events.UnityEvent { }
+        [field: SerializeField] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        private void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
+        public virtual void OnPointerClick(PointerEventData eventData) => Press();
+        public virtual void OnSubmit(BaseEventData eventData) => Press();
+    }
+
+    public class Slider : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [Serializable] public class SliderEvent : Events.UnityEvent<float> { }
+        [SerializeField] private float m_Value;
+        [field: SerializeField] public float minValue { get; set; }
+        [field: SerializeField] public float maxValue { get; set; } = 1f;
+        [field: SerializeField] public bool wholeNumbers { get; set; }
+        [field: SerializeField] public RectTransform fillRect { get; set; }
+        [field: SerializeField] public RectTransform handleRect { get; set; }
+        [field: SerializeField] public Direction direction { get; set; }
+        [field: SerializeField] public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        private float Clamp(float v) { v = Mathf.Clamp(v, minValue, maxValue); return wholeNumbers ? Mathf.Round(v) : v; }
+        public float value { get => m_Value; set { float v = Clamp(value); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
+        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, m_Value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
+        public void SetValueWithoutNotify(float v) => m_Value = Clamp(v);
+    }
+
+    public class Toggle : Selectable
+    {
+        [Serializable] public class ToggleEvent : Events.UnityEvent<bool> { }
+        [SerializeField] private bool m_IsOn;
+        [field: SerializeField] public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
+        public void SetIsOnWithoutNotify(bool v) => m_IsOn = v;
+    }
+
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [field: SerializeField] public float value { get; set; }
+        [field: SerializeField] public float size { get; set; } = 0.2f;
+        [field: SerializeField] public Direction direction { get; set; }
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        [field: SerializeField] public RectTransform content { get; set; }
+        [field: SerializeField] public RectTransform viewport { get; set; }
+        [field: SerializeField] public bool horizontal { get; set; }
+        [field: SerializeField] public bool vertical { get; set; } = true;
+        [field: SerializeField] public MovementType movementType { get; set; } = MovementType.Elastic;
+        [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
+        [field: SerializeField] public bool inertia { get; set; } = true;
+        [field: SerializeField] public Scrollbar verticalScrollbar { get; set; }
+        [field: SerializeField] public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        [field: SerializeField] public float verticalNormalizedPosition { get; set; } = 1f;
+        [field: SerializeField] public float horizontalNormalizedPosition { get; set; }
+        public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
+        public Vector2 velocity { get; set; }
+        public void StopMovement() => velocity = Vector2.zero;
+    }
+
+    public class RectMask2D : UIBehaviour { [field: SerializeField] public Vector4 padding { get; set; } [field: SerializeField] public Vector2Int softness { get; set; } }
+    public class Mask : UIBehaviour { [field: SerializeField] public bool showMaskGraphic { get; set; } = true; }
+
+    public class LayoutElement : UIBehaviour, ILayoutElement
+    {
+        [field: SerializeField] public float minWidth { get; set; } = -1;
+        [field: SerializeField] public float minHeight { get; set; } = -1;
+        [field: SerializeField] public float preferredWidth { get; set; } = -1;
+        [field: SerializeField] public float preferredHeight { get; set; } = -1;
+        [field: SerializeField] public float flexibleWidth { get; set; } = -1;
+        [field: SerializeField] public float flexibleHeight { get; set; } = -1;
+        [field: SerializeField] public bool ignoreLayout { get; set; }
+    }
+
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        [field: SerializeField] public RectOffset padding { get; set; } = new RectOffset();
+        [field: SerializeField] public TextAnchor childAlignment { get; set; }
+    }
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        [field: SerializeField] public float spacing { get; set; }
+        [field: SerializeField] public bool childControlWidth { get; set; }
+        [field: SerializeField] public bool childControlHeight { get; set; }
+        [field: SerializeField] public bool childForceExpandWidth { get; set; } = true;
+        [field: SerializeField] public bool childForceExpandHeight { get; set; } = true;
+        [field: SerializeField] public bool childScaleWidth { get; set; }
+        [field: SerializeField] public bool childScaleHeight { get; set; }
+        [field: SerializeField] public bool reverseArrangement { get; set; }
+    }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class GridLayoutGroup : LayoutGroup
+    {
+        [field: SerializeField] public Vector2 cellSize { get; set; } = new Vector2(100, 100);
+        [field: SerializeField] public Vector2 spacing { get; set; }
+    }
+
+    public class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        [field: SerializeField] public FitMode horizontalFit { get; set; }
+        [field: SerializeField] public FitMode verticalFit { get; set; }
+    }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        [field: SerializeField] public ScaleMode uiScaleMode { get; set; }
+        [field: SerializeField] public Vector2 referenceResolution { get; set; } = new Vector2(1920, 1080);
+        [field: SerializeField] public ScreenMatchMode screenMatchMode { get; set; }
+        [field: SerializeField] public float matchWidthOrHeight { get; set; }
+    }
+
+    public class GraphicRaycaster : UIBehaviour { }
+    public class BaseMeshEffect : UIBehaviour { }
+    public class Shadow : BaseMeshEffect
+    {
+        [field: SerializeField] public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f);
+        [field: SerializeField] public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
+        [field: SerializeField] public bool useGraphicAlpha { get; set; } = true;
+    }
+    public class Outline : Shadow { }
+
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform rect) { }
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
+    }
+}
+
+namespace UnityEngine
+{
+    [Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+}
