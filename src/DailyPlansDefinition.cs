@@ -9,6 +9,13 @@ public class DailyPlanTask
     public string localizationKey;
     public Sprite icon;
     public List<string> actionIds = new List<string>();
+
+    /// <summary>
+    /// Two tasks are the same when they list the same action ids, in any order.
+    /// </summary>
+    public bool HasSameActions(DailyPlanTask other) =>
+        other != null && actionIds != null && other.actionIds != null
+        && new HashSet<string>(actionIds).SetEquals(other.actionIds);
 }
 
 [CreateAssetMenu(menuName = "Game/Daily Plans", fileName = "DailyPlans")]

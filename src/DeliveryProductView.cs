@@ -73,7 +73,7 @@ public class DeliveryProductView : MonoBehaviour
     if ((Object) this.title != (Object) null)
       this.title.text = product.LocalizedTitle;
     if ((Object) this.cost != (Object) null)
-      this.cost.text = DeliveryProductView.FormatMoney(state.GetPrice((DeliveryCatalogItemBase) product));
+      this.cost.text = DeliveryProductView.FormatMoney(state.GetPrice(product));
     if ((Object) this.icon != (Object) null)
     {
       this.icon.sprite = product.icon;
@@ -83,14 +83,14 @@ public class DeliveryProductView : MonoBehaviour
     }
     if ((Object) this.selection != (Object) null)
       this.selection.SetActive(selected);
-    int discount = state.GetDiscount((DeliveryCatalogItemBase) product);
+    int discount = state.GetDiscount(product);
     if ((Object) this.saleBadge != (Object) null)
       this.saleBadge.SetActive(discount > 0);
     // The text is always set, but the badge holding it is only visible when the discount is above
     // zero.
     if ((Object) this.saleText != (Object) null)
       this.saleText.text = $"-{discount}%";
-    int quantity = state.GetQuantity((DeliveryCatalogItemBase) product);
+    int quantity = state.GetQuantity(product);
     if ((Object) this.quantityBadge != (Object) null)
       this.quantityBadge.SetActive(quantity > 0);
     if (!((Object) this.quantityText != (Object) null))
