@@ -109,7 +109,7 @@ public class Bath : MonoBehaviour, IMorningSaveParticipant
     {
         if (_busy || !isActiveAndEnabled || item == null ||
             !item.TryGetComponent(out BathFoamBottle bottle) ||
-            !InteractionRules.Matches(refillPoint.reqInteractType, bottle.usingInteractType)) return default;
+            !InteractionRules.Matches(refillPoint.reqInteractType, bottle.usingInteractType, true)) return default;
         // A use is added only after the bottle has actually been consumed. Refilling has no upper
         // limit, and any uses beyond the number of bottle visuals stay hidden.
         if (!bottle.TryConsume()) return default;
@@ -130,7 +130,7 @@ public class Bath : MonoBehaviour, IMorningSaveParticipant
         if (mode == Mode.Alcohol)
         {
             if (item == null || drinkSocket == null || !item.TryGetComponent(out Alcohol alcohol) ||
-                !InteractionRules.Matches(alcoholPoint.reqInteractType, alcohol.usingInteractType) ||
+                !InteractionRules.Matches(alcoholPoint.reqInteractType, alcohol.usingInteractType, true) ||
                 !alcohol.CanConsumeInContext)
                 return default;
             PlayerInteractActive hands = SceneVariables.Instance.player.GetComponent<PlayerInteractActive>();

@@ -9,4 +9,13 @@ public class ChatHistory {
     public int textOwner;
     public bool isSystem;
     public bool isSecret;
+
+    /// <summary>
+    /// Values of textOwner, as ChatMain reads them.
+    /// </summary>
+    public static class TextAuthor {
+        public const int Contact = 0;
+        public const int Player = 1;
+        public const int System = 2;
+    }
 }

@@ -110,7 +110,7 @@ TMP_Text value; }
         label.fontSizeMin = 30f;
         label.enableAutoSizing = true;
         label.text = GameLocalization.Text("controls.title");
-        _entryButton.transform.SetSizeWithCurrentAnchors(
+        ((RectTransform)_entryButton.transform).SetSizeWithCurrentAnchors(
             RectTransform.Axis.Horizontal, 480f);
 
         // Grow the settings box to make room for the new entry.

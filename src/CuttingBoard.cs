@@ -70,7 +70,7 @@ public class CuttingBoard : MonoBehaviour, IMorningSaveParticipant
         {
             // The same point both cooks on interact and plays chop feedback when the player comes
             // in range.
-            _cookPoint.GetComponent<InteractPoint>().Setup(Cooking, OnPlayerInRange: PlayCookingFeedback);
+            _cookPoint.GetComponent<InteractPoint>().Setup(Cooking, onProgress: PlayCookingFeedback);
         }
         if (cleanPoint != null)
         {

@@ -209,7 +209,7 @@ public class DailyPlansManager : MonoBehaviour, IMorningSaveParticipant
             foreach (DeliveryProduct product in category.products)
                 if (product != null && product.itemPrefab != null && matches(product)
                     && deliveryShop.State.GetStock(product) > 0
-                    && deliveryShop.State.GetPrice(product) <= _variables.currentMoney)
+                    && deliveryShop.State.GetPrice(product) <= (decimal)_variables.currentMoney)
                     return true;
         }
         return false;

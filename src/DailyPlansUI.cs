@@ -166,7 +166,7 @@ public class DailyPlansUI : MonoBehaviour
         if (player != _player) { _player = player; _playerData = player != null ? player.GetComponent<PlayerData>() : null; _playerController = player != null ? player.GetComponent<PlayerController>() : null; _playerInteraction = player != null ? player.GetComponent<PlayerInteractActive>() : null; }
         return _playerData != null && _playerController != null && _playerInteraction != null //< checks if these objects exist in the scene (fully loaded)
             && _playerController.isActiveAndEnabled && _playerInteraction.isActiveAndEnabled // checks if the controls are active
-            && _playerData.currentPose == PlayerPose.Default && !_playerData.isInteracting // checks if the player is doing stuff
+            && _playerData.currentPose == PlayerPose.Standing && !_playerData.isInteracting // checks if the player is doing stuff
             && InputManager.Controls.Player.Move.enabled && InputManager.Controls.Player.Use.enabled
             && !InputManager.Controls.SmartPhone.Get().enabled && !InputManager.Controls.MiniGames.Get().enabled; // checks if stuff is opened
     }

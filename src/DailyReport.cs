@@ -262,7 +262,7 @@ public class DailyReport : MonoBehaviour {
       // WhenPresent fires only if some done action had the tag. Every other condition fires only
       // when no done action had it.
       bool shouldApply =
-        rule.condition == ReportCondition.WhenPresent ? hasTag : !hasTag;
+        rule.condition == ReportRuleCondition.Present ? hasTag : !hasTag;
       if (shouldApply) { total += rule.score; }
     }
 

@@ -338,7 +338,7 @@ public class DailyReportVFX : MonoBehaviour
         var target = go.AddComponent<LocalizedUIFont>();
         // Copies the template's font role so localization swaps fonts the same way as the source
         // text.
-        target.role = source != null ? source.role : LocalizedFontRole.Body;
+        target.role = source != null ? source.role : LocalizedFontRole.UI;
         text.alignment = TextAlignmentOptions.Center;
         text.textWrappingMode = TextWrappingModes.NoWrap;
         text.overflowMode = TextOverflowModes.Overflow;

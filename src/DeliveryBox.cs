@@ -88,7 +88,7 @@ public class DeliveryBox : PickupableItem, IInteractable, IPickupable {
             MiniGameManager.Instance.StartMiniGame(miniGamePrefab, true, SceneVariables.Instance.player.transform.position, onComplete: () => {
                 GameManager.Instance.SpendTime("OpenDelivery");
                 Destroy(gameObject, 1f);
-            }, onStarted: game => ((DeliveryBoxMiniGame)game).SetContents(_contents));
+            }, configure: game => ((DeliveryBoxMiniGame)game).SetContents(_contents));
 
             return new InteractionResult() {
                 success = true,

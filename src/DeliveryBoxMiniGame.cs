@@ -588,7 +588,7 @@ public class DeliveryBoxMiniGame : MonoBehaviour, IMiniGame
         yield return new WaitForSecondsRealtime(duration);
 
         _hitStopRoutine = null;
-        PauseController.SetGameplayTimeScale();
+        PauseController.SetGameplayTimeScale(1f);
     }
 
     private void ResetHitStop()
@@ -596,7 +596,7 @@ public class DeliveryBoxMiniGame : MonoBehaviour, IMiniGame
         if (_hitStopRoutine != null) StopCoroutine(_hitStopRoutine);
 
         _hitStopRoutine = null;
-        PauseController.SetGameplayTimeScale();
+        PauseController.SetGameplayTimeScale(1f);
     }
 
     private void PlayGoldenScreenFlash()
@@ -605,7 +605,7 @@ public class DeliveryBoxMiniGame : MonoBehaviour, IMiniGame
         // On monte l'opacité rapidement (0.1f) en 0.08 seconde, puis on le fait disparaître lentement (0f) en 0.25 seconde
         var tween = Tween.Alpha(
             _golderCritFlash,
-            to: 0.1f,
+            endValue: 0.1f,
             duration: 0.08f,
             Ease.OutSine);
 

@@ -286,7 +286,7 @@ public sealed class EndingCutsceneController : MonoBehaviour
         // Force the first pose now.
         _active.director.Evaluate();
 
-        uiManager.FadeScreen(false);
+        uiManager.FadeScreen(false, null);
     }
 
     // Called from the Timeline: shows the results one frame later.

@@ -606,7 +606,7 @@ public sealed class EndingResultsUI : MonoBehaviour
         // Runs after the exit fade completes, or immediately when there is no exitFade image.
         void LoadSavedDay()
         {
-            if (PauseController.Instance.RestartSavedDay())
+            if (PauseController.Instance.RestartSavedDay(false))
                 return;
             Debug.LogError(MorningSave.LastError, this);
             _returning = false;

@@ -320,7 +320,7 @@ public class EnvironmentEventManager : MonoBehaviour, IMorningSaveParticipant
             return false;
         var data = player.GetComponent<PlayerData>();
         var interact = player.GetComponent<PlayerInteractActive>();
-        return data != null && data.currentPose == STATE.IDLE && !data.isInteracting &&
+        return data != null && data.currentPose == PlayerPose.Standing && !data.isInteracting &&
                interact != null && interact.isActiveAndEnabled && !interact.IsUsingItem &&
                InputManager.Controls.Player.Move.enabled &&
                InputManager.Controls.Player.Use.enabled &&

@@ -51,7 +51,7 @@ public class FatigueManager : MonoBehaviour
                                  (IsPastNormalThreshold || HasEarlySleepiness) && _energyMinutes <= 0;  public bool WaitingForWorldAction => _pending && !_active && CanFallAsleep &&
                                    GameManager.Instance != null && !GameManager.Instance.IsDayTransitionActive && !GameManager.Instance.IsGameOverActive &&
                                    miniGame != null && miniGame.IsReady && playerData != null &&
-                                   playerData.currentPose == PlayerData.Pose.Free &&
+                                   playerData.currentPose == PlayerPose.Standing &&
                                    playerController != null && playerController.isActiveAndEnabled &&
                                    playerInteraction != null && playerInteraction.isActiveAndEnabled &&
                                    !InputManager.Controls.SmartPhone.enabled &&
@@ -179,7 +179,7 @@ public class FatigueManager : MonoBehaviour
         {
             return casino != null && casino.CanInterruptForFatigue || leafGame != null && leafGame.CanInterruptForFatigue;
         }
-        return !GameManager.Instance.HasPendingHappinessRewards && playerData.currentPose == PlayerData.Pose.Free &&
+        return !GameManager.Instance.HasPendingHappinessRewards && playerData.currentPose == PlayerPose.Standing &&
                !playerData.isInteracting && InputManager.Controls.Player.Move.enabled &&
                InputManager.Controls.Player.Use.enabled && !InputManager.Controls.MiniGames.Get().enabled;
     }

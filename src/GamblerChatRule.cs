@@ -23,7 +23,7 @@ public class GamblerChatRule : ScriptableObject, IChatRule
             int payout = Mathf.Max(1, payoutAmount);
             vars.currentMoney += payout; conversation.GamblerPaidOut = true;
             if (!string.IsNullOrWhiteSpace(payoutMessage))
-                conversation.History.Add(new ChatHistory { chatText = payoutMessage, textOwner = TextOwner.Them });
+                conversation.History.Add(new ChatHistory { chatText = payoutMessage, textOwner = ChatHistory.TextAuthor.Contact });
             manager.AddSystemMessage(contact, $"+{payout} coins");
         }
         else

@@ -1225,7 +1225,7 @@ public class GameManager : MonoBehaviour, IMorningSaveParticipant
         if (uIManager != null)
         {
             uIManager.InGameUIVisible(true, 0.2f, 0f);
-            uIManager.FadeScreen(false);
+            uIManager.FadeScreen(false, null);
         }
         // Undoes pause-state side effects that may remain from loading, then syncs the restored
         // player transform for physics.

@@ -47,7 +47,7 @@ public sealed class PhoneCallManager : MonoBehaviour
     private int _decisionFrame = -1;
     private readonly System.Random _random = new System.Random();
 
-    private bool WorldFree => player != null && player.isActiveAndEnabled && playerData != null && playerData.currentPose == PoseState.Normal &&
+    private bool WorldFree => player != null && player.isActiveAndEnabled && playerData != null && playerData.currentPose == PlayerPose.Standing &&
         !playerData.isInteracting && !player.IsHoldingItem && !player.IsUsingItem && !player.IsOpeningSmartphone &&
         InputManager.Controls.Player.Use.enabled && InputManager.Controls.Player.Move.enabled &&
         !InputManager.Controls.SmartPhone.enabled && !InputManager.Controls.MiniGames.enabled &&

@@ -79,7 +79,12 @@ public enum IngredientType
     Sandwich,
     RedNoodles,
     BlueNoodles,
-    CookedNoodles
+    CookedNoodles,
+    CerealBox,
+    MashedPotato,
+    Rice,
+    MashedPumpkin,
+    Cucumber
 }
 public enum FoodType { None, Spice, Golden }
 public enum HoldType { None, Small, Big, Guitar, Broom, Paint, Gantel }

@@ -125,7 +125,7 @@ public sealed class StatusEffectState
         for (int i=_active.Count-1;i>=0;i--)
         {
             var active=_active[i];
-            if(active.HasIndependentApplication&&active.Lifetime==StatusEffectLifetime.Day)
+            if(active.HasIndependentApplication&&active.Lifetime==StatusEffectLifetime.UntilEndOfDay)
             { active.HasIndependentApplication=false;active.RemainingMinutes=0;if(active.Sources.Count==0){_active.RemoveAt(i);expired.Add(active.Definition);}changed=true; }
         }
         foreach (var d in expired) ApplyExpiryEffect(d);

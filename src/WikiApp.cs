@@ -141,7 +141,7 @@ public class WikiApp : MonoBehaviour, IApp
         InputManager.Controls.SmartPhone.Exit.performed += OnBack;
         pc.RegisterAppCancellation(this, CancelFromPC);
 
-        GameManager.Instance.SetTutorialContext(_readingForPleasure ? TutorialContext.WikiRelaxing : TutorialContext.WikiLearning);
+        GameManager.Instance.SetTutorialContext(TutorialContext.ComputerApp);
 
         window.gameObject.SetActive(true);
         window.localScale = new Vector3(_windowScale.x, 0f, _windowScale.z);
@@ -470,7 +470,7 @@ public class WikiApp : MonoBehaviour, IApp
             // over is in progress.
             if (!_pleasureCompleted || gameManager.IsDayTransitionActive || gameManager.IsGameOverActive) return;
             gameManager.TryGetHappyById("PC_WikiRelax", 1f);
-            gameManager.SpendTime("PC_WikiRelax", increaseHappiness: 1f);
+            gameManager.SpendTime("PC_WikiRelax", actionFraction: 1f);
             return;
         }
         gameManager.SpendTime("PC_Wiki");

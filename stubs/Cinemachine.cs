@@ -25,8 +25,17 @@ namespace Unity.Cinemachine
         public static implicit operator PrioritySettings(int v) => new PrioritySettings { Enabled = true, Value = v };
     }
 
+    public struct LensSettings
+    {
+        public float FieldOfView;
+        public float OrthographicSize;
+        public float NearClipPlane;
+        public float FarClipPlane;
+    }
+
     public class CinemachineCamera : MonoBehaviour
     {
+        public LensSettings Lens = new LensSettings { FieldOfView = 60f, OrthographicSize = 5f, NearClipPlane = 0.1f, FarClipPlane = 1000f };
         public PrioritySettings Priority;
         public Transform Follow;
         public Transform LookAt;

@@ -286,11 +286,11 @@ namespace PrimeTween
             Make(target, () => target.volume, v => target.volume = v, false, 0f, endValue, LerpF, duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime);
 
         // Punch and shake: oscillate around the start value and end on it.
-        private static Tween Vibrate(Transform target, Func<Vector3> get, Action<Vector3> set, Vector3 strength, float duration, float frequency, bool enableFalloff, bool punch, float startDelay, bool useUnscaledTime)
+        private static Tween Vibrate(Transform target, Func<Vector3> get, Action<Vector3> set, Vector3 strength, float duration, float frequency, bool enableFalloff, bool punch, int cycles, float startDelay, bool useUnscaledTime)
         {
             Vector3 from = default;
             var rng = new System.Random(target != null ? target.GetInstanceID() : 0);
-            var r = new TweenRunner { target = target, duration = Math.Max(0f, duration), ease = Ease.Linear, startDelay = startDelay, unscaled = useUnscaledTime };
+            var r = new TweenRunner { target = target, duration = Math.Max(0f, duration), ease = Ease.Linear, cycles = cycles == 0 ? 1 : cycles, startDelay = startDelay, unscaled = useUnscaledTime };
             r.start = () => from = get();
             r.apply = p =>
             {
@@ -302,16 +302,16 @@ namespace PrimeTween
             Engine.Add(r);
             return new Tween(r);
         }
-        public static Tween PunchScale(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, float asymmetryFactor = 0, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
-            Vibrate(target, () => target.localScale, v => target.localScale = v, strength, duration, frequency, enableFalloff, true, startDelay, useUnscaledTime);
-        public static Tween PunchLocalPosition(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, float asymmetryFactor = 0, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
-            Vibrate(target, () => target.localPosition, v => target.localPosition = v, strength, duration, frequency, enableFalloff, true, startDelay, useUnscaledTime);
-        public static Tween PunchLocalRotation(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, float asymmetryFactor = 0, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
-            Vibrate(target, () => target.localEulerAngles, v => target.localEulerAngles = v, strength, duration, frequency, enableFalloff, true, startDelay, useUnscaledTime);
-        public static Tween ShakeLocalPosition(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, float asymmetryFactor = 0, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
-            Vibrate(target, () => target.localPosition, v => target.localPosition = v, strength, duration, frequency, enableFalloff, false, startDelay, useUnscaledTime);
-        public static Tween ShakeLocalRotation(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, float asymmetryFactor = 0, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
-            Vibrate(target, () => target.localEulerAngles, v => target.localEulerAngles = v, strength, duration, frequency, enableFalloff, false, startDelay, useUnscaledTime);
+        public static Tween PunchScale(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
+            Vibrate(target, () => target.localScale, v => target.localScale = v, strength, duration, frequency, enableFalloff, true, cycles, startDelay, useUnscaledTime);
+        public static Tween PunchLocalPosition(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
+            Vibrate(target, () => target.localPosition, v => target.localPosition = v, strength, duration, frequency, enableFalloff, true, cycles, startDelay, useUnscaledTime);
+        public static Tween PunchLocalRotation(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
+            Vibrate(target, () => target.localEulerAngles, v => target.localEulerAngles = v, strength, duration, frequency, enableFalloff, true, cycles, startDelay, useUnscaledTime);
+        public static Tween ShakeLocalPosition(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
+            Vibrate(target, () => target.localPosition, v => target.localPosition = v, strength, duration, frequency, enableFalloff, false, cycles, startDelay, useUnscaledTime);
+        public static Tween ShakeLocalRotation(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
+            Vibrate(target, () => target.localEulerAngles, v => target.localEulerAngles = v, strength, duration, frequency, enableFalloff, false, cycles, startDelay, useUnscaledTime);
     }
 
     public struct Sequence

@@ -10,7 +10,14 @@ using UnityEngine;
 namespace Steamworks
 {
     public struct AppId_t { public uint m_AppId; public AppId_t(uint id) { m_AppId = id; } }
-    public struct CSteamID { public ulong m_SteamID; public CSteamID(ulong id) { m_SteamID = id; } }
+    public enum EAccountType { k_EAccountTypeInvalid = 0, k_EAccountTypeIndividual = 1 }
+    public struct CSteamID
+    {
+        public ulong m_SteamID;
+        public CSteamID(ulong id) { m_SteamID = id; }
+        public bool IsValid() => m_SteamID != 0;
+        public EAccountType GetEAccountType() => m_SteamID != 0 ? EAccountType.k_EAccountTypeIndividual : EAccountType.k_EAccountTypeInvalid;
+    }
     public enum EResult { k_EResultNone = 0, k_EResultOK = 1, k_EResultFail = 2 }
     public struct UserStatsStored_t { public ulong m_nGameID; public EResult m_eResult; }
 

@@ -20,6 +20,7 @@ namespace UnityEngine.TextCore
 namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, MidlineLeft = 8193, Midline = 8194, MidlineRight = 8196, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
@@ -106,6 +107,11 @@ namespace TMPro
         private string Plain => richText ? System.Text.RegularExpressions.Regex.Replace(m_text ?? "", "<[^>]*>", "") : m_text ?? "";
         private float CharWidth => fontSize * 0.5f + characterSpacing * 0.01f * fontSize;
 
+        public HorizontalAlignmentOptions horizontalAlignment
+        {
+            get => (HorizontalAlignmentOptions)((int)alignment & 0xFF);
+            set => alignment = (TextAlignmentOptions)(((int)alignment & ~0xFF) | (int)value);
+        }
         public Vector2 GetPreferredValues() => GetPreferredValues(Plain);
         public Vector2 GetPreferredValues(string value)
         {

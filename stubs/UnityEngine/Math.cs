@@ -120,6 +120,7 @@ namespace UnityEngine
     public struct Vector4
     {
         public float x, y, z, w;
+        public static Vector4 zero => new Vector4(0, 0, 0, 0);
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
@@ -275,14 +276,72 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        private Vector3 _t;
-        private Quaternion _r;
-        private Vector3 _s;
+        // Row-major: m[row * 4 + column].
+        private float[] _m;
+        private float[] M => _m ??= new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        public float this[int row, int column] { get => M[row * 4 + column]; set => M[row * 4 + column] = value; }
+        public static Matrix4x4 identity => new Matrix4x4();
 
-        public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s) => new Matrix4x4 { _t = t, _r = r, _s = s };
-        public Vector3 MultiplyPoint(Vector3 p) => _r * Vector3.Scale(p, _s) + _t;
-        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyPoint(p);
-        public Vector3 MultiplyVector(Vector3 v) => _r * Vector3.Scale(v, _s);
+        public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s)
+        {
+            var m = new Matrix4x4();
+            var x = r * new Vector3(s.x, 0, 0); var y = r * new Vector3(0, s.y, 0); var z = r * new Vector3(0, 0, s.z);
+            for (int i = 0; i < 3; i++) { m[i, 0] = x[i]; m[i, 1] = y[i]; m[i, 2] = z[i]; m[i, 3] = t[i]; }
+            return m;
+        }
+        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new Matrix4x4();
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                {
+                    float sum = 0;
+                    for (int k = 0; k < 4; k++) sum += a[i, k] * b[k, j];
+                    m[i, j] = sum;
+                }
+            return m;
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
+            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
+            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
+        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
+            this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
+            this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
+
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var a = (float[])M.Clone();
+                var inv = new Matrix4x4();
+                for (int c = 0; c < 4; c++)
+                {
+                    int pivot = c;
+                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r * 4 + c]) > Math.Abs(a[pivot * 4 + c])) pivot = r;
+                    if (Math.Abs(a[pivot * 4 + c]) < 1e-12f) return new Matrix4x4 { _m = new float[16] };
+                    for (int k = 0; k < 4; k++)
+                    {
+                        (a[c * 4 + k], a[pivot * 4 + k]) = (a[pivot * 4 + k], a[c * 4 + k]);
+                        (inv.M[c * 4 + k], inv.M[pivot * 4 + k]) = (inv.M[pivot * 4 + k], inv.M[c * 4 + k]);
+                    }
+                    float d = a[c * 4 + c];
+                    for (int k = 0; k < 4; k++) { a[c * 4 + k] /= d; inv.M[c * 4 + k] /= d; }
+                    for (int r = 0; r < 4; r++)
+                    {
+                        if (r == c) continue;
+                        float f = a[r * 4 + c];
+                        for (int k = 0; k < 4; k++) { a[r * 4 + k] -= f * a[c * 4 + k]; inv.M[r * 4 + k] -= f * inv.M[c * 4 + k]; }
+                    }
+                }
+                return inv;
+            }
+        }
     }
 
     [Serializable]
@@ -331,6 +390,7 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public float xMin => x;
         public float yMin => y;

@@ -64,10 +64,20 @@ namespace UnityEngine
         [field: SerializeField] public Vector3 center { get; set; }
         [field: SerializeField] public float radius { get; set; } = 0.5f;
         [field: SerializeField] public float height { get; set; } = 2f;
+        /// <summary>The axis of the capsule: 0 x, 1 y, 2 z.</summary>
+        [field: SerializeField] public int direction { get; set; } = 1;
         internal override Vector3 LocalCenter => center;
-        internal override Vector3 LocalSize => new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f);
+        internal override Vector3 LocalSize
+        {
+            get { var s = Vector3.one * (radius * 2f); s[direction] = Math.Max(height, radius * 2f); return s; }
+        }
     }
-    public class MeshCollider : Collider { }
+    public class MeshCollider : Collider
+    {
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
+        internal override Vector3 LocalCenter => sharedMesh != null ? sharedMesh.bounds.center : Vector3.zero;
+        internal override Vector3 LocalSize => sharedMesh != null ? sharedMesh.bounds.size : Vector3.one;
+    }
 
     public class CharacterController : Collider
     {

@@ -44,28 +44,55 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         private readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
-        public void Clear() { _floats.Clear(); _colors.Clear(); }
+        private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+        public void Clear() { _floats.Clear(); _colors.Clear(); _textures.Clear(); }
+        public bool HasFloat(int id) => _floats.ContainsKey(id);
+        public bool HasColor(int id) => _colors.ContainsKey(id);
+        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
+        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
+        public void SetTexture(int id, Texture t) => _textures[id] = t;
+        public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
         public void SetFloat(int id, float v) => _floats[id] = v;
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetColor(int id, Color c) => _colors[id] = c;
         public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
         public bool isEmpty => _floats.Count == 0 && _colors.Count == 0;
-        internal void CopyTo(MaterialPropertyBlock o) { o.Clear(); foreach (var p in _floats) o._floats[p.Key] = p.Value; foreach (var p in _colors) o._colors[p.Key] = p.Value; }
+        internal void CopyTo(MaterialPropertyBlock o)
+        {
+            o.Clear();
+            foreach (var p in _floats) o._floats[p.Key] = p.Value;
+            foreach (var p in _colors) o._colors[p.Key] = p.Value;
+            foreach (var p in _textures) o._textures[p.Key] = p.Value;
+        }
     }
 
     public class Renderer : Component
     {
         [SerializeField] private bool _enabled = true;
         [SerializeField] private Material[] _materials = { new Material() };
-        private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        private readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
+        [field: SerializeField] public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        [field: SerializeField] public bool receiveShadows { get; set; } = true;
+        [field: SerializeField] public Rendering.LightProbeUsage lightProbeUsage { get; set; } = Rendering.LightProbeUsage.BlendProbes;
+        [field: SerializeField] public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; } = Rendering.ReflectionProbeUsage.BlendProbes;
         public bool enabled { get => _enabled; set => _enabled = value; }
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
-        public void GetPropertyBlock(MaterialPropertyBlock block) => _block.CopyTo(block);
-        public void SetPropertyBlock(MaterialPropertyBlock block) { if (block == null) _block.Clear(); else block.CopyTo(_block); }
+        public void GetPropertyBlock(MaterialPropertyBlock block) => GetPropertyBlock(block, -1);
+        public void SetPropertyBlock(MaterialPropertyBlock block) => SetPropertyBlock(block, -1);
+        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex)
+        {
+            if (_blocks.TryGetValue(materialIndex, out var stored)) stored.CopyTo(block); else block.Clear();
+        }
+        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex)
+        {
+            if (block == null) { _blocks.Remove(materialIndex); return; }
+            if (!_blocks.TryGetValue(materialIndex, out var stored)) _blocks[materialIndex] = stored = new MaterialPropertyBlock();
+            block.CopyTo(stored);
+        }
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
@@ -84,9 +111,25 @@ namespace UnityEngine
         public Rect rect => new Rect(0, 0, texture.width, texture.height);
         public Rect textureRect => rect;
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(texture.width, texture.height, 0));
-        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) => new Sprite { texture = t };
+        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = t };
     }
-    public class Mesh : Object { public Bounds bounds { get; set; } }
+    public class Mesh : Object
+    {
+        public Bounds bounds { get; set; }
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Color32[] colors32 { get; set; } = new Color32[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public int[] triangles { get; set; } = new int[0];
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+    }
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
 
     public enum LightType { Spot, Directional, Point }
@@ -201,15 +244,26 @@ namespace UnityEngine
             public MinMaxCurve startSpeed { get => _ps._startSpeed; set => _ps._startSpeed = value; }
             public float duration => 1f;
             public bool loop { get => _ps._loop; set => _ps._loop = value; }
+            public bool playOnAwake { get => _ps._playOnAwake; set => _ps._playOnAwake = value; }
+            public ParticleSystemScalingMode scalingMode { get => _ps._scaling; set => _ps._scaling = value; }
             public ParticleSystemStopAction stopAction { get => _ps._stopAction; set => _ps._stopAction = value; }
             public bool useUnscaledTime { get => _ps._unscaled; set => _ps._unscaled = value; }
         }
         public struct EmissionModule { public bool enabled { get; set; } public MinMaxCurve rateOverTime { get; set; } }
         private MinMaxGradient _startColor = Color.white;
         private MinMaxCurve _startSize = 1f, _startLifetime = 1f, _startSpeed = 1f;
-        private bool _loop, _unscaled;
+        private bool _loop, _unscaled, _playOnAwake = true;
+        private ParticleSystemScalingMode _scaling;
         private ParticleSystemStopAction _stopAction;
     }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
 }

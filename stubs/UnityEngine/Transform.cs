@@ -98,21 +98,21 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-        public Matrix4x4 worldToLocalMatrix => new WorldToLocal(this).matrix;
-
-        private readonly struct WorldToLocal
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
+        public void Rotate(Vector3 euler, Space relativeTo)
         {
-            public readonly Matrix4x4 matrix;
-            public WorldToLocal(Transform t)
-            {
-                var s = t.lossyScale;
-                var inv = new Vector3(Div(1, s.x), Div(1, s.y), Div(1, s.z));
-                var r = Quaternion.Inverse(t.rotation);
-                // Only used with uniform scale: scale after rotation equals rotation after scale.
-                matrix = Matrix4x4.TRS(Vector3.Scale(r * -t.position, inv), r, inv);
-            }
+            if (relativeTo == Space.Self) Rotate(euler);
+            else rotation = Quaternion.Euler(euler) * rotation;
+        }
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) Rotate(axis, angle);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
     }
+
+    public enum Space { World, Self }
 
     /// <summary>Records which rect values a layout script drives (editor bookkeeping; nothing here).</summary>
     public struct DrivenRectTransformTracker
@@ -120,7 +120,7 @@ namespace UnityEngine
         public void Add(Object driver, RectTransform rect, DrivenTransformProperties properties) { }
         public void Clear() { }
     }
-    [System.Flags] public enum DrivenTransformProperties { None = 0, All = -1, AnchoredPosition = 6, SizeDelta = 0x3000, Anchors = 0xF00, Pivot = 0xC000 }
+    [System.Flags] public enum DrivenTransformProperties { None = 0, AnchoredPosition3D = 14, Scale = 0x1C00, SizeDelta = 0x3000 }
 
     public class RectTransform : Transform
     {

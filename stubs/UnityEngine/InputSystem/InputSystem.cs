@@ -109,7 +109,7 @@ namespace UnityEngine.InputSystem
         {
             "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "start", "select", "leftShoulder", "rightShoulder",
             "leftTrigger", "rightTrigger", "leftStickPress", "rightStickPress", "dpad/up", "dpad/down", "dpad/left", "dpad/right",
-            "leftStick/up", "leftStick/down", "leftStick/left", "leftStick/right"
+            "leftStick/up", "leftStick/down", "leftStick/left", "leftStick/right", "leftStick", "rightStick", "dpad"
         };
         public static Gamepad current { get; private set; }
         /// <summary>Connects a gamepad (the host's `gamepad` command) or, with false, removes it.</summary>
@@ -227,6 +227,12 @@ namespace UnityEngine.InputSystem
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    public class InputActionReference : ScriptableObject
+    {
+        public InputAction action { get; private set; }
+        public static InputActionReference Create(InputAction action) { var r = CreateInstance<InputActionReference>(); r.action = action; return r; }
+    }
+
     public sealed class InputActionMap : IEnumerable<InputAction>
     {
         internal readonly List<InputAction> actionList = new List<InputAction>();
@@ -267,6 +273,15 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public string expectedControlType { get; set; }
+        public bool wantsInitialStateCheck { get; set; }
+        /// <summary>A copy with the same bindings that belongs to no map and starts disabled.</summary>
+        public InputAction Clone()
+        {
+            var copy = new InputAction(name, type, null, expectedControlType) { wantsInitialStateCheck = wantsInitialStateCheck };
+            copy.bindingList.AddRange(bindingList);
+            return copy;
+        }
+        public void Dispose() => Disable();
         public Guid id { get; } = Guid.NewGuid();
         public InputActionMap actionMap { get; internal set; }
         public IReadOnlyList<InputBinding> bindings => bindingList;
@@ -563,5 +578,7 @@ namespace UnityEngine.InputSystem.UI
     public class InputSystemUIInputModule : EventSystems.BaseInputModule
     {
         [field: SerializeField] public InputActionAsset actionsAsset { get; set; }
+        [field: SerializeField] public InputActionReference submit { get; set; }
+        [field: SerializeField] public InputActionReference cancel { get; set; }
     }
 }

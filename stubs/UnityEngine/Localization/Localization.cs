@@ -43,7 +43,7 @@ namespace UnityEngine.Localization
     public class LocalizedString : LocalizedReference
     {
         public string GetLocalizedString(params object[] args) =>
-            LocalizationSettings.StringDatabase.GetLocalizedString(TableReference, TableEntryReference, args);
+            LocalizationSettings.StringDatabase.GetLocalizedString(TableReference.TableCollectionName ?? LocalizationSettings.StringDatabase.DefaultTable, TableEntryReference, args);
         public event Action<string> StringChanged;
         internal void Refresh() => StringChanged?.Invoke(GetLocalizedString());
     }
@@ -162,6 +162,11 @@ namespace UnityEngine.Localization.Components
     public class LocalizeStringEvent : MonoBehaviour
     {
         [field: SerializeField] public LocalizedString StringReference { get; set; } = new LocalizedString();
+        [field: SerializeField] public Events.UnityEvent<string> OnUpdateString { get; set; } = new Events.UnityEvent<string>();
+        private void OnEnable() { StringReference.StringChanged += Apply; Apply(StringReference.GetLocalizedString()); LocalizationSettings.SelectedLocaleChanged += Refresh; }
+        private void OnDisable() { StringReference.StringChanged -= Apply; LocalizationSettings.SelectedLocaleChanged -= Refresh; }
+        private void Refresh(Locale l) => StringReference.Refresh();
+        private void Apply(string value) => OnUpdateString.Invoke(value);
     }
 }
 

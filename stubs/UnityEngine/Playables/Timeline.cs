@@ -186,6 +186,7 @@ namespace UnityEngine.Animations
         public static AnimationPlayableOutput Null => default;
         public Animator GetTarget() => _output.target;
         public void SetTarget(Animator target) => _output.target = target;
+        public bool IsOutputValid() => _output.reference != null;
         public static explicit operator AnimationPlayableOutput(Playables.PlayableOutput o) => new AnimationPlayableOutput { _output = o };
     }
 }

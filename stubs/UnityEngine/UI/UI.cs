@@ -150,7 +150,11 @@ namespace UnityEngine
         public bool cull { get; set; }
     }
 
-    public struct UIVertex { public Vector3 position; public Color32 color; public Vector4 uv0; }
+    public struct UIVertex
+    {
+        public Vector3 position; public Vector3 normal; public Vector4 tangent; public Color32 color; public Vector4 uv0;
+        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1) };
+    }
 
     public static class RectTransformUtility
     {
@@ -327,6 +331,7 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [field: SerializeField] public float value { get; set; }
         [field: SerializeField] public float size { get; set; } = 0.2f;
+        [field: SerializeField] public RectTransform handleRect { get; set; }
         [field: SerializeField] public Direction direction { get; set; }
     }
 
@@ -414,6 +419,25 @@ namespace UnityEngine.UI
         [field: SerializeField] public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
+
+    public static class LayoutUtility
+    {
+        /// <summary>The children's layout heights, stacked (as a vertical layout group would).</summary>
+        public static float GetPreferredHeight(RectTransform rect)
+        {
+            var group = rect.GetComponent<VerticalLayoutGroup>();
+            float total = 0f; int count = 0;
+            foreach (Transform child in rect)
+            {
+                if (!child.gameObject.activeSelf || !(child is RectTransform r)) continue;
+                var element = child.GetComponent<LayoutElement>();
+                total += element != null && element.preferredHeight >= 0 ? element.preferredHeight : r.rect.height;
+                count++;
+            }
+            if (group != null) total += group.padding.vertical + group.spacing * Math.Max(0, count - 1);
+            return total;
+        }
+    }
 
     public static class LayoutRebuilder
     {
