@@ -212,14 +212,14 @@ namespace PrimeTween
             Make<Vector3>(null, null, onValueChange, true, startValue, endValue, LerpV3, duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime);
 
         public static Tween Delay(float duration, Action onComplete = null, bool useUnscaledTime = false) => Delay<object>(null, duration, onComplete, useUnscaledTime);
-        public static Tween Delay<T>(T target, float duration, Action onComplete = null, bool useUnscaledTime = false) where T : class
+        public static Tween Delay<T>(T target, float duration, Action onComplete = null, bool useUnscaledTime = false, bool warnIfTargetDestroyed = true) where T : class
         {
             var r = new TweenRunner { target = target, duration = Math.Max(0f, duration), unscaled = useUnscaledTime, ease = Ease.Linear };
             Engine.Add(r);
             var t = new Tween(r);
             return onComplete != null ? t.OnComplete(onComplete) : t;
         }
-        public static Tween Delay<T>(T target, float duration, Action<T> onComplete, bool useUnscaledTime = false) where T : class =>
+        public static Tween Delay<T>(T target, float duration, Action<T> onComplete, bool useUnscaledTime = false, bool warnIfTargetDestroyed = true) where T : class =>
             Delay(target, duration, (Action)null, useUnscaledTime).OnComplete(target, onComplete);
 
         public static int StopAll(object onTarget = null)

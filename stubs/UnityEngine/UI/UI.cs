@@ -55,6 +55,13 @@ namespace UnityEngine.EventSystems
     public class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void Start() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnDestroy() { }
+        protected virtual void OnValidate() { }
+        protected virtual void OnRectTransformDimensionsChange() { }
     }
 
     public class BaseEventData
@@ -98,8 +105,8 @@ namespace UnityEngine.EventSystems
         public GameObject firstSelectedGameObject { get; set; }
         public bool sendNavigationEvents { get; set; } = true;
         public bool alreadySelecting { get; private set; }
-        private void OnEnable() { if (_current == null) _current = this; }
-        private void OnDisable() { if (_current == this) _current = null; }
+        protected override void OnEnable() { if (_current == null) _current = this; }
+        protected override void OnDisable() { if (_current == this) _current = null; }
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData data)
         {
@@ -204,13 +211,6 @@ namespace UnityEngine.UI
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
         public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => color = target;
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
-        protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnEnable() { }
-        protected virtual void OnDisable() { }
-        protected virtual void Awake() { }
-        protected virtual void OnDestroy() { }
-        protected virtual void Start() { }
-        protected virtual void OnValidate() { }
     }
 
     public class MaskableGraphic : Graphic, IMaskable, IMaterialModifier
