@@ -23,8 +23,9 @@ namespace Steamworks
 
     public static class SteamUtils
     {
-        /// <summary>The app id the local client runs as (the stand-in's setting).</summary>
-        public static uint AppId = 0;
+        /// <summary>The app id the local client runs as: like Steam's API, read from
+        /// steam_appid.txt in the working folder; 0 without one.</summary>
+        public static uint AppId = File.Exists("steam_appid.txt") && uint.TryParse(File.ReadAllText("steam_appid.txt").Trim(), out var id) ? id : 0;
         public static AppId_t GetAppID() => new AppId_t(AppId);
     }
 

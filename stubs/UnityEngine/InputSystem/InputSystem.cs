@@ -378,6 +378,7 @@ namespace UnityEngine.InputSystem
     {
         public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
+            if (!Input.Assets.Contains(asset)) Input.Assets.Add(asset);
             var map = new InputActionMap(name) { asset = asset };
             asset.maps.Add(map);
             return map;
@@ -502,7 +503,8 @@ namespace UnityEngine.InputSystem
     /// <summary>How the host's input reaches the devices and the actions.</summary>
     public static class Input
     {
-        private static readonly string[] Directions = { "up", "down", "left", "right" };
+        /// <summary>Every action asset built, so the host can find an action by "Map/Action".</summary>
+        public static readonly List<InputActionAsset> Assets = new List<InputActionAsset>();
 
         internal static InputControl Resolve(string path, bool anyDevice = false)
         {
