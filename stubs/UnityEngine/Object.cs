@@ -195,17 +195,34 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            if (typeof(RectTransform).IsAssignableFrom(type) || type.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.m_Type0 == typeof(RectTransform)))
+                UseRectTransform();
+            if (typeof(Transform).IsAssignableFrom(type)) return transform;
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             c.name = name;
-            if (c is RectTransform rt && transform is not RectTransform)
-                return transform;
             components.Add(c);
             foreach (var req in type.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>())
                 foreach (var rt2 in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (rt2 != null && GetComponent(rt2) == null) AddComponent(rt2);
             if (!World.deferring && !isAsset && activeInHierarchy && c is Behaviour b) World.AwakeAndEnable(b);
             return c;
+        }
+
+        /// <summary>Swaps the Transform for a RectTransform, as Unity does when a UI component is added.</summary>
+        private void UseRectTransform()
+        {
+            if (transform is RectTransform) return;
+            var old = transform;
+            var rect = new RectTransform { go = this, name = name, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+            var parent = old.parent;
+            int index = old.GetSiblingIndex();
+            foreach (var child in old.children.ToArray()) { old.children.Remove(child); child.ReplaceParent(rect); rect.children.Add(child); }
+            parent?.children.Remove(old);
+            rect.ReplaceParent(parent);
+            if (parent != null) parent.children.Insert(Math.Min(index, parent.children.Count), rect);
+            components[components.IndexOf(old)] = rect;
+            transform = rect;
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (!c.destroyed && c is T t) return t; return default; }

@@ -39,6 +39,7 @@ namespace UnityEngine
         }
         private static float Div(float a, float b) => b == 0 ? a : a / b;
 
+        internal void ReplaceParent(Transform p) => _parent = p;
         public int GetSiblingIndex() => _parent != null ? _parent.children.IndexOf(this) : 0;
         public void SetSiblingIndex(int index)
         {

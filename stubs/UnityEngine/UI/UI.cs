@@ -193,6 +193,7 @@ namespace UnityEngine.UI
     public interface IMaterialModifier { }
     public interface ILayoutElement { }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : UIBehaviour, ICanvasElement
     {
         [SerializeField] protected Color m_Color = Color.white;
@@ -264,6 +265,7 @@ namespace UnityEngine.UI
         public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.gray, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1, fadeDuration = 0.1f };
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler, IMoveHandler, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
