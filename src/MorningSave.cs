@@ -99,8 +99,8 @@ public static class MorningSave
     public static string EarliestDayLabel => Label(Earliest);
     public static string CurrentDayDate => Date(Latest);
     public static string EarliestDayDate => Date(Earliest);
-    private static string Label(Morning m) => m == null ? string.Empty : LocalizedGameDate.Day(m.day);
-    private static string Date(Morning m) => m == null ? string.Empty : LocalizedGameDate.Date(m.day, m.month);
+    private static string Label(Morning m) => m == null ? string.Empty : LocalizedGameDate.Date(m.day, m.month);
+    private static string Date(Morning m) => m == null ? string.Empty : LocalizedGameDate.ShortDate(m.day, m.month);
 
     public static IReadOnlyList<string> UnlockedEndings => Player.endings;
 

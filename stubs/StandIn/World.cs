@@ -108,6 +108,7 @@ namespace StandIn
             try { build(); }
             finally { deferDepth--; }
             if (deferring) return;
+            Serialized.FillPlaceholders(objects.Skip(first).ToList(), false);
             foreach (var go in objects.Skip(first).ToList())
                 if (!go.destroyed && go.activeInHierarchy)
                     foreach (var c in go.components.ToArray())
@@ -124,6 +125,7 @@ namespace StandIn
             {
                 var go = new GameObject(name);
                 build?.Invoke(go);
+                Serialized.FillPlaceholders(go.SelfAndDescendants(true), true);
                 return go;
             }
             finally { buildingAsset = was; }

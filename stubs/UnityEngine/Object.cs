@@ -21,7 +21,13 @@ namespace UnityEngine
         private readonly int _id = _nextId++;
         internal bool destroyed;
         internal bool destroyPending;
-        public string name { get; set; } = "";
+        private string _name = "";
+        /// <summary>A component's name is its GameObject's name.</summary>
+        public string name
+        {
+            get => this is Component c && c.go != null ? c.go.name : _name;
+            set { if (this is Component c && c.go != null) c.go.name = value; else _name = value ?? ""; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;

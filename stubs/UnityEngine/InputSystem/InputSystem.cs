@@ -582,5 +582,7 @@ namespace UnityEngine.InputSystem.UI
         [field: SerializeField] public InputActionAsset actionsAsset { get; set; }
         [field: SerializeField] public InputActionReference submit { get; set; }
         [field: SerializeField] public InputActionReference cancel { get; set; }
+        protected override void OnEnable() { submit?.action?.Enable(); cancel?.action?.Enable(); }
+        protected override void OnDisable() { submit?.action?.Disable(); cancel?.action?.Disable(); }
     }
 }

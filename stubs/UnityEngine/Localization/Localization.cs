@@ -34,12 +34,14 @@ namespace UnityEngine.Localization
         public override string ToString() => LocaleName;
     }
 
+    [Serializable]
     public class LocalizedReference
     {
-        public TableReference TableReference { get; set; }
-        public TableEntryReference TableEntryReference { get; set; }
+        [field: SerializeField] public TableReference TableReference { get; set; }
+        [field: SerializeField] public TableEntryReference TableEntryReference { get; set; }
     }
 
+    [Serializable]
     public class LocalizedString : LocalizedReference
     {
         public string GetLocalizedString(params object[] args) =>
@@ -73,15 +75,17 @@ namespace UnityEngine.Localization
 
 namespace UnityEngine.Localization.Tables
 {
+    [Serializable]
     public struct TableReference
     {
-        public string TableCollectionName { get; private set; }
+        [field: SerializeField] public string TableCollectionName { get; private set; }
         public static implicit operator TableReference(string name) => new TableReference { TableCollectionName = name };
         public override string ToString() => TableCollectionName;
     }
+    [Serializable]
     public struct TableEntryReference
     {
-        public string Key { get; private set; }
+        [field: SerializeField] public string Key { get; private set; }
         public static implicit operator TableEntryReference(string key) => new TableEntryReference { Key = key };
         public override string ToString() => Key;
     }
