@@ -4,7 +4,7 @@ using UnityEngine;
 /// Pickup that applies one status effect on its first "Use" event, spends the action's time and
 /// then destroys itself.
 /// </summary>
-public class Drug : PickupableItem, IInteractable
+public class Drug : PickupableItem, IInteractable, IPickupable
 {
     [field: SerializeField] public InteractionType reqInteractType { get; private set; }
     [field: SerializeField] public GameObject mainObject { get; private set; }

@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Consumable that ends the day through the game manager, applying the wake-up effect after sleep.
 /// </summary>
-public class Dust : PickupableItem, IInteractable
+public class Dust : PickupableItem, IInteractable, IPickupable
 {
     [field: SerializeField] public InteractionType reqInteractType { get; private set; }
     [field: SerializeField] public GameObject mainObject { get; private set; }

@@ -4,7 +4,7 @@ using UnityEngine;
 /// Holds several items shown as active children; each open cycle ("Use" then "Finish") hands the
 /// player one new item and hides one child.
 /// </summary>
-public class FoodPack : PickupableItem, IInteractable
+public class FoodPack : PickupableItem, IInteractable, IPickupable
 {
     [field: SerializeField] public InteractionType reqInteractType { get; private set; }
     [field: SerializeField] public GameObject mainObject { get; private set; }

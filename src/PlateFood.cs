@@ -4,7 +4,7 @@ using UnityEngine;
 /// Plate meal eaten by animation ("Use" plays particles, "Finish" consumes) or directly through
 /// IMealConsumable.
 /// </summary>
-public class PlateFood : PickupableItem, IInteractable, IMealConsumable
+public class PlateFood : PickupableItem, IInteractable, IPickupable, IMealConsumable
 {
     [field: SerializeField] public InteractionType reqInteractType { get; private set; }
     [field: SerializeField] public GameObject mainObject { get; private set; }

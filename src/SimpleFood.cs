@@ -4,7 +4,7 @@ using UnityEngine;
 /// Packaged food or drink. As a meal it goes through FinishMeal; with countsAsMeal off it spends
 /// time, applies the drink effect and energy, and grants happiness.
 /// </summary>
-public class SimpleFood : PickupableItem, IInteractable, IMealConsumable
+public class SimpleFood : PickupableItem, IInteractable, IPickupable, IMealConsumable
 {
     [field: SerializeField] public InteractionType reqInteractType { get; private set; }
     [field: SerializeField] public GameObject mainObject { get; private set; }

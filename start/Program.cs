@@ -8,6 +8,7 @@ public static class Program
     public static void Main()
     {
         Scenes.Register();
+        Host.ScreenReport += Report.Write;
         Host.Boot(typeof(GameManager).Assembly);
         Host.Load(Scenes.MainMenu);
         Console.WriteLine("Ready. Commands: press MAP/ACTION, hold MAP/ACTION X Y SECONDS, key NAME, click NAME, wait SECONDS, screen, quit");

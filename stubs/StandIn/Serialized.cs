@@ -26,10 +26,15 @@ namespace StandIn
             throw new ArgumentException($"{type.Name} has no field {name}");
         }
 
-        /// <summary>Sets a serialized field by name, as the scene file would.</summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, HashSet<string>> _explicit =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<object, HashSet<string>>();
+
+        /// <summary>Sets a serialized field by name, as the scene file would; a field set to null
+        /// here stays null (no placeholder).</summary>
         public static T Set<T>(this T target, string field, object value)
         {
             var f = Field(target.GetType(), field);
+            _explicit.GetOrCreateValue(target).Add(f.Name);
             if (value != null && f.FieldType.IsArray && value is IList list && !f.FieldType.IsInstanceOfType(value))
             {
                 var array = Array.CreateInstance(f.FieldType.GetElementType(), list.Count);
@@ -74,8 +79,10 @@ namespace StandIn
 
         private static void Fill(object target, Type type, Func<GameObject> holder, bool asset, int depth)
         {
+            _explicit.TryGetValue(target, out var setByScene);
             foreach (var f in World.SerializedFields(type))
             {
+                if (setByScene != null && setByScene.Contains(f.Name)) continue;
                 var ft = f.FieldType;
                 var value = f.GetValue(target);
                 if (ft == typeof(string)) { if (value == null) f.SetValue(target, ""); continue; }

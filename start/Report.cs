@@ -1,0 +1,41 @@
+// What `screen` adds after the visible texts: the player's place, the interactables in reach and
+// the one in focus, what is in the hand, the clock, happiness, money and status effects.
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using StandIn;
+using UnityEngine;
+
+public static class Report
+{
+    public static void Write(TextWriter output)
+    {
+        var vars = SceneVariables.Instance;
+        if (vars == null || vars.player == null) return;
+        var p = vars.player.transform.position;
+        output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  player at ({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z));
+        var interact = vars.player.GetComponentInChildren<PlayerInteract>();
+        if (interact != null)
+        {
+            var nearby = (List<TrackedInteractable>)Serialized.Get(interact, "nearby");
+            var names = nearby.Where(n => n.interactableObj != null).Select(n =>
+                n.interactableObj.name + (n == interact.objToInteract ? " (focus, " + Mathf.RoundToInt(100f * n.currentInteractPoints / Mathf.Max(0.01f, n.maxInteractPoints)) + "%)" : ""));
+            output.WriteLine("  near: " + (nearby.Count > 0 ? string.Join(", ", names) : "nothing"));
+        }
+        var hands = vars.player.GetComponent<PlayerInteractActive>();
+        var held = hands != null ? vars.player.GetComponentsInChildren<IPickupable>().OfType<Component>().FirstOrDefault(c => c.gameObject != vars.player) : null;
+        output.WriteLine("  hand: " + (held != null ? held.name : "empty"));
+        var time = TimeManager.Instance;
+        if (time != null)
+            output.WriteLine($"  clock: day {time.currentDay}, month {time.currentMonth}, {time.currentHour:D2}:{time.currentMinute:D2}");
+        output.WriteLine($"  happy points: {vars.happyPoints} of {vars.maxHappyPoints}; money: {vars.currentMoney.ToString("0.00", CultureInfo.InvariantCulture)}");
+        var effects = GameManager.Instance != null ? GameManager.Instance.StatusEffects : null;
+        if (effects != null)
+        {
+            var active = effects.State.Active.Select(e => e.Definition.title).ToList();
+            output.WriteLine("  status: " + (active.Count > 0 ? string.Join(", ", active) : "none"));
+        }
+        if (PauseController.Instance != null && PauseController.Instance.IsPaused) output.WriteLine("  paused");
+    }
+}
