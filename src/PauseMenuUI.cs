@@ -86,7 +86,7 @@ public class PauseMenuUI : MonoBehaviour
         root.blocksRaycasts = true;
         uiInputModule.enabled = true;
 
-        _fade = Tween.Alpha(root, 1f, 0.18f, Ease.OutSine).OnComplete(() =>
+        _fade = Tween.Alpha(root, 1f, 0.18f, Ease.OutSine, useUnscaledTime: true).OnComplete(() =>
         {
             IsTransitioning = false;
             root.interactable = true;
@@ -105,7 +105,7 @@ public class PauseMenuUI : MonoBehaviour
         // Volume changes made while paused are written to disk on close.
         PlayerPrefs.Save();
 
-        _fade = Tween.Alpha(root, 0f, 0.12f, Ease.InSine).OnComplete(() =>
+        _fade = Tween.Alpha(root, 0f, 0.12f, Ease.InSine, useUnscaledTime: true).OnComplete(() =>
         {
             // HideImmediately clears _previousSelection, so it is copied first.
             GameObject previous = _previousSelection;
@@ -294,7 +294,7 @@ public class PauseMenuUI : MonoBehaviour
             IsTransitioning = false;
             RestoreButtonNavigation();
             action();
-        });
+        }, useUnscaledTime: true);
     }
 
     private void RestoreButtonNavigation()

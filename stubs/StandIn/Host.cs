@@ -113,6 +113,16 @@ namespace StandIn
             return true;
         }
 
+        /// <summary>Moves the active slider of that name to a value, as dragging it would.</summary>
+        public static bool Slide(string name, float value)
+        {
+            var slider = Object.FindObjectsByType<Slider>().FirstOrDefault(s => s.name == name && s.IsActive() && s.IsInteractable());
+            if (slider == null) return false;
+            slider.value = value;
+            Frame();
+            return true;
+        }
+
         private static bool Visible(Component c)
         {
             foreach (var g in c.GetComponentsInParent<CanvasGroup>()) if (g.alpha <= 0.01f) return false;
@@ -124,7 +134,7 @@ namespace StandIn
         {
             foreach (var text in Object.FindObjectsByType<TMP_Text>())
                 if (!string.IsNullOrWhiteSpace(text.text) && text.enabled && Visible(text))
-                    output.WriteLine("  [" + text.name + "] " + text.text.Replace("\n", " / "));
+                    output.WriteLine("  [" + text.name + "] " + System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", "").Replace("\n", " / "));
             foreach (var button in Object.FindObjectsByType<Button>())
                 if (button.IsActive() && Visible(button))
                     output.WriteLine("  <button " + button.name + (button.IsInteractable() ? "" : ", off") + ">");
@@ -146,10 +156,11 @@ namespace StandIn
                     case "key": Key(parts[1]); break;
                     case "click": if (!Click(string.Join(" ", parts.Skip(1)))) output.WriteLine("no active button " + string.Join(" ", parts.Skip(1))); break;
                     case "wait": Wait(F(1)); break;
+                    case "slide": if (!Slide(parts[1], F(2))) output.WriteLine("no active slider " + parts[1]); break;
                     case "screen": Screen(output); break;
                     case "gamepad": Gamepad.Connect(parts.Length < 2 || parts[1] != "off"); break;
                     case "quit": Application.Quit(); break;
-                    default: output.WriteLine("unknown command: " + parts[0] + " (press, hold, key, click, wait, screen, gamepad, quit)"); break;
+                    default: output.WriteLine("unknown command: " + parts[0] + " (press, hold, key, click, slide, wait, screen, gamepad, quit)"); break;
                 }
             }
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)

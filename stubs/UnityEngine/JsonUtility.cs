@@ -45,7 +45,9 @@ namespace UnityEngine
             }
         }
 
-        private static IEnumerable<FieldInfo> Fields(Type t) => StandIn.World.SerializedFields(t).Reverse();
+        // Base class fields first, each class in declaration order.
+        private static IEnumerable<FieldInfo> Fields(Type t) =>
+            StandIn.World.SerializedFields(t).GroupBy(f => f.DeclaringType).Reverse().SelectMany(g => g);
 
         private static bool IsList(Type t) => t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>));
         private static Type ElementType(Type t) => t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
