@@ -33,8 +33,10 @@ public static partial class Scenes
         sceneVariables.player = player.gameObject;
         var table = Kit.Go("Table", null, new Vector3(2.5f, 0.4f, 1.5f));
         table.AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.8f, 0.8f);
-        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich");
-        Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood");
+        var data = FlatData.Load();
+        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, data.Full);
+        Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood", 1f, data.SugarRush);
+        BuildBed(new Vector3(-4f, 0.3f, -3f));
 
         // ---- HUD ----
         var inGame = Kit.Group("InGameUI", hud.transform);
@@ -59,10 +61,15 @@ public static partial class Scenes
             .Set("notificationUI", notification);
         time.Set("timeText", clock).Set("dateText", date);
 
+        var idle = hud.gameObject.AddComponent<IdleHudUI>().Set("idleGroups", new[] { inGame });
+        var music = game.AddComponent<DepressionMusic>().Set("musicSource", game.AddComponent<AudioSource>())
+            .Set("antiDepressEffect", data.AntiDepressant);
+        depression.Set("antiDepressEffect", data.AntiDepressant).Set("sleepDeprivationEffect", data.SleepDeprivation);
+
         // ---- data ----
-        var data = FlatData.Load();
         manager.Set("uIManager", ui).Set("actionDatabase", data.Actions).Set("statusEffects", effects)
-            .Set("tutorialManager", tutorial).Set("mealManager", meals).Set("depressionVisuals", depression)
+            .Set("tutorialManager", tutorial).Set("mealManager", meals).Set("depressionVisuals", depression).Set("depressionMusic", music)
+            .Set("antiDepressEffect", data.AntiDepressant).Set("sleepDeprivationEffect", data.SleepDeprivation)
             .Set("playerInteraction", player.GetComponent<PlayerInteractActive>()).Set("bedPosition", Kit.Go("BedPosition", null, new Vector3(-4, 0, -3)).transform);
         tutorial.Set("player", player.GetComponent<PlayerInteractActive>());
 
@@ -110,7 +117,7 @@ public static partial class Scenes
     });
 
     /// <summary>Food that is picked up and eaten from the hand (Use with nothing in front).</summary>
-    private static GameObject Food(string name, Vector3 position, string actionId)
+    private static GameObject Food(string name, Vector3 position, string actionId, float points, StatusEffectDefinition effect)
     {
         var food = Kit.Go(name, null, position);
         food.tag = "Interactable";
@@ -119,10 +126,24 @@ public static partial class Scenes
         body.isKinematic = true;
         food.AddComponent<MeshRenderer>();
         food.AddComponent<SimpleFood>().Set("reqInteractType", InteractionType.Default).Set("mainObject", food)
-            .Set("needInteractPoints", 1f).Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trEat")
+            .Set("needInteractPoints", points).Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trEat")
             .Set("HoldType", HoldType.Small).Set("HoldSoc", HoldSocket.Small).Set("usingInteractType", InteractionType.Eatable)
-            .Set("foodActionId", actionId).Set("foodVarietyId", name).Set("countsAsMeal", false).Set("trashPrefab", null);
+            .Set("foodActionId", actionId).Set("foodVarietyId", name).Set("countsAsMeal", false).Set("trashPrefab", null)
+            .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect.durationMinutes);
         return food;
+    }
+
+    /// <summary>The bed and its sleep point (sleeping itself comes with the day's jobs).</summary>
+    private static Bed BuildBed(Vector3 position)
+    {
+        var bed = Kit.Go("Bed", null, position);
+        bed.AddComponent<BoxCollider>().size = new Vector3(1.4f, 0.6f, 2f);
+        var point = Kit.Go("SleepPoint", bed.transform, new Vector3(0, 0.4f, 0));
+        point.tag = "Interactable";
+        point.AddComponent<BoxCollider>().size = new Vector3(1.4f, 0.4f, 2f);
+        point.AddComponent<InteractPoint>().Set("reqInteractType", InteractionType.Default).Set("needInteractPoints", 1f)
+            .Set("mainObject", point).Set("baseScore", 5f);
+        return bed.AddComponent<Bed>().Set("_sleepInteract", point);
     }
 
     private static HappyPointsManager BuildHappyPoints(Transform parent)

@@ -8,6 +8,7 @@ using UnityEngine;
 public sealed class FlatData
 {
     public ActionTimeDatabase Actions;
+    public StatusEffectDefinition SugarRush, SugarCrash, Full, AntiDepressant, SleepDeprivation;
 
     public static FlatData Load()
     {
@@ -25,7 +26,24 @@ public sealed class FlatData
                 usagePerUse = int.Parse(f[4], CultureInfo.InvariantCulture)
             });
         }
-        return new FlatData { Actions = actions };
+        var data = new FlatData { Actions = actions };
+        data.SugarCrash = Effect("Sugar crash", StatusEffectLifetime.GameMinutes, 60, new StatusModifier(StatusParameter.MovementSpeed, 0.5f));
+        data.SugarRush = Effect("Sugar rush", StatusEffectLifetime.GameMinutes, 30, new StatusModifier(StatusParameter.MovementSpeed, 1.5f));
+        data.SugarRush.afterExpiryEffect = data.SugarCrash;
+        data.Full = Effect("Full", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.InteractionPower, 2f));
+        data.AntiDepressant = Effect("Antidepressant", StatusEffectLifetime.GameMinutes, 720, new StatusModifier(StatusParameter.MaxHappyPoints, 2f));
+        data.SleepDeprivation = Effect("Sleep deprived", StatusEffectLifetime.GameMinutes, 240, new StatusModifier(StatusParameter.SleepChanceMultiplier, 1.5f), new StatusModifier(StatusParameter.MovementSpeed, 0.8f));
+        return data;
+    }
+
+    private static StatusEffectDefinition Effect(string title, StatusEffectLifetime lifetime, int minutes, params StatusModifier[] modifiers)
+    {
+        var effect = ScriptableObject.CreateInstance<StatusEffectDefinition>();
+        effect.name = effect.title = title;
+        effect.lifetime = lifetime;
+        effect.durationMinutes = Mathf.Max(1, minutes);
+        effect.modifiers = modifiers;
+        return effect;
     }
 
     private static AnimationClip Clip(string name, float length, params (float time, string function, string argument)[] events)
@@ -66,9 +84,9 @@ public sealed class FlatData
         var layer = new AnimatorLayerData { name = "Base Layer" };
         var idle = new AnimatorStateData { name = "Idle", clip = Clip("Idle", 1f) };
         idle.clip.isLooping = true;
-        var use = new AnimatorStateData { name = "Use", clip = Clip("Use", 0.5f, (0.3f, "AnimationUse", null)) };
-        var drop = new AnimatorStateData { name = "Throw", clip = Clip("Throw", 0.4f, (0.2f, "AnimationDrop", null)) };
-        var eat = new AnimatorStateData { name = "Eat", clip = Clip("Eat", 1f, (0.3f, "onAnimationEvent", "Use"), (0.8f, "onAnimationEvent", "Finish")) };
+        var use = new AnimatorStateData { name = "Use", speedParameter = "InteractionSpeed", clip = Clip("Use", 0.5f, (0.3f, "AnimationUse", null)) };
+        var drop = new AnimatorStateData { name = "Throw", speedParameter = "InteractionSpeed", clip = Clip("Throw", 0.4f, (0.2f, "AnimationDrop", null)) };
+        var eat = new AnimatorStateData { name = "Eat", speedParameter = "InteractionSpeed", clip = Clip("Eat", 1f, (0.3f, "onAnimationEvent", "Use"), (0.8f, "onAnimationEvent", "Finish")) };
         eat.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
         var phone = new AnimatorStateData { name = "Phone", clip = Clip("Phone", 0.5f, (0.3f, "ActivateSmartPhoneUI", null)) };
         var wake = new AnimatorStateData { name = "WakeUp", clip = Clip("WakeUp", 1.5f) };

@@ -91,6 +91,8 @@ namespace UnityEngine
         public string name;
         public AnimationClip clip;
         public float speed = 1f;
+        /// <summary>A float parameter that multiplies the speed, or null.</summary>
+        public string speedParameter;
         public List<AnimatorTransitionData> transitions = new List<AnimatorTransitionData>();
         public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
     }
@@ -265,7 +267,8 @@ namespace UnityEngine
                 var st = ls.state;
                 float len = Length(st);
                 float before = ls.time;
-                ls.time += dt * speed * st.speed;
+                float multiplier = st.speedParameter != null && _floats.TryGetValue(StringToHash(st.speedParameter), out var m) ? m : 1f;
+                ls.time += dt * speed * st.speed * multiplier;
                 FireEvents(st, before, ls.time, len);
                 if (ls.state != st) continue;
                 foreach (var b in st.behaviours) b.OnStateUpdate(this, Info(layer, st, ls.time), layer);
