@@ -55,6 +55,7 @@ namespace StandIn
         /// <summary>Loads a registered scene now.</summary>
         public static void Load(string scene)
         {
+            Application.ResetQuit();
             SceneManager.LoadScene(scene);
             SceneManager.ApplyPending();
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
