@@ -154,8 +154,8 @@ public static partial class Scenes
         {
             var slot = Kit.Rect("Point" + i, slots);
             slot.gameObject.AddComponent<Image>();
-            slot.gameObject.AddComponent<HappyPoint>().Set("happy", Kit.Rect("Happy", slot).gameObject)
-                .Set("broken", Kit.Rect("Broken", slot).gameObject).Set("whiteFlash", Kit.Rect("Flash", slot).gameObject.AddComponent<Image>());
+            slot.gameObject.AddComponent<HappyPoint>().Set("happy", Kit.Rect("Happy", slot).gameObject.AddComponent<Image>().gameObject)
+                .Set("broken", Kit.Rect("Broken", slot).gameObject.AddComponent<Image>().gameObject).Set("whiteFlash", Kit.Rect("Flash", slot).gameObject.AddComponent<Image>());
         }
         return root.gameObject.AddComponent<HappyPointsManager>().Set("pointsSlots", slots.gameObject);
     }

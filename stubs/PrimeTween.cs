@@ -118,8 +118,18 @@ namespace PrimeTween
                 if (r.TargetGone) { r.alive = false; running.Remove(r); continue; }
                 float step = (r.unscaled ? unscaledDt : dt) * r.timeScale;
                 float t = r.elapsed + step;
-                r.SetTime(Math.Min(t, r.Total));
-                if (t >= r.Total) r.Finish();
+                // As in the package, an exception in a callback is logged and the tween ends.
+                try
+                {
+                    r.SetTime(Math.Min(t, r.Total));
+                    if (t >= r.Total) r.Finish();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    r.alive = false;
+                    running.Remove(r);
+                }
             }
         }
     }
