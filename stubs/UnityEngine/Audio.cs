@@ -54,5 +54,4 @@ namespace UnityEngine
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
-    public class AudioResource : Object { }
 }

@@ -97,7 +97,6 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
     public class SpriteRenderer : Renderer { [field: SerializeField] public Sprite sprite { get; set; } [field: SerializeField] public Color color { get; set; } = Color.white; }
-    public class LineRenderer : Renderer { }
 
     public class Texture : Object { public int width { get; set; } = 1; public int height { get; set; } = 1; }
     public class Texture2D : Texture
@@ -132,7 +131,6 @@ namespace UnityEngine
     }
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
 
-    public enum LightType { Spot, Directional, Point }
     public class Light : Behaviour
     {
         [field: SerializeField] public float intensity { get; set; } = 1f;
@@ -151,7 +149,6 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
     }
 
-    public enum GradientMode { Blend, Fixed }
     [Serializable]
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
     [Serializable]

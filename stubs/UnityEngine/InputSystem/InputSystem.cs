@@ -148,8 +148,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonSouth => (ButtonControl)Find("buttonSouth");
     }
 
-    public class Mouse : InputDevice { public static Mouse current => null; }
-    public class Pointer : InputDevice { }
 }
 
 namespace UnityEngine.InputSystem.Controls

@@ -174,13 +174,9 @@ namespace UnityEngine.Localization.Components
     }
 }
 
+// LocalizedFontRole.cs imports this namespace; nothing of it is used, but a namespace is only
+// seen through a type in it.
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     public enum AsyncOperationStatus { None, Succeeded, Failed }
-    public struct AsyncOperationHandle<T>
-    {
-        public T Result { get; internal set; }
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => AsyncOperationStatus.Succeeded;
-    }
 }

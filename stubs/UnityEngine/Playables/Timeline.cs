@@ -43,7 +43,6 @@ namespace UnityEngine.Playables
     }
 
     public interface INotification { }
-    public interface INotificationReceiver { void OnNotify(Playable origin, INotification notification, object context); }
 
     public class PlayableDirector : Behaviour
     {

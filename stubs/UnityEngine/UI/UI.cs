@@ -163,11 +163,6 @@ namespace UnityEngine
         public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1) };
     }
 
-    public static class RectTransformUtility
-    {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 point) => false;
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screen, Camera cam, out Vector2 local) { local = rect.InverseTransformPoint(screen); return true; }
-    }
 }
 
 namespace UnityEngine.UI
@@ -223,9 +218,6 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin360 { Bottom, Right, Top, Left }
         [field: SerializeField] public Sprite sprite { get; set; }
         [field: SerializeField] public Sprite overrideSprite { get; set; }
         [field: SerializeField] public Type type { get; set; }
@@ -238,7 +230,6 @@ namespace UnityEngine.UI
         public void SetNativeSize() { }
     }
 
-    public class RawImage : MaskableGraphic { [field: SerializeField] public Texture texture { get; set; } [field: SerializeField] public Rect uvRect { get; set; } }
 
     public struct Navigation
     {
@@ -319,14 +310,6 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float v) => m_Value = Clamp(v);
     }
 
-    public class Toggle : Selectable
-    {
-        [Serializable] public class ToggleEvent : Events.UnityEvent<bool> { }
-        [SerializeField] private bool m_IsOn;
-        [field: SerializeField] public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool v) => m_IsOn = v;
-    }
 
     public class Scrollbar : Selectable
     {
@@ -358,7 +341,6 @@ namespace UnityEngine.UI
     }
 
     public class RectMask2D : UIBehaviour { [field: SerializeField] public Vector4 padding { get; set; } [field: SerializeField] public Vector2Int softness { get; set; } }
-    public class Mask : UIBehaviour { [field: SerializeField] public bool showMaskGraphic { get; set; } = true; }
 
     public class LayoutElement : UIBehaviour, ILayoutElement
     {
@@ -388,12 +370,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public bool reverseArrangement { get; set; }
     }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup
-    {
-        [field: SerializeField] public Vector2 cellSize { get; set; } = new Vector2(100, 100);
-        [field: SerializeField] public Vector2 spacing { get; set; }
-    }
 
     public class ContentSizeFitter : UIBehaviour
     {
@@ -420,7 +396,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
         [field: SerializeField] public bool useGraphicAlpha { get; set; } = true;
     }
-    public class Outline : Shadow { }
 
     public static class LayoutUtility
     {
