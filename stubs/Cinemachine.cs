@@ -37,7 +37,6 @@ namespace Unity.Cinemachine
     {
         public LensSettings Lens = new LensSettings { FieldOfView = 60f, OrthographicSize = 5f, NearClipPlane = 0.1f, FarClipPlane = 1000f };
         public PrioritySettings Priority;
-        public Transform Follow;
         public Transform LookAt;
     }
 
@@ -46,6 +45,5 @@ namespace Unity.Cinemachine
         public int Generated { get; private set; }
         public void GenerateImpulse() => Generated++;
         public void GenerateImpulse(float force) => Generated++;
-        public void GenerateImpulseWithForce(float force) => Generated++;
     }
 }

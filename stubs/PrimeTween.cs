@@ -314,8 +314,6 @@ namespace PrimeTween
         }
         public static Tween PunchScale(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
             Vibrate(target, () => target.localScale, v => target.localScale = v, strength, duration, frequency, enableFalloff, true, cycles, startDelay, useUnscaledTime);
-        public static Tween PunchLocalPosition(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
-            Vibrate(target, () => target.localPosition, v => target.localPosition = v, strength, duration, frequency, enableFalloff, true, cycles, startDelay, useUnscaledTime);
         public static Tween PunchLocalRotation(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
             Vibrate(target, () => target.localEulerAngles, v => target.localEulerAngles = v, strength, duration, frequency, enableFalloff, true, cycles, startDelay, useUnscaledTime);
         public static Tween ShakeLocalPosition(Transform target, Vector3 strength, float duration, float frequency = 10, bool enableFalloff = true, Ease easeBetweenShakes = Ease.Default, float asymmetryFactor = 0, int cycles = 1, float startDelay = 0, float endDelay = 0, bool useUnscaledTime = false) =>
@@ -358,7 +356,6 @@ namespace PrimeTween
         public Sequence ChainCallback(Action callback) { runner?.callbacks.Add((runner.length, callback)); return this; }
         public Sequence ChainCallback<T>(T target, Action<T> callback) where T : class =>
             ChainCallback(() => { if (!(target is Object o && o == null)) callback(target); });
-        public Sequence InsertCallback(float atTime, Action callback) { if (runner != null) { runner.callbacks.Add((atTime, callback)); runner.length = Math.Max(runner.length, atTime); } return this; }
         public Sequence OnComplete(Action onComplete) { if (runner != null) runner.onComplete += onComplete; return this; }
         public Sequence OnComplete<T>(T target, Action<T> onComplete) where T : class { if (runner != null) runner.onComplete += () => { if (!(target is Object o && o == null)) onComplete(target); }; return this; }
         public void Stop() { if (isAlive && !runner.nested) { runner.alive = false; Engine.running.Remove(runner); } }

@@ -38,11 +38,6 @@ namespace TMPro
         public readonly Dictionary<uint, TMP_Character> characterLookupTable = new Dictionary<uint, TMP_Character>();
         public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
         public Material material = new Material();
-        /// <summary>Adds the characters of <paramref name="text"/> to the font (the stand-in's way to fill it).</summary>
-        public void AddCharacters(string text)
-        {
-            foreach (char c in text) characterLookupTable[c] = new TMP_Character { unicode = c, textAsset = this };
-        }
         public bool HasCharacter(char c) => HasCharacter((int)c);
         public bool HasCharacter(int c) => characterLookupTable.ContainsKey((uint)c) || fallbackFontAssetTable.Any(f => f != null && f.HasCharacter(c));
     }
@@ -141,7 +136,6 @@ namespace TMPro
             }
             _info = new TMP_TextInfo { characterCount = plain.Length, characterInfo = infos, lineCount = lineCount };
         }
-        public void UpdateVertexData() { }
         public void RegisterDirtyVerticesCallback(Action a) => _dirtyVertices += a;
         public void UnregisterDirtyVerticesCallback(Action a) => _dirtyVertices -= a;
         public override void SetVerticesDirty() => _dirtyVertices?.Invoke();

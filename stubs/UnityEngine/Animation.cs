@@ -56,11 +56,9 @@ namespace UnityEngine
         public float length { get; internal set; }
         public float speed { get; internal set; }
         public bool loop { get; internal set; }
-        public int shortNameHash => Animator.StringToHash(stateName ?? "");
         public int fullPathHash => Animator.StringToHash((layerName ?? "Base Layer") + "." + stateName);
         public int nameHash => fullPathHash;
         public bool IsName(string name) => name == stateName || name == (layerName ?? "Base Layer") + "." + stateName;
-        public bool IsTag(string tag) => false;
     }
 
     public abstract class StateMachineBehaviour : ScriptableObject
@@ -75,7 +73,6 @@ namespace UnityEngine
     {
         public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
         public List<AnimatorLayerData> layers = new List<AnimatorLayerData>();
-        public AnimationClip[] animationClips => layers.SelectMany(l => l.states).Select(s => s.clip).Where(c => c != null).Distinct().ToArray();
     }
 
     public class AnimatorLayerData
@@ -133,12 +130,9 @@ namespace UnityEngine
         }
 
         public AnimatorControllerParameter[] parameters => Bind() ? runtimeAnimatorController.parameters.ToArray() : new AnimatorControllerParameter[0];
-        public int parameterCount => parameters.Length;
         public int layerCount => Bind() ? _layers.Length : 0;
         public string GetLayerName(int i) => Bind() && i < runtimeAnimatorController.layers.Count ? runtimeAnimatorController.layers[i].name : "";
         public int GetLayerIndex(string name) => Bind() ? runtimeAnimatorController.layers.FindIndex(l => l.name == name) : -1;
-        public bool isInitialized => Bind();
-        public bool hasBoundPlayables => Bind();
 
         private bool Bind()
         {
@@ -187,7 +181,6 @@ namespace UnityEngine
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInteger(string name, int v) => SetInteger(StringToHash(name), v);
         public void SetInteger(int id, int v) { Bind(); _ints[id] = v; }
-        public int GetInteger(string name) => _ints.TryGetValue(StringToHash(name), out var v) ? v : 0;
 
         public bool HasState(int layer, int stateHash) =>
             Bind() && layer < _bound.layers.Count && _bound.layers[layer].states.Any(s => StringToHash(s.name) == stateHash || StringToHash(_bound.layers[layer].name + "." + s.name) == stateHash);
@@ -207,8 +200,6 @@ namespace UnityEngine
                 break;
             }
         }
-        public void CrossFade(string stateName, float duration, int layer = -1) => Play(stateName, layer);
-        public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1) => Play(stateName, layer);
         public void Rebind() { _bound = null; Bind(); }
         public void Update(float deltaTime) { if (Bind()) Step(deltaTime); }
 

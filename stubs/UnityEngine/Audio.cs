@@ -40,7 +40,6 @@ namespace UnityEngine
         public bool isPlaying => _startedAt >= 0 && _pausedAt < 0 && clip != null && (loop || Time.unscaledTime - _startedAt < clip.length / Math.Max(0.01f, Math.Abs(pitch)));
         public void Play() { _startedAt = Time.unscaledTime; _pausedAt = -1f; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
         public void Stop() { _startedAt = -1f; _pausedAt = -1f; }

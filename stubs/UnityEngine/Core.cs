@@ -46,7 +46,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
@@ -136,12 +135,9 @@ namespace UnityEngine
         private static float _timeScale = 1f;
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float smoothDeltaTime => deltaTime;
         public static int frameCount { get; private set; }
         public static float timeScale
         {
@@ -162,7 +158,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         /// <summary>Where Debug lines go; the host prints them, tests may read them.</summary>
         public static event Action<LogType, string> Logged;
         public static TextWriter Out = Console.Out;
@@ -174,17 +169,12 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception e) => Write(LogType.Exception, e);
         public static void LogException(Exception e, Object context) => Write(LogType.Exception, e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0) { }
     }
 
     public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, WindowsEditor }
@@ -193,13 +183,8 @@ namespace UnityEngine
     {
         public static bool isPlaying => true;
         public static bool IsPlaying(Object o) => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
         public static string version => "1.0";
-        public static string productName => "Flat";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static bool QuitRequested { get; private set; }
         public static event Action quitting;
         /// <summary>The data folder: the environment variable STANDIN_DATA, else a folder in the
@@ -248,9 +233,6 @@ namespace UnityEngine
         }
         /// <summary>Forgets what was read, so that the next call reads the data folder again.</summary>
         public static void Reload() => _values = null;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void SetString(string key, string value) => Values[key] = value ?? "";
         public static string GetString(string key, string def = "") => Values.TryGetValue(key, out var v) ? v : def;
         public static void SetInt(string key, int value) => Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -281,8 +263,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96;
-        public static bool fullScreen { get; set; } = true;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -290,7 +270,6 @@ namespace UnityEngine
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static class AudioListener

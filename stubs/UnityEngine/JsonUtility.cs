@@ -31,7 +31,6 @@ namespace UnityEngine
             Overwrite(json, target);
             return target;
         }
-        public static void FromJsonOverwrite(string json, object target) => Overwrite(json, target);
 
         private static void Overwrite(string json, object target)
         {

@@ -36,8 +36,6 @@ namespace UnityEngine
         public void SetTexture(int id, Texture t) => _textures[id] = t;
         public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public class MaterialPropertyBlock
@@ -108,7 +106,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; set; } = new Texture2D(1, 1);
         public Rect rect => new Rect(0, 0, texture.width, texture.height);
-        public Rect textureRect => rect;
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(texture.width, texture.height, 0));
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = t };
     }
@@ -158,7 +155,6 @@ namespace UnityEngine
     {
         public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
-        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
         public Color Evaluate(float t)
         {
             Color c = Color.white; float a = 1;
@@ -206,25 +202,15 @@ namespace UnityEngine
     {
         [SerializeField] private bool _playing;
         public bool isPlaying => _playing;
-        public bool isEmitting => _playing;
-        public int particleCount => 0;
         public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule();
         public void Play() => Play(true);
         public void Play(bool withChildren) { _playing = true; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) p._playing = true; }
         public void Stop() => Stop(true);
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { _playing = false; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) p._playing = false; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { }
-        public void Emit(int count) { }
         public void Pause() => _playing = false;
 
-        public struct MinMaxCurve
-        {
-            public float constant;
-            public MinMaxCurve(float c) { constant = c; }
-            public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
-        }
         public struct MinMaxGradient
         {
             public Color color;
@@ -236,26 +222,18 @@ namespace UnityEngine
             private readonly ParticleSystem _ps;
             internal MainModule(ParticleSystem ps) { _ps = ps; }
             public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
-            public MinMaxCurve startSize { get => _ps._startSize; set => _ps._startSize = value; }
-            public MinMaxCurve startLifetime { get => _ps._startLifetime; set => _ps._startLifetime = value; }
-            public MinMaxCurve startSpeed { get => _ps._startSpeed; set => _ps._startSpeed = value; }
             public float duration => 1f;
             public bool loop { get => _ps._loop; set => _ps._loop = value; }
             public bool playOnAwake { get => _ps._playOnAwake; set => _ps._playOnAwake = value; }
             public ParticleSystemScalingMode scalingMode { get => _ps._scaling; set => _ps._scaling = value; }
-            public ParticleSystemStopAction stopAction { get => _ps._stopAction; set => _ps._stopAction = value; }
             public bool useUnscaledTime { get => _ps._unscaled; set => _ps._unscaled = value; }
         }
-        public struct EmissionModule { public bool enabled { get; set; } public MinMaxCurve rateOverTime { get; set; } }
         private MinMaxGradient _startColor = Color.white;
-        private MinMaxCurve _startSize = 1f, _startLifetime = 1f, _startSpeed = 1f;
         private bool _loop, _unscaled, _playOnAwake = true;
         private ParticleSystemScalingMode _scaling;
-        private ParticleSystemStopAction _stopAction;
     }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
 }
 
 namespace UnityEngine.Rendering

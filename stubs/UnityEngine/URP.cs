@@ -7,9 +7,7 @@ namespace UnityEngine.Rendering
     {
         public float weight = 1f;
         public float priority;
-        public bool isGlobal = true;
         public VolumeProfile profile;
-        public VolumeProfile sharedProfile;
     }
 }
 
@@ -18,7 +16,6 @@ namespace UnityEngine.Rendering.Universal
     public class DecalProjector : MonoBehaviour
     {
         public Material material;
-        public float fadeFactor = 1f;
         public Vector3 size = Vector3.one;
         public Vector3 pivot;
         public Vector2 uvScale = Vector2.one;

@@ -156,7 +156,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed => value > 0.5f;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
     }
     public class KeyControl : ButtonControl { }
     public class AnyKeyControl : ButtonControl
@@ -202,7 +201,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject, IEnumerable<InputAction>
     {
         internal readonly List<InputActionMap> maps = new List<InputActionMap>();
-        public IReadOnlyList<InputActionMap> actionMaps => maps;
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
             var m = maps.FirstOrDefault(x => string.Equals(x.name, nameOrId, StringComparison.OrdinalIgnoreCase) || x.id.ToString() == nameOrId);
@@ -321,9 +319,6 @@ namespace UnityEngine.InputSystem
             return default;
         }
         public bool IsPressed() => enabled && pressed;
-        public bool WasPressedThisFrame() => enabled && performedFrame == Time.frameCount && type == InputActionType.Button;
-        public bool WasPerformedThisFrame() => enabled && performedFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => enabled && releasedFrame == Time.frameCount;
 
         internal void Perform(InputControl control, object newValue)
         {
@@ -367,7 +362,6 @@ namespace UnityEngine.InputSystem
             public bool canceled => _phase == InputActionPhase.Canceled;
             public InputControl control => action?.activeControl;
             public TValue ReadValue<TValue>() where TValue : struct => _phase == InputActionPhase.Canceled ? default : action.ReadValue<TValue>();
-            public bool ReadValueAsButton() => _phase != InputActionPhase.Canceled && action.IsPressed();
         }
     }
 

@@ -124,7 +124,6 @@ namespace UnityEngine.Localization.Settings
     public class AvailableLocales
     {
         public List<Locale> Locales => LocalizationSettings.Locales;
-        public Locale GetLocale(string code) => Locales.FirstOrDefault(l => l.Identifier.Code == code);
     }
 
     public class LocalizedStringDatabase

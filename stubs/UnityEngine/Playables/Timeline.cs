@@ -42,7 +42,6 @@ namespace UnityEngine.Playables
         }
     }
 
-    public interface INotification { }
 
     public class PlayableDirector : Behaviour
     {
@@ -62,7 +61,6 @@ namespace UnityEngine.Playables
         public event Action<PlayableDirector> stopped;
 
         public Object GetGenericBinding(Object key) => key != null && _bindings.TryGetValue(key, out var v) ? v : null;
-        public void SetGenericBinding(Object key, Object value) { if (key != null) _bindings[key] = value; }
 
         private void OnEnable() { if (playOnAwake && playableAsset != null && state != PlayState.Playing) Play(); }
 
@@ -86,7 +84,6 @@ namespace UnityEngine.Playables
             if (had) stopped?.Invoke(this);
         }
         public void Evaluate() { }
-        public void RebuildGraph() => _graphBuilt = true;
 
         private static void Hook()
         {
@@ -143,7 +140,6 @@ namespace UnityEngine.Timeline
         public readonly List<(double time, SignalAsset signal)> signals = new List<(double, SignalAsset)>();
         public override double duration => fixedDuration;
         public IEnumerable<TrackAsset> GetOutputTracks() => tracks;
-        public IEnumerable<TrackAsset> GetRootTracks() => tracks;
     }
 
     public class TrackAsset : PlayableAsset

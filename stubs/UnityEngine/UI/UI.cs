@@ -17,7 +17,6 @@ namespace UnityEngine.Events
     {
         /// <summary>Listeners set in the scene (persistent): a target and its method name.</summary>
         [SerializeField] internal List<PersistentCall> persistent = new List<PersistentCall>();
-        public int GetPersistentEventCount() => persistent.Count;
         public void AddPersistentListener(Object target, string method) => persistent.Add(new PersistentCall { target = target, method = method });
         internal void InvokePersistent(object arg)
         {
@@ -67,7 +66,6 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public GameObject selectedObject { get; set; }
         public bool used { get; private set; }
         public void Use() => used = true;
     }
@@ -102,7 +100,6 @@ namespace UnityEngine.EventSystems
         private static EventSystem _current;
         public static EventSystem current { get => _current != null ? _current : Object.FindAnyObjectByType<EventSystem>(); set => _current = value; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject { get; set; }
         public bool sendNavigationEvents { get; set; } = true;
         public bool alreadySelecting { get; private set; }
         protected override void OnEnable() { if (_current == null) _current = this; }
@@ -121,7 +118,6 @@ namespace UnityEngine.EventSystems
             }
             finally { alreadySelecting = false; }
         }
-        public bool IsPointerOverGameObject() => false;
     }
 }
 
@@ -138,7 +134,6 @@ namespace UnityEngine
         [field: SerializeField] public int sortingOrder { get; set; }
         [field: SerializeField] public bool overrideSorting { get; set; }
         [field: SerializeField] public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1f;
         public Canvas rootCanvas { get { var c = this; foreach (var p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
     }
 
@@ -152,9 +147,7 @@ namespace UnityEngine
 
     public class CanvasRenderer : Component
     {
-        public float GetAlpha() => 1f;
         public void SetAlpha(float a) { }
-        public bool cull { get; set; }
     }
 
     public struct UIVertex
@@ -172,14 +165,11 @@ namespace UnityEngine.UI
         private readonly List<UIVertex> _verts = new List<UIVertex>();
         private readonly List<int> _indices = new List<int>();
         public int currentVertCount => _verts.Count;
-        public int currentIndexCount => _indices.Count;
         public void Clear() { _verts.Clear(); _indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0, 0));
         public void AddVert(UIVertex v) => _verts.Add(v);
         public void AddTriangle(int a, int b, int c) { _indices.Add(a); _indices.Add(b); _indices.Add(c); }
-        public void PopulateUIVertex(ref UIVertex v, int i) => v = _verts[i];
-        public void SetUIVertex(UIVertex v, int i) => _verts[i] = v;
         public void Dispose() { }
     }
 
@@ -196,16 +186,9 @@ namespace UnityEngine.UI
         [field: SerializeField] public virtual Material material { get; set; }
         public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
         public RectTransform rectTransform => transform as RectTransform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual Material materialForRendering => material;
-        public virtual Texture mainTexture => null;
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
-        public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
-        public virtual void SetLayoutDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
-        public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => color = target;
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
 
@@ -227,7 +210,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public bool fillClockwise { get; set; } = true;
         [field: SerializeField] public bool preserveAspect { get; set; }
         [field: SerializeField] public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public void SetNativeSize() { }
     }
 
 
@@ -235,7 +217,6 @@ namespace UnityEngine.UI
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -276,10 +257,6 @@ namespace UnityEngine.UI
         public virtual void OnPointerExit(PointerEventData eventData) { }
         public virtual void OnPointerDown(PointerEventData eventData) { }
         public virtual void OnPointerUp(PointerEventData eventData) { }
-        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
-        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
-        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
-        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
         protected virtual void DoStateTransition(int state, bool instant) { }
     }
 
@@ -306,7 +283,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         private float Clamp(float v) { v = Mathf.Clamp(v, minValue, maxValue); return wholeNumbers ? Mathf.Round(v) : v; }
         public float value { get => m_Value; set { float v = Clamp(value); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
-        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, m_Value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
         public void SetValueWithoutNotify(float v) => m_Value = Clamp(v);
     }
 
@@ -419,7 +395,6 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform rect) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }
 
