@@ -59,7 +59,7 @@ public sealed class MainMenuUI : MonoBehaviour
     private void RefreshSaveButtons()
     {
         continueButton.gameObject.SetActive(MorningSave.HasSave);
-        loadButton.gameObject.SetActive(MorningSave.CanRewind);
+        loadButton.gameObject.SetActive(MorningSave.HasSave);
     }
 
     public void NewGame()

@@ -71,6 +71,7 @@ public class TitleMenuTests : GameTest
         StartNewGame();
         Host.Load(Scenes.MainMenu);
         Assert.True(ButtonNamed("Continue").IsActive());
+        Assert.True(ButtonNamed("Load").IsActive());
         Assert.Contains(Texts(), t => t.StartsWith("Continue"));
         Host.Click("Settings");
         Assert.Contains("V-Sync: on", Texts());
@@ -133,6 +134,12 @@ public class WalkTests : GameTest
         Host.Hold("Player/Move", new Vector2(0f, -1f), 1f);
         float slowed = normal - Player.position.z;
         Assert.InRange(slowed, normal * 0.3f, normal * 0.7f);
+
+        // A low happy limit (depression) slows walking too.
+        GameManager.Instance.RemoveStatusEffect(crash);
+        float happy = GameManager.Instance.MovementSpeedMultiplier;
+        SceneVariables.Instance.maxHappyPoints = 1;
+        Assert.True(GameManager.Instance.MovementSpeedMultiplier < happy);
     }
 }
 
