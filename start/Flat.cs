@@ -209,13 +209,7 @@ public static partial class Scenes
         Kit.Button(main, "MainMenu", "menu.main_menu", menu, "MainMenu");
         Kit.Button(main, "Quit", "menu.quit", menu, "Quit");
 
-        var page = Kit.Rect("SettingsPage", root.transform);
-        var volumeRow = Kit.Rect("Volume", page);
-        Kit.Text(volumeRow, "Label", "settings.volume");
-        var volume = Kit.Slider(volumeRow, "MasterVolume");
-        var language = Kit.Rect("Language", page).gameObject.AddComponent<LanguageSelector>();
-        language.Set("label", Kit.Text(language.transform, "Label"));
-        Kit.Button(page, "Back", "menu.back", menu, "Back");
+        var (page, volume) = Kit.SettingsPage(root.transform, menu);
 
         var dialogGroup = Kit.Group("SaveDialog", root.transform);
         var dialog = dialogGroup.gameObject.AddComponent<SaveMenuDialog>();

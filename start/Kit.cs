@@ -77,10 +77,18 @@ public static class Kit
         return button;
     }
 
-    public static Slider Slider(Transform parent, string name)
+    /// <summary>The settings page of a menu: the volume row with its slider, the language row and
+    /// Back (which calls the menu's Back).</summary>
+    public static (RectTransform page, Slider volume) SettingsPage(Transform parent, Object menu)
     {
-        var rect = Rect(name, parent);
-        return rect.gameObject.AddComponent<Slider>();
+        var page = Rect("SettingsPage", parent);
+        var volumeRow = Rect("Volume", page);
+        Text(volumeRow, "Label", "settings.volume");
+        var volume = Rect("MasterVolume", volumeRow).gameObject.AddComponent<Slider>();
+        var language = Rect("Language", page).gameObject.AddComponent<LanguageSelector>();
+        language.Set("label", Text(language.transform, "Label"));
+        Button(page, "Back", "menu.back", menu, "Back");
+        return (page, volume);
     }
 
     /// <summary>The event system with the UI input module; its actions are Unity's default UI

@@ -33,13 +33,7 @@ public static partial class Scenes
         var settings = Kit.Button(main, "Settings", "menu.settings", menu, "OpenSettings");
         Kit.Button(main, "Quit", "menu.quit", menu, "Quit");
 
-        var page = Kit.Rect("SettingsPage", canvas.transform);
-        var volumeRow = Kit.Rect("Volume", page);
-        Kit.Text(volumeRow, "Label", "settings.volume");
-        var volume = Kit.Slider(volumeRow, "MasterVolume");
-        var language = Kit.Rect("Language", page).gameObject.AddComponent<LanguageSelector>();
-        language.Set("label", Kit.Text(language.transform, "Label"));
-        Kit.Button(page, "Back", "menu.back", menu, "Back");
+        var (page, volume) = Kit.SettingsPage(canvas.transform, menu);
 
         menu.Set("mainPage", main.gameObject).Set("settingsPage", page.gameObject).Set("uiInputModule", module)
             .Set("newGameButton", newGame).Set("continueButton", resume).Set("loadButton", load)
