@@ -109,7 +109,9 @@ namespace StandIn
             var button = Object.FindObjectsByType<Button>().FirstOrDefault(b => b.name == name && b.IsActive() && b.IsInteractable());
             if (button == null) return false;
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(button.gameObject);
-            button.onClick.Invoke();
+            // As the event system does, an exception in a click handler is logged, not thrown.
+            try { button.onClick.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
             Frame();
             return true;
         }

@@ -235,9 +235,12 @@ namespace UnityEngine
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
+        /// <summary>This object and its children, depth first; without includeInactive an object
+        /// switched off (and what is under it) is skipped. What lies above this object does not
+        /// count, so a page being built under a hidden panel can still look into itself.</summary>
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && (!activeSelfFlag || destroyed)) yield break;
             yield return this;
             foreach (var child in transform.children.ToArray())
                 foreach (var g in child.gameObject.SelfAndDescendants(includeInactive)) yield return g;

@@ -330,12 +330,23 @@ namespace UnityEngine.InputSystem
             if (first)
             {
                 phase = InputActionPhase.Started;
-                started?.Invoke(new CallbackContext(this, InputActionPhase.Started));
+                Call(started, new CallbackContext(this, InputActionPhase.Started));
             }
             phase = InputActionPhase.Performed;
             performedFrame = Time.frameCount;
             InputSystem.ActionChange(this, InputActionChange.ActionPerformed);
-            performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed));
+            Call(performed, new CallbackContext(this, InputActionPhase.Performed));
+        }
+
+        /// <summary>Runs each callback; as in the package, an exception is logged and the others still run.</summary>
+        private static void Call(Action<CallbackContext> callbacks, CallbackContext context)
+        {
+            if (callbacks == null) return;
+            foreach (Action<CallbackContext> callback in callbacks.GetInvocationList())
+            {
+                try { callback(context); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
         }
 
         internal void Cancel(InputControl control)
@@ -347,7 +358,7 @@ namespace UnityEngine.InputSystem
             releasedFrame = Time.frameCount;
             phase = InputActionPhase.Canceled;
             InputSystem.ActionChange(this, InputActionChange.ActionCanceled);
-            canceled?.Invoke(new CallbackContext(this, InputActionPhase.Canceled));
+            Call(canceled, new CallbackContext(this, InputActionPhase.Canceled));
             if (enabled) phase = InputActionPhase.Waiting;
         }
 
