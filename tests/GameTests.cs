@@ -78,6 +78,8 @@ public class TitleMenuTests : GameTest
         Host.Click("VSync");
         Assert.Contains("V-Sync: off", Texts());
         Assert.False(DisplaySettings.Current.VSyncEnabled);
+        Host.Click("VSync");
+        Assert.True(DisplaySettings.Current.VSyncEnabled);
         Host.Click("Back");
         Host.Click("Continue");
         Host.Wait(0.5f);
