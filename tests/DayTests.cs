@@ -192,3 +192,32 @@ public class TutorialAndHudTests : GameTest
         Assert.True(volume.weight > high);
     }
 }
+
+public class MorningSaveTests : GameTest
+{
+    [Fact]
+    public void MorningsRunOnARewindDropsTheLaterOnesAndEndingsUnlockOnce()
+    {
+        StartNewGame();
+        int firstMonth = TimeManager.Instance.currentMonth;
+        Assert.False(MorningSave.CanRewind);
+        TimeManager.Instance.StartNewDayAt(480);
+        MorningSave.CaptureMorning();
+        MorningSave.CaptureMorning();
+        Assert.True(MorningSave.CanRewind);
+
+        Assert.True(PauseController.Instance.RestartSavedDay(true));
+        Host.Wait(0.5f);
+        Assert.Equal(firstMonth, TimeManager.Instance.currentMonth);
+        Assert.False(MorningSave.CanRewind);
+        Assert.True(MorningSave.HasSave);
+
+        Assert.True(MorningSave.UnlockEnding("casino"));
+        Assert.False(MorningSave.UnlockEnding("casino"));
+        Assert.False(MorningSave.UnlockEnding(null));
+        MorningSave.Reload();
+        Assert.Equal(new[] { "casino" }, MorningSave.UnlockedEndings);
+        Assert.True(MorningSave.CanSyncSteamAchievements(7));
+        Assert.False(MorningSave.CanSyncSteamAchievements(8));
+    }
+}
