@@ -10,20 +10,15 @@ using UnityEngine.Localization.Tables;
 public static class GameLocalization
 {
     private const string Table = "UI";
-    private static bool _listening;
-    private static Action _changed;
 
     /// <summary>
     /// Raised when the language changes, so shown texts can be read again.
     /// </summary>
-    public static event Action Changed
+    public static event Action Changed;
+
+    static GameLocalization()
     {
-        add
-        {
-            if (!_listening) { LocalizationSettings.SelectedLocaleChanged += _ => _changed?.Invoke(); _listening = true; }
-            _changed += value;
-        }
-        remove => _changed -= value;
+        LocalizationSettings.SelectedLocaleChanged += _ => Changed?.Invoke();
     }
 
     private static IFormatProvider Formatter =>

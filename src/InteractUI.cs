@@ -14,7 +14,6 @@ public class InteractUI : MonoBehaviour
     [SerializeField] private float fadeDuration = 0.2f;
 
     public bool IsFocused { get; private set; }
-    public float Fill => fillImage != null ? fillImage.fillAmount : 0f;
     private Tween _scale;
     private Tween _fade;
     private bool _closing;

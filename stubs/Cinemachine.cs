@@ -1,5 +1,5 @@
-// Stand-in for the Cinemachine package (Unity.Cinemachine): virtual cameras keep their priority
-// and follow target, the brain keeps its default blend, impulses are recorded. Nothing is rendered.
+// Stand-in for the Cinemachine package (Unity.Cinemachine): virtual cameras keep their lens,
+// the brain keeps its default blend; impulses do nothing. Nothing is rendered.
 using UnityEngine;
 
 namespace Unity.Cinemachine
@@ -17,33 +17,18 @@ namespace Unity.Cinemachine
         public CinemachineBlendDefinition DefaultBlend = new CinemachineBlendDefinition(CinemachineBlendDefinition.Styles.EaseInOut, 2f);
     }
 
-    public struct PrioritySettings
-    {
-        public bool Enabled;
-        public int Value;
-        public static implicit operator int(PrioritySettings p) => p.Value;
-        public static implicit operator PrioritySettings(int v) => new PrioritySettings { Enabled = true, Value = v };
-    }
-
     public struct LensSettings
     {
         public float FieldOfView;
-        public float OrthographicSize;
-        public float NearClipPlane;
-        public float FarClipPlane;
     }
 
     public class CinemachineCamera : MonoBehaviour
     {
-        public LensSettings Lens = new LensSettings { FieldOfView = 60f, OrthographicSize = 5f, NearClipPlane = 0.1f, FarClipPlane = 1000f };
-        public PrioritySettings Priority;
-        public Transform LookAt;
+        public LensSettings Lens = new LensSettings { FieldOfView = 60f };
     }
 
     public class CinemachineImpulseSource : MonoBehaviour
     {
-        public int Generated { get; private set; }
-        public void GenerateImpulse() => Generated++;
-        public void GenerateImpulse(float force) => Generated++;
+        public void GenerateImpulse(float force) { }
     }
 }

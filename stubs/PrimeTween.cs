@@ -177,8 +177,6 @@ namespace PrimeTween
         internal Tween(Runner r) { runner = r; }
         public bool isAlive => runner != null && runner.alive;
         public float duration => runner is TweenRunner t ? t.duration : 0f;
-        public float elapsedTime => runner?.elapsed ?? 0f;
-        public float progress => runner is TweenRunner t && t.duration > 0 ? Mathf.Clamp01((t.elapsed - t.startDelay) / t.duration) : 0f;
         public float timeScale { get => runner?.timeScale ?? 1f; set { if (runner != null) runner.timeScale = value; } }
         public void Stop() { if (isAlive && !runner.nested) { runner.alive = false; Engine.running.Remove(runner); } }
         public void Complete()

@@ -29,17 +29,15 @@ namespace TMPro
 
     public class TMP_Character
     {
-        public uint unicode;
         public TMP_Asset textAsset;
     }
 
     public class TMP_FontAsset : TMP_Asset
     {
         public readonly Dictionary<uint, TMP_Character> characterLookupTable = new Dictionary<uint, TMP_Character>();
-        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
         public Material material = new Material();
         public bool HasCharacter(char c) => HasCharacter((int)c);
-        public bool HasCharacter(int c) => characterLookupTable.ContainsKey((uint)c) || fallbackFontAssetTable.Any(f => f != null && f.HasCharacter(c));
+        public bool HasCharacter(int c) => characterLookupTable.ContainsKey((uint)c);
     }
 
     public class TMP_SpriteCharacter { public string name; public TMP_SpriteGlyph glyph = new TMP_SpriteGlyph(); }
@@ -96,8 +94,6 @@ namespace TMPro
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public TMP_TextInfo textInfo => _info;
         public Bounds textBounds { get { var p = GetPreferredValues(); return new Bounds(Vector3.zero, new Vector3(p.x, p.y, 0)); } }
-        public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues().y;
 
         private string Plain => richText ? System.Text.RegularExpressions.Regex.Replace(m_text ?? "", "<[^>]*>", "") : m_text ?? "";
         private float CharWidth => fontSize * 0.5f + characterSpacing * 0.01f * fontSize;

@@ -162,7 +162,7 @@ public class InteractTests : GameTest
         Assert.Equal("Sandwich", Interact.objToInteract.interactableObj.name);
         Host.Press("Player/Use");
         Host.Wait(0.6f);
-        Assert.Equal(0.5f, Interact.objToInteract.uiComp.Fill, 2);
+        Assert.Equal(0.5f, ((Image)Serialized.Get(Interact.objToInteract.uiComp, "fillImage")).fillAmount, 2);
         Assert.Null(Held);
         Host.Press("Player/Use");
         Host.Wait(0.6f);

@@ -178,11 +178,7 @@ namespace StandIn
             if (c is Behaviour b && b.awoken) SendMessage(c, "OnDestroy");
             c.destroyed = true;
             c.gameObject.components.Remove(c);
-            Destroyed?.Invoke(c);
         }
-
-        /// <summary>A component has been destroyed (stand-ins drop their registrations).</summary>
-        public static event Action<Component> Destroyed;
 
         internal static void FlushDestroy()
         {

@@ -19,8 +19,6 @@ namespace UnityEngine
         public string name;
         public AnimatorControllerParameterType type;
         public float defaultFloat;
-        public int defaultInt;
-        public bool defaultBool;
         public int nameHash => Animator.StringToHash(name);
     }
 
@@ -30,9 +28,6 @@ namespace UnityEngine
         public float time;
         public string functionName;
         public string stringParameter = "";
-        public int intParameter;
-        public float floatParameter;
-        public Object objectReferenceParameter;
     }
 
     public class AnimationClip : Object
@@ -64,7 +59,6 @@ namespace UnityEngine
     public abstract class StateMachineBehaviour : ScriptableObject
     {
         public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 
@@ -144,8 +138,8 @@ namespace UnityEngine
             foreach (var p in _bound.parameters)
             {
                 if (p.type == AnimatorControllerParameterType.Float) _floats[p.nameHash] = p.defaultFloat;
-                if (p.type == AnimatorControllerParameterType.Int) _ints[p.nameHash] = p.defaultInt;
-                if (p.type == AnimatorControllerParameterType.Bool) _bools[p.nameHash] = p.defaultBool;
+                if (p.type == AnimatorControllerParameterType.Int) _ints[p.nameHash] = 0;
+                if (p.type == AnimatorControllerParameterType.Bool) _bools[p.nameHash] = false;
             }
             _layers = _bound.layers.Select(l => new LayerState()).ToArray();
             for (int i = 0; i < _layers.Length; i++)
@@ -262,7 +256,6 @@ namespace UnityEngine
                 ls.time += dt * speed * st.speed * multiplier;
                 FireEvents(st, before, ls.time, len);
                 if (ls.state != st) continue;
-                foreach (var b in st.behaviours) b.OnStateUpdate(this, Info(layer, st, ls.time), layer);
                 var data = _bound.layers[layer];
                 var candidates = data.anyState.Concat(st.transitions);
                 foreach (var t in candidates)
@@ -290,18 +283,13 @@ namespace UnityEngine
                     ? Math.Floor((to - et) / len) > Math.Floor((from - et) / len) && to >= et
                     : (from < et || (from == 0f && et == 0f)) && to >= et;
                 if (!crossed) continue;
-                object arg = e.objectReferenceParameter != null ? e.objectReferenceParameter
-                    : !string.IsNullOrEmpty(e.stringParameter) ? e.stringParameter : (object)e;
                 foreach (var mb in GetComponents<MonoBehaviour>())
                 {
                     var m = World.FindMethod(mb.GetType(), e.functionName);
                     if (m == null) continue;
                     var ps = m.GetParameters();
                     object value = ps.Length == 0 ? null
-                        : ps[0].ParameterType == typeof(string) ? e.stringParameter
-                        : ps[0].ParameterType == typeof(int) ? e.intParameter
-                        : ps[0].ParameterType == typeof(float) ? e.floatParameter
-                        : ps[0].ParameterType == typeof(AnimationEvent) ? e : arg;
+                        : ps[0].ParameterType == typeof(AnimationEvent) ? (object)e : e.stringParameter;
                     World.SendMessage(mb, e.functionName, value);
                 }
             }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public float length { get => _length; set => _length = value; }
         public int samples => (int)(_length * frequency);
         public int frequency => 44100;
-        public static AudioClip Create(string name, float length) => new AudioClip { name = name, _length = length };
     }
 
     public class AudioSource : Behaviour

@@ -45,7 +45,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
@@ -57,7 +56,6 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
         internal float resumeAt;
-        internal bool realtime;
         internal bool done;
     }
 
@@ -90,7 +88,7 @@ namespace UnityEngine
             {
                 case null: return !endOfFrame;
                 case WaitForEndOfFrame _: return endOfFrame;
-                case WaitForSeconds _: return !endOfFrame && (co.realtime ? Time.unscaledTime : Time.time) >= co.resumeAt;
+                case WaitForSeconds _: return !endOfFrame && Time.time >= co.resumeAt;
                 case Coroutine other: return !endOfFrame && other.done;
                 case AsyncOperation op: return !endOfFrame && op.isDone;
                 case IEnumerator e: return !endOfFrame && !e.MoveNext();
@@ -177,13 +175,11 @@ namespace UnityEngine
         public static void LogException(Exception e, Object context) => Write(LogType.Exception, e);
     }
 
-    public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, WindowsEditor }
 
     public static class Application
     {
         public static bool isPlaying => true;
         public static bool IsPlaying(Object o) => true;
-        public static string version => "1.0";
         public static int targetFrameRate { get; set; } = -1;
         public static bool QuitRequested { get; private set; }
         public static event Action quitting;
@@ -265,7 +261,6 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {

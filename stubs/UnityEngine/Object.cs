@@ -20,7 +20,6 @@ namespace UnityEngine
         private static int _nextId = 1;
         private readonly int _id = _nextId++;
         internal bool destroyed;
-        internal bool destroyPending;
         private string _name = "";
         /// <summary>A component's name is its GameObject's name.</summary>
         public string name
@@ -50,7 +49,6 @@ namespace UnityEngine
         {
             if (IsNull(obj)) return;
             if (t > 0f) { World.DestroyLater(obj, t); return; }
-            obj.destroyPending = true;
             World.pendingDestroy.Add(obj);
         }
         public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) World.DestroyNow(obj); }
@@ -67,16 +65,12 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)World.Clone(original, parent, position, rotation, true);
         public static Object Instantiate(Object original) => World.Clone(original, null, null, null, false);
 
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => World.FindAll<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => World.FindAll<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => World.FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T[] FindObjectsByType<T>() where T : Object => World.FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => World.FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object => World.FindAll<T>(inactive == FindObjectsInactive.Include).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object => World.FindAll<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => World.FindAll<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => World.FindAll<T>(includeInactive).ToArray();
     }
 
     public class ScriptableObject : Object
@@ -97,7 +91,6 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.CompareTag(t);
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);

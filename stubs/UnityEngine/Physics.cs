@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
     [Serializable]
     public struct LayerMask
@@ -21,7 +20,6 @@ namespace UnityEngine
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
-        public static int NameToLayer(string name) => name == "Default" ? 0 : name == "Ignore Raycast" ? 2 : name == "UI" ? 5 : -1;
     }
 
     public class Collider : Component
@@ -115,9 +113,7 @@ namespace UnityEngine
         [field: SerializeField] public bool detectCollisions { get; set; } = true;
         [field: SerializeField] public RigidbodyInterpolation interpolation { get; set; }
         [field: SerializeField] public CollisionDetectionMode collisionDetectionMode { get; set; }
-        [field: SerializeField] public RigidbodyConstraints constraints { get; set; }
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -129,8 +125,6 @@ namespace UnityEngine
             linearVelocity += f * (dt / m);
         }
         public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += t; }
-        public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
         internal bool grounded;
     }
 
@@ -141,7 +135,6 @@ namespace UnityEngine
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct ContactPoint
@@ -156,9 +149,6 @@ namespace UnityEngine
         private readonly ContactPoint _contact;
         internal Collision(Collider collider, ContactPoint contact, Vector3 relativeVelocity) { this.collider = collider; _contact = contact; this.relativeVelocity = relativeVelocity; }
         public Collider collider { get; }
-        public GameObject gameObject => collider.gameObject;
-        public Transform transform => collider.transform;
-        public Rigidbody rigidbody => collider.attachedRigidbody;
         public Vector3 relativeVelocity { get; }
         public int contactCount => 1;
         public ContactPoint GetContact(int index) => _contact;

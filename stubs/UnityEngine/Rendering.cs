@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
         public static int PropertyToID(string name) { if (!_ids.TryGetValue(name, out var id)) _ids[name] = id = _ids.Count + 1; return id; }
-        public static Shader Find(string name) => new Shader { name = name };
     }
 
     public class Material : Object
@@ -20,7 +19,6 @@ namespace UnityEngine
         private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
         public Material() { }
         public Material(Material source) { if (source != null) { name = source.name; _color = source._color; shader = source.shader; } }
-        public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
         public Color color { get => _color; set => _color = value; }
         public bool HasProperty(int id) => true;
@@ -30,9 +28,6 @@ namespace UnityEngine
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int id, Color c) => _colors[id] = c;
-        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
-        public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture t) => _textures[id] = t;
         public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -94,7 +89,6 @@ namespace UnityEngine
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
-    public class SpriteRenderer : Renderer { [field: SerializeField] public Sprite sprite { get; set; } [field: SerializeField] public Color color { get; set; } = Color.white; }
 
     public class Texture : Object { public int width { get; set; } = 1; public int height { get; set; } = 1; }
     public class Texture2D : Texture
@@ -105,10 +99,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; set; } = new Texture2D(1, 1);
-        public Rect rect => new Rect(0, 0, texture.width, texture.height);
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(texture.width, texture.height, 0));
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = t };
     }
+    public class MeshFilter : Component { [field: SerializeField] public Mesh sharedMesh { get; set; } }
     public class Mesh : Object
     {
         public Bounds bounds { get; set; }
@@ -126,25 +119,13 @@ namespace UnityEngine
         }
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
-    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
 
     public class Light : Behaviour
     {
         [field: SerializeField] public float intensity { get; set; } = 1f;
         [field: SerializeField] public Color color { get; set; } = Color.white;
-        [field: SerializeField] public float range { get; set; } = 10f;
     }
 
-    public class Camera : Behaviour
-    {
-        public static Camera main => Object.FindAnyObjectByType<Camera>();
-        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
-        [field: SerializeField] public bool orthographic { get; set; }
-        [field: SerializeField] public float orthographicSize { get; set; } = 5f;
-        public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3(p.x * 100 + Screen.width / 2f, p.y * 100 + Screen.height / 2f, p.z);
-        public Vector3 ScreenToWorldPoint(Vector3 p) => new Vector3((p.x - Screen.width / 2f) / 100, (p.y - Screen.height / 2f) / 100, p.z);
-        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
-    }
 
     [Serializable]
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
@@ -209,7 +190,6 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { _playing = false; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) p._playing = false; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { }
-        public void Pause() => _playing = false;
 
         public struct MinMaxGradient
         {
@@ -222,14 +202,12 @@ namespace UnityEngine
             private readonly ParticleSystem _ps;
             internal MainModule(ParticleSystem ps) { _ps = ps; }
             public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
-            public float duration => 1f;
             public bool loop { get => _ps._loop; set => _ps._loop = value; }
             public bool playOnAwake { get => _ps._playOnAwake; set => _ps._playOnAwake = value; }
             public ParticleSystemScalingMode scalingMode { get => _ps._scaling; set => _ps._scaling = value; }
-            public bool useUnscaledTime { get => _ps._unscaled; set => _ps._unscaled = value; }
         }
         private MinMaxGradient _startColor = Color.white;
-        private bool _loop, _unscaled, _playOnAwake = true;
+        private bool _loop, _playOnAwake = true;
         private ParticleSystemScalingMode _scaling;
     }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }

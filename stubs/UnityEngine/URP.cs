@@ -6,8 +6,6 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         public float weight = 1f;
-        public float priority;
-        public VolumeProfile profile;
     }
 }
 
@@ -16,9 +14,5 @@ namespace UnityEngine.Rendering.Universal
     public class DecalProjector : MonoBehaviour
     {
         public Material material;
-        public Vector3 size = Vector3.one;
-        public Vector3 pivot;
-        public Vector2 uvScale = Vector2.one;
-        public Vector2 uvBias;
     }
 }

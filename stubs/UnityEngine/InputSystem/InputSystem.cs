@@ -188,7 +188,6 @@ namespace UnityEngine.InputSystem
         public string name { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string groups { get; set; }
         public string action { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
@@ -283,7 +282,6 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputBinding> bindings => bindingList;
         public bool enabled => phase != InputActionPhase.Disabled;
         public InputControl activeControl { get; internal set; }
-        public bool triggered => performedFrame == Time.frameCount;
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;

@@ -74,7 +74,6 @@ namespace UnityEngine.Playables
         }
         public void Play(PlayableAsset asset) { playableAsset = asset; time = 0; Play(); }
         public void Pause() { if (state != PlayState.Playing) return; state = PlayState.Paused; paused?.Invoke(this); }
-        public void Resume() => Play();
         public void Stop()
         {
             bool had = _graphBuilt;
@@ -157,11 +156,10 @@ namespace UnityEngine.Timeline
         public double start { get; set; }
         public double duration { get; set; }
         public double end => start + duration;
-        public double clipIn { get; set; }
         public double timeScale { get; set; } = 1d;
         public Object asset { get; set; }
         public bool IsPostExtrapolatedTime(double time) => false;
-        public double ToLocalTime(double time) => (time - start) * timeScale + clipIn;
+        public double ToLocalTime(double time) => (time - start) * timeScale;
     }
 
     public class AnimationPlayableAsset : PlayableAsset

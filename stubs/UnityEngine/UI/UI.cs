@@ -79,7 +79,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -123,18 +122,12 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
     public class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
         public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
-        [field: SerializeField] public RenderMode renderMode { get; set; }
-        [field: SerializeField] public int sortingOrder { get; set; }
-        [field: SerializeField] public bool overrideSorting { get; set; }
-        [field: SerializeField] public Camera worldCamera { get; set; }
-        public Canvas rootCanvas { get { var c = this; foreach (var p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
     }
 
     public class CanvasGroup : Behaviour
@@ -142,25 +135,23 @@ namespace UnityEngine
         [field: SerializeField] public float alpha { get; set; } = 1f;
         [field: SerializeField] public bool interactable { get; set; } = true;
         [field: SerializeField] public bool blocksRaycasts { get; set; } = true;
-        [field: SerializeField] public bool ignoreParentGroups { get; set; }
     }
 
     public class CanvasRenderer : Component
     {
-        public void SetAlpha(float a) { }
     }
 
     public struct UIVertex
     {
-        public Vector3 position; public Vector3 normal; public Vector4 tangent; public Color32 color; public Vector4 uv0;
-        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1) };
+        public Vector3 position; public Color32 color; public Vector4 uv0;
+        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255) };
     }
 
 }
 
 namespace UnityEngine.UI
 {
-    public class VertexHelper : IDisposable
+    public class VertexHelper
     {
         private readonly List<UIVertex> _verts = new List<UIVertex>();
         private readonly List<int> _indices = new List<int>();
@@ -170,7 +161,6 @@ namespace UnityEngine.UI
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0, 0));
         public void AddVert(UIVertex v) => _verts.Add(v);
         public void AddTriangle(int a, int b, int c) { _indices.Add(a); _indices.Add(b); _indices.Add(c); }
-        public void Dispose() { }
     }
 
     public interface ICanvasElement { }
@@ -186,9 +176,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public virtual Material material { get; set; }
         public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
 
@@ -199,17 +187,9 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic, ILayoutElement
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         [field: SerializeField] public Sprite sprite { get; set; }
-        [field: SerializeField] public Sprite overrideSprite { get; set; }
-        [field: SerializeField] public Type type { get; set; }
         [field: SerializeField] public float fillAmount { get; set; } = 1f;
-        [field: SerializeField] public FillMethod fillMethod { get; set; }
-        [field: SerializeField] public int fillOrigin { get; set; }
-        [field: SerializeField] public bool fillClockwise { get; set; } = true;
         [field: SerializeField] public bool preserveAspect { get; set; }
-        [field: SerializeField] public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
 
@@ -246,7 +226,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public Transition transition { get; set; } = Transition.ColorTint;
         [field: SerializeField] public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         [field: SerializeField] public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public virtual bool IsInteractable() => m_Interactable && GetComponentsInParent<CanvasGroup>().All(g => g.interactable);
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
@@ -271,15 +250,11 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public class SliderEvent : Events.UnityEvent<float> { }
         [SerializeField] private float m_Value;
         [field: SerializeField] public float minValue { get; set; }
         [field: SerializeField] public float maxValue { get; set; } = 1f;
         [field: SerializeField] public bool wholeNumbers { get; set; }
-        [field: SerializeField] public RectTransform fillRect { get; set; }
-        [field: SerializeField] public RectTransform handleRect { get; set; }
-        [field: SerializeField] public Direction direction { get; set; }
         [field: SerializeField] public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         private float Clamp(float v) { v = Mathf.Clamp(v, minValue, maxValue); return wholeNumbers ? Mathf.Round(v) : v; }
         public float value { get => m_Value; set { float v = Clamp(value); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
@@ -299,7 +274,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         [field: SerializeField] public RectTransform content { get; set; }
         [field: SerializeField] public RectTransform viewport { get; set; }
         [field: SerializeField] public bool horizontal { get; set; }
@@ -308,10 +282,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
         [field: SerializeField] public bool inertia { get; set; } = true;
         [field: SerializeField] public Scrollbar verticalScrollbar { get; set; }
-        [field: SerializeField] public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         [field: SerializeField] public float verticalNormalizedPosition { get; set; } = 1f;
-        [field: SerializeField] public float horizontalNormalizedPosition { get; set; }
-        public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
         public Vector2 velocity { get; set; }
         public void StopMovement() => velocity = Vector2.zero;
     }
@@ -320,46 +291,27 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour, ILayoutElement
     {
-        [field: SerializeField] public float minWidth { get; set; } = -1;
-        [field: SerializeField] public float minHeight { get; set; } = -1;
         [field: SerializeField] public float preferredWidth { get; set; } = -1;
         [field: SerializeField] public float preferredHeight { get; set; } = -1;
-        [field: SerializeField] public float flexibleWidth { get; set; } = -1;
-        [field: SerializeField] public float flexibleHeight { get; set; } = -1;
-        [field: SerializeField] public bool ignoreLayout { get; set; }
     }
 
     public abstract class LayoutGroup : UIBehaviour
     {
         [field: SerializeField] public RectOffset padding { get; set; } = new RectOffset();
-        [field: SerializeField] public TextAnchor childAlignment { get; set; }
     }
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         [field: SerializeField] public float spacing { get; set; }
-        [field: SerializeField] public bool childControlWidth { get; set; }
-        [field: SerializeField] public bool childControlHeight { get; set; }
-        [field: SerializeField] public bool childForceExpandWidth { get; set; } = true;
-        [field: SerializeField] public bool childForceExpandHeight { get; set; } = true;
-        [field: SerializeField] public bool childScaleWidth { get; set; }
-        [field: SerializeField] public bool childScaleHeight { get; set; }
-        [field: SerializeField] public bool reverseArrangement { get; set; }
     }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        [field: SerializeField] public FitMode horizontalFit { get; set; }
-        [field: SerializeField] public FitMode verticalFit { get; set; }
     }
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        [field: SerializeField] public ScaleMode uiScaleMode { get; set; }
-        [field: SerializeField] public Vector2 referenceResolution { get; set; } = new Vector2(1920, 1080);
         [field: SerializeField] public ScreenMatchMode screenMatchMode { get; set; }
         [field: SerializeField] public float matchWidthOrHeight { get; set; }
     }
@@ -368,9 +320,6 @@ namespace UnityEngine.UI
     public class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
     {
-        [field: SerializeField] public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f);
-        [field: SerializeField] public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
-        [field: SerializeField] public bool useGraphicAlpha { get; set; } = true;
     }
 
     public static class LayoutUtility
@@ -409,5 +358,4 @@ namespace UnityEngine
         public int horizontal => left + right;
         public int vertical => top + bottom;
     }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 }
