@@ -50,7 +50,6 @@ public static class MorningSave
     private static Profile _profile;
     private static Morning _pending;
     private static readonly HashSet<string> _consumed = new HashSet<string>();
-    private static bool _listening;
 
     public static event Action Changed;
     public static bool IsLoading => _pending != null;
@@ -64,7 +63,6 @@ public static class MorningSave
         get
         {
             if (_run != null) return _run;
-            Listen();
             try { _run = Storage.Read<Run>(MorningsFile) ?? new Run(); }
             catch (IOException exception)
             {
@@ -117,10 +115,8 @@ public static class MorningSave
         _consumed.Clear();
     }
 
-    private static void Listen()
+    static MorningSave()
     {
-        if (_listening) return;
-        _listening = true;
         SceneManager.sceneLoaded += OnSceneLoaded;
     }
 
@@ -205,7 +201,6 @@ public static class MorningSave
             LastError = "MorningSave: there is no saved morning.";
             return false;
         }
-        Listen();
         _pending = morning;
         _consumed.Clear();
         return true;
