@@ -24,6 +24,7 @@ public static partial class Scenes
         var meals = game.AddComponent<MealManager>();
         var depression = game.AddComponent<DepressionVisuals>();
         game.AddComponent<WorldSaveState>();
+        game.AddComponent<DebugKeys>();
         Kit.Go("Camera").AddComponent<CameraManager>();
 
         // ---- world ----
@@ -34,9 +35,9 @@ public static partial class Scenes
         var table = Kit.Go("Table", null, new Vector3(2.5f, 0.4f, 1.5f));
         table.AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.8f, 0.8f);
         var data = FlatData.Load();
-        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, data.Full);
-        Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood", 1f, data.SugarRush);
-        BuildBed(new Vector3(-4f, 0.3f, -3f));
+        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, data.Full, null);
+        Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood", 1f, data.SugarRush, data.AppleCore);
+        BuildBed(new Vector3(-4f, 0.3f, -3f), hud.transform, player);
 
         // ---- HUD ----
         var inGame = Kit.Group("InGameUI", hud.transform);
@@ -70,11 +71,14 @@ public static partial class Scenes
         manager.Set("uIManager", ui).Set("actionDatabase", data.Actions).Set("statusEffects", effects)
             .Set("tutorialManager", tutorial).Set("mealManager", meals).Set("depressionVisuals", depression).Set("depressionMusic", music)
             .Set("antiDepressEffect", data.AntiDepressant).Set("sleepDeprivationEffect", data.SleepDeprivation)
-            .Set("playerInteraction", player.GetComponent<PlayerInteractActive>()).Set("bedPosition", Kit.Go("BedPosition", null, new Vector3(-4, 0, -3)).transform);
+            .Set("playerInteraction", player.GetComponent<PlayerInteractActive>()).Set("bedPosition", Kit.Go("BedPosition", null, new Vector3(-2.9f, 0, -3)).transform);
         tutorial.Set("player", player.GetComponent<PlayerInteractActive>());
 
         // ---- pause ----
-        BuildPause(hud.transform, module, game);
+        var pause = BuildPause(hud.transform, module, game);
+
+        // ---- the day's end ----
+        BuildDay(data, game, hud.transform, happy, player, pause);
 
         // ---- intro ----
         BuildIntro(hud.transform, inGame, fade, player);
@@ -117,7 +121,7 @@ public static partial class Scenes
     });
 
     /// <summary>Food that is picked up and eaten from the hand (Use with nothing in front).</summary>
-    private static GameObject Food(string name, Vector3 position, string actionId, float points, StatusEffectDefinition effect)
+    private static GameObject Food(string name, Vector3 position, string actionId, float points, StatusEffectDefinition effect, GameObject trash)
     {
         var food = Kit.Go(name, null, position);
         food.tag = "Interactable";
@@ -125,25 +129,13 @@ public static partial class Scenes
         var body = food.AddComponent<Rigidbody>();
         body.isKinematic = true;
         food.AddComponent<MeshRenderer>();
+        food.AddComponent<FoodItem>();
         food.AddComponent<SimpleFood>().Set("reqInteractType", InteractionType.Default).Set("mainObject", food)
             .Set("needInteractPoints", points).Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trEat")
             .Set("HoldType", HoldType.Small).Set("HoldSoc", HoldSocket.Small).Set("usingInteractType", InteractionType.Eatable)
-            .Set("foodActionId", actionId).Set("foodVarietyId", name).Set("countsAsMeal", false).Set("trashPrefab", null)
+            .Set("foodActionId", actionId).Set("foodVarietyId", name).Set("countsAsMeal", false).Set("trashPrefab", trash)
             .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect.durationMinutes);
         return food;
-    }
-
-    /// <summary>The bed and its sleep point (sleeping itself comes with the day's jobs).</summary>
-    private static Bed BuildBed(Vector3 position)
-    {
-        var bed = Kit.Go("Bed", null, position);
-        bed.AddComponent<BoxCollider>().size = new Vector3(1.4f, 0.6f, 2f);
-        var point = Kit.Go("SleepPoint", bed.transform, new Vector3(0, 0.4f, 0));
-        point.tag = "Interactable";
-        point.AddComponent<BoxCollider>().size = new Vector3(1.4f, 0.4f, 2f);
-        point.AddComponent<InteractPoint>().Set("reqInteractType", InteractionType.Default).Set("needInteractPoints", 1f)
-            .Set("mainObject", point).Set("baseScore", 5f);
-        return bed.AddComponent<Bed>().Set("_sleepInteract", point);
     }
 
     private static HappyPointsManager BuildHappyPoints(Transform parent)
@@ -197,7 +189,7 @@ public static partial class Scenes
             .Set("canvasGroup", group).Set("visualRoot", go.transform);
     }).GetComponent<StatusEffectIconUI>();
 
-    private static void BuildPause(Transform hud, UnityEngine.InputSystem.UI.InputSystemUIInputModule module, GameObject game)
+    private static Transform BuildPause(Transform hud, UnityEngine.InputSystem.UI.InputSystemUIInputModule module, GameObject game)
     {
         var root = Kit.Group("PauseMenu", hud);
         var menu = root.gameObject.AddComponent<PauseMenuUI>();
@@ -225,6 +217,7 @@ public static partial class Scenes
             .Set("resumeButton", resume).Set("settingsButton", settings).Set("restartDayButton", restart)
             .Set("rewindDaysButton", rewind).Set("saveDialog", dialog).Set("masterVolume", volume);
         game.AddComponent<PauseController>().Set("menu", menu).Set("mainMenuScene", MainMenu);
+        return main;
     }
 
     private static void BuildIntro(Transform hud, CanvasGroup inGame, Image fade, Transform player)

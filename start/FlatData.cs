@@ -1,16 +1,43 @@
-// The data assets of the flat: the action table (Data/actions.tsv), the status effects and the
-// player's animator controller (states, triggers and clip events).
+// The data assets of the flat: the action table (Data/actions.tsv), the report categories
+// (Data/report.tsv), the vacation plans and habits (Data/plans.tsv), the status effects, the
+// prefabs the save spawns again with their catalog, and the player's animator controller (states,
+// triggers and clip events). Like Unity's assets they are made once and kept across scene loads.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using StandIn;
 using UnityEngine;
 
 public sealed class FlatData
 {
     public ActionTimeDatabase Actions;
-    public StatusEffectDefinition SugarRush, SugarCrash, Full, AntiDepressant, SleepDeprivation;
+    public StatusEffectDefinition SugarRush, SugarCrash, Full, AntiDepressant, SleepDeprivation, Dirty;
+    public List<DailyReportCategoryDatabase> Categories = new List<DailyReportCategoryDatabase>();
+    public VacationPlans Vacation;
+    public List<(string id, string title, List<string> actions)> Habits = new List<(string, string, List<string>)>();
+    public GameObject AppleCore, RottenFood;
+    public GameObject[] Dirt;
+    private readonly SaveAssetCatalog _catalog = ScriptableObject.CreateInstance<SaveAssetCatalog>();
+    private static FlatData _loaded;
 
-    public static FlatData Load()
+    public static FlatData Load() => _loaded ??= Read();
+
+    private static IEnumerable<string[]> Rows(string file)
+    {
+        foreach (var line in File.ReadAllLines(Path.Combine(Data.Folder, file)))
+            if (!line.StartsWith("#") && line.Trim().Length > 0) yield return line.Split('\t');
+    }
+
+    private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+    private T Saved<T>(string id, T asset) where T : Object
+    {
+        _catalog.entries.Add(new SaveAssetCatalog.Entry { id = id, asset = asset });
+        return asset;
+    }
+
+    private static FlatData Read()
     {
         var actions = ScriptableObject.CreateInstance<ActionTimeDatabase>();
         actions.entries = new List<ActionTimeData>();
@@ -33,7 +60,70 @@ public sealed class FlatData
         data.Full = Effect("Full", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.InteractionPower, 2f));
         data.AntiDepressant = Effect("Antidepressant", StatusEffectLifetime.GameMinutes, 720, new StatusModifier(StatusParameter.MaxHappyPoints, 2f));
         data.SleepDeprivation = Effect("Sleep deprived", StatusEffectLifetime.GameMinutes, 240, new StatusModifier(StatusParameter.SleepChanceMultiplier, 1.5f), new StatusModifier(StatusParameter.MovementSpeed, 0.8f));
+        data.Dirty = Effect("Dirty room", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.HappinessSuccessChance, 0.8f));
+        foreach (var effect in new[] { data.SugarRush, data.SugarCrash, data.Full, data.AntiDepressant, data.SleepDeprivation, data.Dirty })
+            data.Saved(effect.name, effect);
+
+        data.AppleCore = data.Saved("AppleCore", Trash("AppleCore", 0.08f, true));
+        data.RottenFood = data.Saved("RottenFood", Trash("RottenFood", 0.15f, false));
+        data.Dirt = new[] { data.Saved("DirtStain", Trash("DirtStain", 0.4f, false)), data.Saved("DustBunny", Trash("DustBunny", 0.2f, false)) };
+        data.ReadReport();
+        data.ReadPlans();
+        Resources.Register("SaveAssetCatalog", () => data._catalog);
         return data;
+    }
+
+    /// <summary>Something the broom sweeps away: tagged Trash, with a collider (and a body when it falls).</summary>
+    private static GameObject Trash(string name, float size, bool falls) => World.Asset(name, go =>
+    {
+        go.tag = "Trash";
+        go.AddComponent<BoxCollider>().size = new Vector3(size, 0.05f, size);
+        if (falls) go.AddComponent<Rigidbody>();
+    });
+
+    /// <summary>report.tsv: category, then "action" with id, score and tags, or "rule" with tag,
+    /// condition and score.</summary>
+    private void ReadReport()
+    {
+        var byCategory = new Dictionary<string, DailyReportCategoryDatabase>();
+        foreach (var f in Rows("report.tsv"))
+        {
+            if (!byCategory.TryGetValue(f[0], out var category))
+            {
+                category = byCategory[f[0]] = ScriptableObject.CreateInstance<DailyReportCategoryDatabase>();
+                category.name = f[0];
+                category.Set("category", System.Enum.Parse<ReportCategory>(f[0]));
+                Categories.Add(category);
+            }
+            if (f[1] == "action")
+                ((List<ReportAction>)Serialized.Get(category, "actions")).Add(new ReportAction
+                {
+                    id = f[2], score = Number(f[3]),
+                    tags = f.Length > 4 ? f[4].Split(',').Select(System.Enum.Parse<ReportTag>).ToList() : new List<ReportTag>()
+                });
+            else
+                ((List<ReportRule>)Serialized.Get(category, "rules")).Add(new ReportRule
+                {
+                    tag = System.Enum.Parse<ReportTag>(f[2]), condition = System.Enum.Parse<ReportRuleCondition>(f[3]), score = Number(f[4])
+                });
+        }
+    }
+
+    /// <summary>plans.tsv: "activity" with pool, introduction day, title and action ids, or "habit"
+    /// with id, title and action ids.</summary>
+    private void ReadPlans()
+    {
+        Vacation = Saved("VacationPlans", ScriptableObject.CreateInstance<VacationPlans>());
+        var activities = (List<VacationPlans.Activity>)Serialized.Get(Vacation, "activities");
+        foreach (var f in Rows("plans.tsv"))
+        {
+            if (f[0] == "habit") { Habits.Add((f[1], f[2], f[3].Split(',').ToList())); continue; }
+            activities.Add(new VacationPlans.Activity
+            {
+                pool = System.Enum.Parse<VacationPlans.Pool>(f[1]), introductionDay = int.Parse(f[2], CultureInfo.InvariantCulture),
+                title = f[3], actionIds = f[4].Split(',').ToList()
+            });
+        }
     }
 
     private static StatusEffectDefinition Effect(string title, StatusEffectLifetime lifetime, int minutes, params StatusModifier[] modifiers)
@@ -68,13 +158,14 @@ public sealed class FlatData
 
     /// <summary>
     /// Idle; Use (a fill of the target at 0.3 s); Throw (drop at 0.2 s); Eat (the item's own use,
-    /// "Use" at 0.3 s and "Finish" at 0.8 s); Phone (hands the phone to the UI at 0.3 s);
+    /// "Use" at 0.3 s and "Finish" at 0.8 s); Sweep (the broom's use, "Use" at 0.4 s and "Finish"
+    /// at 0.9 s); Phone (hands the phone to the UI at 0.3 s);
     /// WakeUp.
     /// </summary>
     public static RuntimeAnimatorController PlayerController()
     {
         var controller = new RuntimeAnimatorController { name = "Player" };
-        foreach (var trigger in new[] { "trUse", "trTrow", "trEat", "trWakeup" })
+        foreach (var trigger in new[] { "trUse", "trTrow", "trEat", "trBroom", "trWakeup" })
             controller.parameters.Add(new AnimatorControllerParameter { name = trigger, type = AnimatorControllerParameterType.Trigger });
         controller.parameters.Add(new AnimatorControllerParameter { name = "blPhone", type = AnimatorControllerParameterType.Bool });
         controller.parameters.Add(new AnimatorControllerParameter { name = "blPhoneCall", type = AnimatorControllerParameterType.Bool });
@@ -88,19 +179,23 @@ public sealed class FlatData
         var drop = new AnimatorStateData { name = "Throw", speedParameter = "InteractionSpeed", clip = Clip("Throw", 0.4f, (0.2f, "AnimationDrop", null)) };
         var eat = new AnimatorStateData { name = "Eat", speedParameter = "InteractionSpeed", clip = Clip("Eat", 1f, (0.3f, "onAnimationEvent", "Use"), (0.8f, "onAnimationEvent", "Finish")) };
         eat.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
+        var sweep = new AnimatorStateData { name = "Sweep", speedParameter = "InteractionSpeed", clip = Clip("Sweep", 1f, (0.4f, "onAnimationEvent", "Use"), (0.9f, "onAnimationEvent", "Finish")) };
+        sweep.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
         var phone = new AnimatorStateData { name = "Phone", clip = Clip("Phone", 0.5f, (0.3f, "ActivateSmartPhoneUI", null)) };
         var wake = new AnimatorStateData { name = "WakeUp", clip = Clip("WakeUp", 1.5f) };
         idle.transitions.Add(On("Use", "trUse"));
         idle.transitions.Add(On("Throw", "trTrow"));
         idle.transitions.Add(On("Eat", "trEat"));
+        idle.transitions.Add(On("Sweep", "trBroom"));
         idle.transitions.Add(When("Phone", "blPhone", true));
         layer.anyState.Add(On("WakeUp", "trWakeup"));
         use.transitions.Add(AtEnd("Idle"));
         drop.transitions.Add(AtEnd("Idle"));
         eat.transitions.Add(AtEnd("Idle"));
+        sweep.transitions.Add(AtEnd("Idle"));
         phone.transitions.Add(When("Idle", "blPhone", false));
         wake.transitions.Add(AtEnd("Idle"));
-        layer.states.AddRange(new[] { idle, use, drop, eat, phone, wake });
+        layer.states.AddRange(new[] { idle, use, drop, eat, sweep, phone, wake });
         controller.layers.Add(layer);
         return controller;
     }

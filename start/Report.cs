@@ -1,5 +1,6 @@
 // What `screen` adds after the visible texts: the player's place, the interactables in reach and
-// the one in focus, what is in the hand, the clock, happiness, money and status effects.
+// the one in focus, what is in the hand, the clock, happiness, money, status effects, the energy
+// left when overtired and the trash lying about.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -36,6 +37,12 @@ public static class Report
             var active = effects.State.Active.Select(e => e.Definition.title).ToList();
             output.WriteLine("  status: " + (active.Count > 0 ? string.Join(", ", active) : "none"));
         }
+        var fatigue = Object.FindAnyObjectByType<FatigueManager>();
+        if (fatigue != null && fatigue.IsOvertired)
+            output.WriteLine($"  overtired: energy {Mathf.RoundToInt(fatigue.EnergyMinutes)} of {FatigueManager.MaxEnergyMinutes} min");
+        var mess = GameObject.FindGameObjectsWithTag("Trash").Select(t => string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.0}, {2:0.0}, {3:0.0})",
+            t.name.Replace("(Clone)", ""), t.transform.position.x, t.transform.position.y, t.transform.position.z)).ToList();
+        if (mess.Count > 0) output.WriteLine("  mess: " + string.Join(", ", mess));
         if (PauseController.Instance != null && PauseController.Instance.IsPaused) output.WriteLine("  paused");
     }
 }

@@ -195,7 +195,10 @@ namespace StandIn
         /// <summary>Destroys every object of the scene (not those kept by DontDestroyOnLoad).</summary>
         internal static void ClearScene()
         {
-            foreach (var go in objects.Where(g => g.transform.parent == null && !g.dontDestroy).ToList()) DestroyNow(go);
+            // As in Unity, every object of the scene gets OnDisable before any is destroyed.
+            var roots = objects.Where(g => g.transform.parent == null && !g.dontDestroy).ToList();
+            foreach (var go in roots) Deactivate(go);
+            foreach (var go in roots) DestroyNow(go);
             _timedDestroy.Clear();
         }
 
