@@ -124,7 +124,7 @@ public static partial class Scenes
 
         // ---- cleanliness ----
         var sockets = new Transform[4];
-        for (int i = 0; i < sockets.Length; i++) sockets[i] = Kit.Go("DirtSocket" + i, null, new Vector3(-3 + 2 * i, 0.01f, 3)).transform;
+        for (int i = 0; i < sockets.Length; i++) sockets[i] = Kit.Go("DirtSocket" + i, null, new Vector3(-3.5f + i, 0.01f, 3)).transform;
         var cleanliness = game.AddComponent<CleanlinessManager>().Set("rottenFoodPrefab", data.RottenFood).Set("dirtStatus", data.Dirty)
             .Set("dirtPrefabs", data.Dirt).Set("dirtSockets", sockets);
         BuildBroom(new Vector3(-2f, 0.6f, 2.5f));
