@@ -150,9 +150,11 @@ public static partial class Scenes
         go.AddComponent<DailyPlanRowUI>().Set("label", Kit.Text(go.transform, "Label")).Set("checkmark", check);
     }).GetComponent<DailyPlanRowUI>();
 
-    /// <summary>The broom: picked up into the big socket; Use with it sweeps the trash around it.</summary>
+    /// <summary>The broom: picked up into the big socket; Use with it sweeps the trash around it;
+    /// each morning's tidy-up puts it back in its place.</summary>
     private static Broom BuildBroom(Vector3 position)
     {
+        var home = Kit.Go("BroomHome", null, position);
         var broom = Kit.Go("Broom", null, position);
         broom.tag = "Interactable";
         broom.AddComponent<BoxCollider>().size = new Vector3(0.2f, 1.2f, 0.2f);
@@ -162,6 +164,6 @@ public static partial class Scenes
         return broom.AddComponent<Broom>().Set("reqInteractType", InteractionType.Default).Set("needInteractPoints", 1f)
             .Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trBroom").Set("HoldType", HoldType.Broom)
             .Set("HoldSoc", HoldSocket.Big).Set("usingInteractType", InteractionType.Default).Set("cleanPoint", clean.transform)
-            .Set("cleanRadius", 2f);
+            .Set("cleanRadius", 2f).Set("ReturnOnCleanup", true).Set("HomeSocket", home.transform);
     }
 }

@@ -19,10 +19,11 @@ public abstract class DayTest : GameTest
         Host.Wait(7f);
     }
 
-    /// <summary>From the start of the flat or the wake-up place, to the bed, and into it.</summary>
+    /// <summary>From where the player stands to the bed, and into it.</summary>
     protected static void LieDown()
     {
-        if (Player.position.x > -2f) Host.Hold("Player/Move", new Vector2(-1f, -0.75f), 1.7f);
+        var way = new Vector3(-3f, 0f, -2.2f) - Player.position;
+        if (way.magnitude > 0.5f) Host.Hold("Player/Move", new Vector2(way.x, way.z).normalized, way.magnitude / 2.2f);
         Assert.Equal("SleepPoint", Interact.objToInteract.interactableObj.name);
         Host.Press("Player/Use");
         Host.Wait(1f);
@@ -264,6 +265,11 @@ public class CleanlinessTests : DayTest
         Assert.Equal(0, Mess("RottenFood"));
         cleanliness.CheckBeforeReport();
         Assert.True(SceneVariables.Instance.DidTodayAction("CleanRoom"));
+
+        Host.Press("Player/Drop");
+        Host.Wait(1f);
+        SleepThroughTheNight();
+        Assert.Equal(GameObject.Find("BroomHome").transform.position, Object.FindAnyObjectByType<Broom>().transform.position);
     }
 }
 
