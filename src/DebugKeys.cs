@@ -28,12 +28,11 @@ public class DebugKeys : MonoBehaviour
 
     private void AddShopsDeliver()
     {
-        // Appends a new order list, then puts five references to the same item into the order at
-        // index 0.
+        // Appends a new order list, then puts five references to the same item into that order.
         SceneVariables.Instance.deliveryOrder.Add(new List<GameObject>());
         for (int i = 0; i < 5; i++)
         {
-            SceneVariables.Instance.deliveryOrder[0].Add(itemForShop);
+            SceneVariables.Instance.deliveryOrder[SceneVariables.Instance.deliveryOrder.Count - 1].Add(itemForShop);
         }
     }
 }

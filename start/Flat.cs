@@ -80,6 +80,9 @@ public static partial class Scenes
         // ---- the day's end ----
         BuildDay(data, game, hud.transform, happy, player, pause);
 
+        // ---- developer tools: the debug keys (on the game object) and the font preview ----
+        BuildFontPreview(hud.transform);
+
         // ---- intro ----
         BuildIntro(hud.transform, inGame, fade, player);
     }
@@ -136,6 +139,22 @@ public static partial class Scenes
             .Set("foodActionId", actionId).Set("foodVarietyId", name).Set("countsAsMeal", false).Set("trashPrefab", trash)
             .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect.durationMinutes);
         return food;
+    }
+
+    /// <summary>The font preview: F6 and F7 step through the languages of its profiles.</summary>
+    private static void BuildFontPreview(Transform hud)
+    {
+        var root = Kit.Rect("FontPreview", hud);
+        var tester = root.gameObject.AddComponent<LanguageFontTester>();
+        tester.header = Kit.Text(root, "FontHeader");
+        tester.footer = Kit.Text(root, "FontReport");
+        tester.miniSmallText = Kit.Text(root, "SmallSample");
+        foreach (var (panel, name) in new[] { (tester.ordinaryPanel, "Ordinary"), (tester.paperPanel, "Paper"), (tester.computerPanel, "Computer") })
+        {
+            panel.title = Kit.Text(root, name + "Title");
+            panel.body = Kit.Text(root, name + "Body");
+            panel.sample = Kit.Text(root, name + "Sample");
+        }
     }
 
     private static HappyPointsManager BuildHappyPoints(Transform parent)

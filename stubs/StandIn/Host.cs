@@ -95,7 +95,8 @@ namespace StandIn
 
         public static void Key(string name)
         {
-            var control = Keyboard.current.allControls.FirstOrDefault(c => string.Equals(c.name, name, StringComparison.OrdinalIgnoreCase))
+            var control = Keyboard.current.allControls.Concat(Gamepad.current != null ? Gamepad.current.allControls : Enumerable.Empty<InputControl>())
+                .FirstOrDefault(c => string.Equals(c.name, name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new ArgumentException("No key " + name);
             AtFrameStart(() => Input.SetControl(control, 1f));
             Frame();
@@ -103,10 +104,11 @@ namespace StandIn
             Frame();
         }
 
-        /// <summary>Clicks the active, interactable button of that name; false when there is none.</summary>
-        public static bool Click(string name)
+        /// <summary>Clicks the active, interactable button of that name (the nth of them, in the
+        /// order `screen` lists them); false when there is none.</summary>
+        public static bool Click(string name, int nth = 1)
         {
-            var button = Object.FindObjectsByType<Button>().FirstOrDefault(b => b.name == name && b.IsActive() && b.IsInteractable());
+            var button = Object.FindObjectsByType<Button>().Where(b => b.name == name && b.IsActive() && b.IsInteractable()).Skip(nth - 1).FirstOrDefault();
             if (button == null) return false;
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(button.gameObject);
             // As the event system does, an exception in a click handler is logged, not thrown.
@@ -137,7 +139,7 @@ namespace StandIn
         {
             foreach (var text in Object.FindObjectsByType<TMP_Text>())
                 if (!string.IsNullOrWhiteSpace(text.text) && text.enabled && Visible(text))
-                    output.WriteLine("  [" + text.name + "] " + System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", "").Replace("\n", " / "));
+                    output.WriteLine("  [" + text.name + "] " + (text.richText ? System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", "") : text.text).Replace("\n", " / "));
             foreach (var button in Object.FindObjectsByType<Button>())
                 if (button.IsActive() && Visible(button))
                     output.WriteLine("  <button " + button.name + (button.IsInteractable() ? "" : ", off") + ">");
@@ -157,7 +159,13 @@ namespace StandIn
                     case "press": Press(parts[1]); break;
                     case "hold": Hold(parts[1], new Vector2(F(2), F(3)), F(4)); break;
                     case "key": Key(parts[1]); break;
-                    case "click": if (!Click(string.Join(" ", parts.Skip(1)))) output.WriteLine("no active button " + string.Join(" ", parts.Skip(1))); break;
+                    case "click":
+                        var words = parts.Skip(1).ToList();
+                        int nth = 1;
+                        if (words.Count > 1 && int.TryParse(words[words.Count - 1], out nth)) words.RemoveAt(words.Count - 1);
+                        else nth = 1;
+                        if (!Click(string.Join(" ", words), nth)) output.WriteLine("no active button " + string.Join(" ", words));
+                        break;
                     case "wait": Wait(F(1)); break;
                     case "slide": if (!Slide(parts[1], F(2))) output.WriteLine("no active slider " + parts[1]); break;
                     case "screen": Screen(output); break;
