@@ -56,9 +56,9 @@ public class DeliveryShopManager : MonoBehaviour, IMorningSaveParticipant
         var deliveryBoxes = FindObjectsByType<DeliveryBox>(FindObjectsInactive.Include);
         var miniGameboxes = FindObjectsByType<DeliveryBoxMiniGame>(FindObjectsInactive.Include);
         var itemReleases = FindObjectsByType<DeliveryItemRelease>(FindObjectsInactive.Include);
-        // Walks every kind from Guitar to Dumbbells. This only works while the enum values for
+        // Walks every kind from Guitar to Broom. This only works while the enum values for
         // replacement kinds sit in one unbroken run between those two.
-        for (var kind = ReplacementItemKind.Guitar; kind <= ReplacementItemKind.Dumbbells; kind++)
+        for (var kind = ReplacementItemKind.Guitar; kind <= ReplacementItemKind.Broom; kind++)
         {
             if (_ownedTools.Contains(kind)) continue;
             // Copies the loop variable so each predicate captures its own kind.

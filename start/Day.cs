@@ -156,6 +156,12 @@ public static partial class Scenes
     {
         var home = Kit.Go("BroomHome", null, position);
         var broom = Kit.Go("Broom", null, position);
+        return MakeBroom(broom).Set("ReturnOnCleanup", true).Set("HomeSocket", home.transform);
+    }
+
+    /// <summary>A broom in the flat or as the replacement the shop delivers.</summary>
+    internal static Broom MakeBroom(GameObject broom)
+    {
         broom.tag = "Interactable";
         broom.AddComponent<BoxCollider>().size = new Vector3(0.2f, 1.2f, 0.2f);
         broom.AddComponent<Rigidbody>().isKinematic = true;
@@ -164,6 +170,6 @@ public static partial class Scenes
         return broom.AddComponent<Broom>().Set("reqInteractType", InteractionType.Default).Set("needInteractPoints", 1f)
             .Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trBroom").Set("HoldType", HoldType.Broom)
             .Set("HoldSoc", HoldSocket.Big).Set("usingInteractType", InteractionType.Default).Set("cleanPoint", clean.transform)
-            .Set("cleanRadius", 2f).Set("ReturnOnCleanup", true).Set("HomeSocket", home.transform);
+            .Set("cleanRadius", 2f);
     }
 }

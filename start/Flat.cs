@@ -80,6 +80,9 @@ public static partial class Scenes
         // ---- the day's end ----
         BuildDay(data, game, hud.transform, happy, player, pause);
 
+        // ---- the phone ----
+        BuildPhone(data, game, hud.transform, player);
+
         // ---- developer tools: the debug keys (on the game object) and the font preview ----
         BuildFontPreview(hud.transform);
 
@@ -102,6 +105,7 @@ public static partial class Scenes
         var small = Kit.Go("SmallSocket", player.transform, new Vector3(0.3f, 1f, 0.3f));
         var big = Kit.Go("BigSocket", player.transform, new Vector3(0, 1f, 0.4f));
         var zone = Kit.Go("InteractZone", player.transform);
+        zone.layer = 2; // Ignore Raycast
         var trigger = zone.AddComponent<SphereCollider>();
         trigger.isTrigger = true; trigger.radius = 1.2f; trigger.center = new Vector3(0, 0.8f, 0);
         var zoneBody = zone.AddComponent<Rigidbody>();
@@ -123,22 +127,27 @@ public static partial class Scenes
         go.AddComponent<InteractUI>().Set("fillImage", fill).Set("group", group);
     });
 
-    /// <summary>Food that is picked up and eaten from the hand (Use with nothing in front).</summary>
     private static GameObject Food(string name, Vector3 position, string actionId, float points, StatusEffectDefinition effect, GameObject trash)
     {
         var food = Kit.Go(name, null, position);
+        MakeFood(food, actionId, points, effect, trash);
+        return food;
+    }
+
+    /// <summary>Food that is picked up and eaten from the hand (Use with nothing in front), in the
+    /// flat or as a prefab the shop delivers.</summary>
+    internal static void MakeFood(GameObject food, string actionId, float points, StatusEffectDefinition effect, GameObject trash)
+    {
         food.tag = "Interactable";
         food.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.1f, 0.2f);
-        var body = food.AddComponent<Rigidbody>();
-        body.isKinematic = true;
+        food.AddComponent<Rigidbody>().isKinematic = true;
         food.AddComponent<MeshRenderer>();
         food.AddComponent<FoodItem>();
         food.AddComponent<SimpleFood>().Set("reqInteractType", InteractionType.Default).Set("mainObject", food)
             .Set("needInteractPoints", points).Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trEat")
             .Set("HoldType", HoldType.Small).Set("HoldSoc", HoldSocket.Small).Set("usingInteractType", InteractionType.Eatable)
-            .Set("foodActionId", actionId).Set("foodVarietyId", name).Set("countsAsMeal", false).Set("trashPrefab", trash)
-            .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect.durationMinutes);
-        return food;
+            .Set("foodActionId", actionId).Set("foodVarietyId", food.name).Set("countsAsMeal", false).Set("trashPrefab", trash)
+            .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect != null ? effect.durationMinutes : 0);
     }
 
     /// <summary>The font preview: F6 and F7 step through the languages of its profiles.</summary>

@@ -16,8 +16,12 @@ public sealed class FlatData
     public List<DailyReportCategoryDatabase> Categories = new List<DailyReportCategoryDatabase>();
     public VacationPlans Vacation;
     public List<(string id, string title, List<string> actions)> Habits = new List<(string, string, List<string>)>();
-    public GameObject AppleCore, RottenFood;
+    public GameObject AppleCore, RottenFood, Cardboard;
     public GameObject[] Dirt;
+    public List<ChatData> Contacts = new List<ChatData>();
+    public DeliveryCatalog Catalog, DarkCatalog;
+    public Dictionary<string, GameObject> Items = new Dictionary<string, GameObject>();
+    public GameObject DeliveryBox;
     private readonly SaveAssetCatalog _catalog = ScriptableObject.CreateInstance<SaveAssetCatalog>();
     private static FlatData _loaded;
 
@@ -69,6 +73,10 @@ public sealed class FlatData
         data.Dirt = new[] { data.Saved("DirtStain", Trash("DirtStain", 0.4f, false)), data.Saved("DustBunny", Trash("DustBunny", 0.2f, false)) };
         data.ReadReport();
         data.ReadPlans();
+        data.ReadContacts();
+        data.Cardboard = data.Saved("Cardboard", Trash("Cardboard", 0.3f, false));
+        data.ReadShops();
+        data.DeliveryBox = data.Saved("DeliveryBox", Scenes.DeliveryBoxPrefab(data.Cardboard));
         Resources.Register("SaveAssetCatalog", () => data._catalog);
         return data;
     }
@@ -80,6 +88,76 @@ public sealed class FlatData
         go.AddComponent<BoxCollider>().size = new Vector3(size, 0.05f, size);
         if (falls) go.AddComponent<Rigidbody>();
     });
+
+    /// <summary>contacts.tsv: the messenger's contacts and their chat rules.</summary>
+    private void ReadContacts()
+    {
+        foreach (var f in Rows("contacts.tsv"))
+        {
+            var contact = Saved("Contact." + f[0], ScriptableObject.CreateInstance<ChatData>());
+            contact.name = f[0];
+            contact.characterWord = f[1];
+            contact.characterEmoji = f[2].Split(' ').ToList();
+            contact.answerEmoji = f[3].Split(' ').ToList();
+            contact.timeToForger = int.Parse(f[4], CultureInfo.InvariantCulture);
+            contact.canCall = f[5] == "yes";
+            ScriptableObject rule = f[6] switch
+            {
+                "Mother" => ScriptableObject.CreateInstance<MotherChatRule>(),
+                "Friend" => ScriptableObject.CreateInstance<FriendChatRule>(),
+                "Gambler" => ScriptableObject.CreateInstance<GamblerChatRule>(),
+                "Luck" => ScriptableObject.CreateInstance<RollLuckRule>(),
+                _ => null
+            };
+            contact.Set("specialRule", rule);
+            int rgb = int.Parse(f[7].Substring(1), NumberStyles.HexNumber);
+            contact.characterColor = new Color((rgb >> 16) / 255f, (rgb >> 8 & 255) / 255f, (rgb & 255) / 255f);
+            contact.characterAvatar = new Sprite { name = f[0] };
+            Contacts.Add(contact);
+        }
+    }
+
+    /// <summary>shop.tsv: the two shops' categories and products, and the items they deliver.</summary>
+    private void ReadShops()
+    {
+        var categories = new Dictionary<string, (DeliveryCategory category, List<DeliveryProduct> products)>();
+        var shops = new Dictionary<string, List<DeliveryCategory>>();
+        foreach (var f in Rows("shop.tsv"))
+        {
+            if (!categories.TryGetValue(f[1], out var entry))
+            {
+                var category = ScriptableObject.CreateInstance<DeliveryCategory>();
+                category.name = category.title = f[1];
+                category.description = f[0] == "DarkCat" ? "No questions asked" : "Delivered to the door";
+                categories[f[1]] = entry = (category, new List<DeliveryProduct>());
+                if (!shops.TryGetValue(f[0], out var list)) shops[f[0]] = list = new List<DeliveryCategory>();
+                list.Add(category);
+            }
+            var product = Saved("Product." + f[2], ScriptableObject.CreateInstance<DeliveryProduct>());
+            product.name = product.title = f[2];
+            product.price = Number(f[3]);
+            product.stock = int.Parse(f[4], CultureInfo.InvariantCulture);
+            product.isFastFood = f[5] == "yes";
+            product.canBeDiscounted = f[6] == "yes";
+            product.replacementFor = System.Enum.Parse<ReplacementItemKind>(f[8]);
+            product.itemPrefab = Items[f[2]] = Saved("Item." + f[2], World.Asset(f[2], go =>
+            {
+                if (f[7] == "Broom") Scenes.MakeBroom(go);
+                else Scenes.MakeFood(go, f[7].Substring(5), 1f, null, null);
+            }));
+            entry.products.Add(product);
+        }
+        foreach (var (category, products) in categories.Values) category.products = products.ToArray();
+        DeliveryCatalog Build(string shop)
+        {
+            var catalog = ScriptableObject.CreateInstance<DeliveryCatalog>();
+            catalog.name = shop;
+            catalog.categories = shops[shop].ToArray();
+            return catalog;
+        }
+        Catalog = Build("Delivery");
+        DarkCatalog = Build("DarkCat");
+    }
 
     /// <summary>report.tsv: category, then "action" with id, score and tags, or "rule" with tag,
     /// condition and score.</summary>
@@ -159,13 +237,13 @@ public sealed class FlatData
     /// <summary>
     /// Idle; Use (a fill of the target at 0.3 s); Throw (drop at 0.2 s); Eat (the item's own use,
     /// "Use" at 0.3 s and "Finish" at 0.8 s); Sweep (the broom's use, "Use" at 0.4 s and "Finish"
-    /// at 0.9 s); Phone (hands the phone to the UI at 0.3 s);
-    /// WakeUp.
+    /// at 0.9 s); OpenBox (the delivery box's use, "Use" at 0.4 s); Phone_Open (the phone in the hand at 0.1 s, handed to the UI at 0.3 s), Phone_Loop
+    /// and Phone_Call_Loop (a meow each 1.5 s of a call); WakeUp.
     /// </summary>
     public static RuntimeAnimatorController PlayerController()
     {
         var controller = new RuntimeAnimatorController { name = "Player" };
-        foreach (var trigger in new[] { "trUse", "trTrow", "trEat", "trBroom", "trWakeup" })
+        foreach (var trigger in new[] { "trUse", "trTrow", "trEat", "trBroom", "trBox", "trWakeup" })
             controller.parameters.Add(new AnimatorControllerParameter { name = trigger, type = AnimatorControllerParameterType.Trigger });
         controller.parameters.Add(new AnimatorControllerParameter { name = "blPhone", type = AnimatorControllerParameterType.Bool });
         controller.parameters.Add(new AnimatorControllerParameter { name = "blPhoneCall", type = AnimatorControllerParameterType.Bool });
@@ -173,7 +251,7 @@ public sealed class FlatData
         controller.parameters.Add(new AnimatorControllerParameter { name = "InteractionSpeed", type = AnimatorControllerParameterType.Float, defaultFloat = 1f });
 
         var layer = new AnimatorLayerData { name = "Base Layer" };
-        var idle = new AnimatorStateData { name = "Idle", clip = Clip("Idle", 1f) };
+        var idle = new AnimatorStateData { name = "Armature|Idle", clip = Clip("Idle", 1f) };
         idle.clip.isLooping = true;
         var use = new AnimatorStateData { name = "Use", speedParameter = "InteractionSpeed", clip = Clip("Use", 0.5f, (0.3f, "AnimationUse", null)) };
         var drop = new AnimatorStateData { name = "Throw", speedParameter = "InteractionSpeed", clip = Clip("Throw", 0.4f, (0.2f, "AnimationDrop", null)) };
@@ -181,21 +259,33 @@ public sealed class FlatData
         eat.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
         var sweep = new AnimatorStateData { name = "Sweep", speedParameter = "InteractionSpeed", clip = Clip("Sweep", 1f, (0.4f, "onAnimationEvent", "Use"), (0.9f, "onAnimationEvent", "Finish")) };
         sweep.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
-        var phone = new AnimatorStateData { name = "Phone", clip = Clip("Phone", 0.5f, (0.3f, "ActivateSmartPhoneUI", null)) };
+        var unbox = new AnimatorStateData { name = "OpenBox", speedParameter = "InteractionSpeed", clip = Clip("OpenBox", 0.8f, (0.4f, "onAnimationEvent", "Use"), (0.7f, "onAnimationEvent", "Finish")) };
+        unbox.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
+        var phone = new AnimatorStateData { name = "Phone_Open", clip = Clip("Phone_Open", 0.5f, (0.1f, "ActivateSmartPhone", null), (0.3f, "ActivateSmartPhoneUI", null)) };
+        var phoneLoop = new AnimatorStateData { name = "Phone_Loop", clip = Clip("Phone_Loop", 1f) };
+        phoneLoop.clip.isLooping = true;
+        var call = new AnimatorStateData { name = "Phone_Call_Loop", clip = Clip("Phone_Call_Loop", 1.5f, (0.7f, "PlayPhoneCallMeow", null)) };
+        call.clip.isLooping = true;
         var wake = new AnimatorStateData { name = "WakeUp", clip = Clip("WakeUp", 1.5f) };
         idle.transitions.Add(On("Use", "trUse"));
         idle.transitions.Add(On("Throw", "trTrow"));
         idle.transitions.Add(On("Eat", "trEat"));
         idle.transitions.Add(On("Sweep", "trBroom"));
-        idle.transitions.Add(When("Phone", "blPhone", true));
+        idle.transitions.Add(On("OpenBox", "trBox"));
+        idle.transitions.Add(When("Phone_Open", "blPhone", true));
         layer.anyState.Add(On("WakeUp", "trWakeup"));
-        use.transitions.Add(AtEnd("Idle"));
-        drop.transitions.Add(AtEnd("Idle"));
-        eat.transitions.Add(AtEnd("Idle"));
-        sweep.transitions.Add(AtEnd("Idle"));
-        phone.transitions.Add(When("Idle", "blPhone", false));
-        wake.transitions.Add(AtEnd("Idle"));
-        layer.states.AddRange(new[] { idle, use, drop, eat, sweep, phone, wake });
+        use.transitions.Add(AtEnd("Armature|Idle"));
+        drop.transitions.Add(AtEnd("Armature|Idle"));
+        eat.transitions.Add(AtEnd("Armature|Idle"));
+        sweep.transitions.Add(AtEnd("Armature|Idle"));
+        unbox.transitions.Add(AtEnd("Armature|Idle"));
+        phone.transitions.Add(When("Armature|Idle", "blPhone", false));
+        phone.transitions.Add(AtEnd("Phone_Loop"));
+        phoneLoop.transitions.Add(When("Armature|Idle", "blPhone", false));
+        phoneLoop.transitions.Add(When("Phone_Call_Loop", "blPhoneCall", true));
+        call.transitions.Add(When("Phone_Loop", "blPhoneCall", false));
+        wake.transitions.Add(AtEnd("Armature|Idle"));
+        layer.states.AddRange(new[] { idle, use, drop, eat, sweep, unbox, phone, phoneLoop, call, wake });
         controller.layers.Add(layer);
         return controller;
     }

@@ -1,6 +1,7 @@
 // What `screen` adds after the visible texts: the player's place, the interactables in reach and
 // the one in focus, what is in the hand, the clock, happiness, money, status effects, the energy
-// left when overtired and the trash lying about.
+// left when overtired, the trash lying about, what the phone and the messenger have selected and
+// the corners of the unboxing game.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -10,6 +11,14 @@ using UnityEngine;
 
 public static class Report
 {
+    /// <summary>The name of the grid entry a phone page has selected.</summary>
+    private static string Selected(Object page, string grid)
+    {
+        var rows = (List<List<GameObject>>)Serialized.Get(page, grid);
+        int row = (int)Serialized.Get(page, "_currentRow"), column = (int)Serialized.Get(page, "_currentCol");
+        return row < rows.Count && column < rows[row].Count ? rows[row][column].name : "nothing";
+    }
+
     public static void Write(TextWriter output)
     {
         var vars = SceneVariables.Instance;
@@ -43,6 +52,16 @@ public static class Report
         var mess = GameObject.FindGameObjectsWithTag("Trash").Select(t => string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.0}, {2:0.0}, {3:0.0})",
             t.name.Replace("(Clone)", ""), t.transform.position.x, t.transform.position.y, t.transform.position.z)).ToList();
         if (mess.Count > 0) output.WriteLine("  mess: " + string.Join(", ", mess));
+        var phone = Object.FindAnyObjectByType<SmartPhone_Main>();
+        if (phone != null && !(bool)Serialized.Get(phone, "_appOpen"))
+            output.WriteLine("  phone: " + Selected(phone, "appsList") + " selected");
+        var messenger = Object.FindAnyObjectByType<MessengerPrefab>();
+        if (messenger != null)
+            output.WriteLine("  messenger: " + Selected(messenger, "chatList") + ((bool)Serialized.Get(messenger, "_inChat") ? " open" : " selected"));
+        var box = Object.FindAnyObjectByType<DeliveryBoxMiniGame>();
+        if (box != null && (bool)Serialized.Get(box, "_isStarted"))
+            output.WriteLine("  box corners: " + string.Join(" ", (List<int>)Serialized.Get(box, "pointsHP")) + "; at corner " + ((int)Serialized.Get(box, "_currentIndex") + 1)
+                + ((int)Serialized.Get(box, "_goldenIndex") >= 0 ? "; golden corner " + ((int)Serialized.Get(box, "_goldenIndex") + 1) : ""));
         if (PauseController.Instance != null && PauseController.Instance.IsPaused) output.WriteLine("  paused");
     }
 }

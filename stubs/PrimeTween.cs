@@ -193,6 +193,12 @@ namespace PrimeTween
         private static Tween Make<T>(object target, Func<T> get, Action<T> set, bool hasStart, T startValue, T endValue, Func<T, T, float, T> lerp,
             float duration, Ease ease, int cycles, CycleMode cycleMode, float startDelay, float endDelay, bool useUnscaledTime)
         {
+            // As PrimeTween does, a tween of a missing target is refused with an error.
+            if (get != null && (target == null || target is UnityEngine.Object o && o == null))
+            {
+                UnityEngine.Debug.LogError("PrimeTween: the tween's target is null or destroyed.");
+                return default;
+            }
             T from = startValue;
             var r = new TweenRunner
             {

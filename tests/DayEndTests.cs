@@ -173,12 +173,13 @@ public class FatigueTests : DayTest
     /// <summary>Hours pass until the stay-awake game asks for taps.</summary>
     private static void StayUpUntilTheEyesClose()
     {
-        for (int i = 0; i < 40 && !Texts().Any(t => t.StartsWith("Tap ")); i++)
+        bool Tapping() => Texts().Any(t => t.StartsWith("Tap "));
+        for (int i = 0; i < 40 && !Tapping(); i++)
         {
             Host.Key("space");
-            Host.Wait(6.5f);
+            for (int step = 0; step < 32 && !Tapping(); step++) Host.Wait(0.25f);
         }
-        Assert.Contains(Texts(), t => t.StartsWith("Tap "));
+        Assert.True(Tapping());
     }
 
     [Fact]

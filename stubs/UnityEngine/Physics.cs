@@ -214,6 +214,8 @@ namespace UnityEngine
             {
                 if (!Matches(c, layerMask, q)) continue;
                 var b = c.bounds; b.extents += Vector3.one * radius;
+                // As in Unity, a cast that starts inside a collider does not hit it.
+                if (b.Contains(origin)) continue;
                 if (RayBox(origin, d, b, out float t, out var n) && t <= maxDistance)
                     hits.Add(new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = c });
             }
