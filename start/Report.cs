@@ -12,7 +12,7 @@ using UnityEngine;
 public static class Report
 {
     /// <summary>The name of the grid entry a phone page has selected.</summary>
-    private static string Selected(Object page, string grid)
+    public static string Selected(Object page, string grid)
     {
         var rows = (List<List<GameObject>>)Serialized.Get(page, grid);
         int row = (int)Serialized.Get(page, "_currentRow"), column = (int)Serialized.Get(page, "_currentCol");

@@ -59,6 +59,14 @@ public abstract class DayTest : GameTest
         Host.Wait(2f);
     }
 
+    /// <summary>Walks in short steps until that interactable is in focus.</summary>
+    protected static void WalkTo(Vector2 direction, string name)
+    {
+        for (int i = 0; i < 60 && Interact.objToInteract?.interactableObj.name != name; i++)
+            Host.Hold("Player/Move", direction, 0.1f);
+        Assert.Equal(name, Interact.objToInteract?.interactableObj.name);
+    }
+
     protected static int Mess(string name) => GameObject.FindGameObjectsWithTag("Trash").Count(t => t.name.StartsWith(name));
 }
 
