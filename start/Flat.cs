@@ -35,8 +35,8 @@ public static partial class Scenes
         var table = Kit.Go("Table", null, new Vector3(2.5f, 0.4f, 1.5f));
         table.AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.8f, 0.8f);
         var data = FlatData.Load();
-        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, data.Full, null);
-        Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood", 1f, data.SugarRush, data.AppleCore);
+        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, data.Full, null, true);
+        Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood", 1f, data.SugarRush, data.AppleCore, false);
         BuildBed(new Vector3(-4f, 0.3f, -3f), hud.transform, player);
 
         // ---- HUD ----
@@ -80,8 +80,9 @@ public static partial class Scenes
         // ---- the day's end ----
         BuildDay(data, game, hud.transform, happy, player, pause);
 
-        // ---- the phone ----
+        // ---- the phone and the computer ----
         BuildPhone(data, game, hud.transform, player);
+        BuildComputer(data, game, hud.transform, player, data.Wrapper);
 
         // ---- developer tools: the debug keys (on the game object) and the font preview ----
         BuildFontPreview(hud.transform);
@@ -127,16 +128,16 @@ public static partial class Scenes
         go.AddComponent<InteractUI>().Set("fillImage", fill).Set("group", group);
     });
 
-    private static GameObject Food(string name, Vector3 position, string actionId, float points, StatusEffectDefinition effect, GameObject trash)
+    private static GameObject Food(string name, Vector3 position, string actionId, float points, StatusEffectDefinition effect, GameObject trash, bool meal)
     {
         var food = Kit.Go(name, null, position);
-        MakeFood(food, actionId, points, effect, trash);
+        MakeFood(food, actionId, points, effect, trash, meal);
         return food;
     }
 
     /// <summary>Food that is picked up and eaten from the hand (Use with nothing in front), in the
-    /// flat or as a prefab the shop delivers.</summary>
-    internal static void MakeFood(GameObject food, string actionId, float points, StatusEffectDefinition effect, GameObject trash)
+    /// flat or as a prefab the shop delivers; a meal is counted by the meal manager, a snack is not.</summary>
+    internal static void MakeFood(GameObject food, string actionId, float points, StatusEffectDefinition effect, GameObject trash, bool meal)
     {
         food.tag = "Interactable";
         food.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.1f, 0.2f);
@@ -146,7 +147,7 @@ public static partial class Scenes
         food.AddComponent<SimpleFood>().Set("reqInteractType", InteractionType.Default).Set("mainObject", food)
             .Set("needInteractPoints", points).Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trEat")
             .Set("HoldType", HoldType.Small).Set("HoldSoc", HoldSocket.Small).Set("usingInteractType", InteractionType.Eatable)
-            .Set("foodActionId", actionId).Set("foodVarietyId", food.name).Set("countsAsMeal", false).Set("trashPrefab", trash)
+            .Set("foodActionId", actionId).Set("foodVarietyId", food.name).Set("countsAsMeal", meal).Set("trashPrefab", trash)
             .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect != null ? effect.durationMinutes : 0);
     }
 

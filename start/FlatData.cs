@@ -1,5 +1,6 @@
 // The data assets of the flat: the action table (Data/actions.tsv), the report categories
-// (Data/report.tsv), the vacation plans and habits (Data/plans.tsv), the status effects, the
+// (Data/report.tsv), the vacation plans and habits (Data/plans.tsv), the contacts, shops and jobs
+// (Data/contacts.tsv, shop.tsv, jobs.tsv), the skills, the status effects, the
 // prefabs the save spawns again with their catalog, and the player's animator controller (states,
 // triggers and clip events). Like Unity's assets they are made once and kept across scene loads.
 using System.Collections.Generic;
@@ -16,12 +17,14 @@ public sealed class FlatData
     public List<DailyReportCategoryDatabase> Categories = new List<DailyReportCategoryDatabase>();
     public VacationPlans Vacation;
     public List<(string id, string title, List<string> actions)> Habits = new List<(string, string, List<string>)>();
-    public GameObject AppleCore, RottenFood, Cardboard;
+    public GameObject AppleCore, RottenFood, Cardboard, Wrapper;
     public GameObject[] Dirt;
     public List<ChatData> Contacts = new List<ChatData>();
     public DeliveryCatalog Catalog, DarkCatalog;
     public Dictionary<string, GameObject> Items = new Dictionary<string, GameObject>();
     public GameObject DeliveryBox;
+    public SkillDatabase Skills;
+    public List<JobData> Jobs = new List<JobData>();
     private readonly SaveAssetCatalog _catalog = ScriptableObject.CreateInstance<SaveAssetCatalog>();
     private static FlatData _loaded;
 
@@ -75,8 +78,10 @@ public sealed class FlatData
         data.ReadPlans();
         data.ReadContacts();
         data.Cardboard = data.Saved("Cardboard", Trash("Cardboard", 0.3f, false));
+        data.Wrapper = data.Saved("SnackWrapper", Trash("SnackWrapper", 0.1f, false));
         data.ReadShops();
         data.DeliveryBox = data.Saved("DeliveryBox", Scenes.DeliveryBoxPrefab(data.Cardboard));
+        data.ReadJobs();
         Resources.Register("SaveAssetCatalog", () => data._catalog);
         return data;
     }
@@ -88,6 +93,24 @@ public sealed class FlatData
         go.AddComponent<BoxCollider>().size = new Vector3(size, 0.05f, size);
         if (falls) go.AddComponent<Rigidbody>();
     });
+
+    /// <summary>jobs.tsv: the job listings, and the skill database of every skill (its icon named
+    /// after it).</summary>
+    private void ReadJobs()
+    {
+        Skills = ScriptableObject.CreateInstance<SkillDatabase>();
+        Skills.skills = new List<SkillEntry>();
+        foreach (SkillType skill in System.Enum.GetValues(typeof(SkillType)))
+            Skills.skills.Add(new SkillEntry { skillType = skill, skillIcon = new Sprite { name = skill.ToString() } });
+        foreach (var f in Rows("jobs.tsv"))
+        {
+            var job = ScriptableObject.CreateInstance<JobData>();
+            job.name = job.jobTitle = f[0];
+            job.salary = int.Parse(f[1], CultureInfo.InvariantCulture);
+            job.requiredSkills = f[2].Split(',').Select(System.Enum.Parse<SkillType>).ToList();
+            Jobs.Add(job);
+        }
+    }
 
     /// <summary>contacts.tsv: the messenger's contacts and their chat rules.</summary>
     private void ReadContacts()
@@ -143,7 +166,7 @@ public sealed class FlatData
             product.itemPrefab = Items[f[2]] = Saved("Item." + f[2], World.Asset(f[2], go =>
             {
                 if (f[7] == "Broom") Scenes.MakeBroom(go);
-                else Scenes.MakeFood(go, f[7].Substring(5), 1f, null, null);
+                else Scenes.MakeFood(go, f[7].Substring(5), 1f, null, null, f[7].StartsWith("Food:Eat"));
             }));
             entry.products.Add(product);
         }

@@ -1,7 +1,8 @@
 // What `screen` adds after the visible texts: the player's place, the interactables in reach and
 // the one in focus, what is in the hand, the clock, happiness, money, status effects, the energy
-// left when overtired, the trash lying about, what the phone and the messenger have selected and
-// the corners of the unboxing game.
+// left when overtired, the trash lying about, what the phone and the messenger have selected, the
+// corners of the unboxing game, the skills a job listing needs and the interview's arrows, shown
+// and typed.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -17,6 +18,16 @@ public static class Report
         var rows = (List<List<GameObject>>)Serialized.Get(page, grid);
         int row = (int)Serialized.Get(page, "_currentRow"), column = (int)Serialized.Get(page, "_currentCol");
         return row < rows.Count && column < rows[row].Count ? rows[row][column].name : "nothing";
+    }
+
+    /// <summary>The pictures shown in a panel, by their sprites' names (green ones marked as met).</summary>
+    private static void Pictures(TextWriter output, string panel, string label)
+    {
+        var root = GameObject.Find(panel);
+        if (root == null) return;
+        var names = root.GetComponentsInChildren<UnityEngine.UI.Image>().Where(i => i.gameObject != root && i.enabled && i.sprite != null)
+            .Select(i => i.sprite.name + (i.color == Color.green ? " (known)" : "")).ToList();
+        if (names.Count > 0) output.WriteLine("  " + label + ": " + string.Join(", ", names));
     }
 
     public static void Write(TextWriter output)
@@ -62,6 +73,11 @@ public static class Report
         if (box != null && (bool)Serialized.Get(box, "_isStarted"))
             output.WriteLine("  box corners: " + string.Join(" ", (List<int>)Serialized.Get(box, "pointsHP")) + "; at corner " + ((int)Serialized.Get(box, "_currentIndex") + 1)
                 + ((int)Serialized.Get(box, "_goldenIndex") >= 0 ? "; golden corner " + ((int)Serialized.Get(box, "_goldenIndex") + 1) : ""));
+        if (GameObject.Find("Learning") != null)
+            output.WriteLine($"  wiki: learning {Mathf.FloorToInt(vars.wikiLearningProgress * 100f)}%; known skills: {vars.knownSkills.Count}");
+        Pictures(output, "SkillGroup", "job needs");
+        Pictures(output, "Arrows", "arrows");
+        Pictures(output, "Slots", "typed");
         if (PauseController.Instance != null && PauseController.Instance.IsPaused) output.WriteLine("  paused");
     }
 }
