@@ -74,7 +74,9 @@ public static partial class Scenes
     {
         var point = Kit.Go(name, parent, position);
         point.tag = "Interactable";
-        point.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.6f, 0.6f);
+        var area = point.AddComponent<BoxCollider>();
+        area.size = new Vector3(0.6f, 0.6f, 0.6f);
+        area.isTrigger = true;
         point.AddComponent<InteractPoint>().Set("reqInteractType", type).Set("needInteractPoints", 1f).Set("mainObject", point).Set("baseScore", 5f);
         return point;
     }

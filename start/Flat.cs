@@ -30,6 +30,10 @@ public static partial class Scenes
         // ---- world ----
         var floor = Kit.Go("Floor", null, new Vector3(0, -0.5f, 0));
         floor.AddComponent<BoxCollider>().size = new Vector3(12, 1, 10);
+        foreach (var (name, position, size) in new[] { ("WallNorth", new Vector3(0, 1.5f, 5.1f), new Vector3(12.4f, 3, 0.2f)),
+                     ("WallSouth", new Vector3(0, 1.5f, -5.1f), new Vector3(12.4f, 3, 0.2f)), ("WallWest", new Vector3(-6.1f, 1.5f, 0), new Vector3(0.2f, 3, 10.4f)),
+                     ("WallEast", new Vector3(6.1f, 1.5f, 0), new Vector3(0.2f, 3, 10.4f)) })
+            Kit.Go(name, null, position).AddComponent<BoxCollider>().size = size;
         var player = BuildPlayer(hud.transform);
         sceneVariables.player = player.gameObject;
         var table = Kit.Go("Table", null, new Vector3(2.5f, 0.4f, 1.5f));
@@ -83,6 +87,9 @@ public static partial class Scenes
         // ---- the phone and the computer ----
         BuildPhone(data, game, hud.transform, player);
         BuildComputer(data, game, hud.transform, player, data.Wrapper);
+
+        // ---- the household ----
+        BuildHousehold(data, game, hud.transform, player);
 
         // ---- developer tools: the debug keys (on the game object) and the font preview ----
         BuildFontPreview(hud.transform);

@@ -24,6 +24,10 @@ public sealed class FlatData
     public Dictionary<string, GameObject> Items = new Dictionary<string, GameObject>();
     public GameObject DeliveryBox;
     public SkillDatabase Skills;
+    public CookingDatabase Cooking;
+    public StatusEffectDefinition Drunk, High, Comedown, Tired, Fresh, Hungry, Caffeine, Withdrawal;
+    public GameObject[] Mugs;
+    public (string id, FurnitureBox box)[] Chairs, MugBoxes;
     public List<JobData> Jobs = new List<JobData>();
     private readonly SaveAssetCatalog _catalog = ScriptableObject.CreateInstance<SaveAssetCatalog>();
     private static FlatData _loaded;
@@ -82,6 +86,7 @@ public sealed class FlatData
         data.ReadShops();
         data.DeliveryBox = data.Saved("DeliveryBox", Scenes.DeliveryBoxPrefab(data.Cardboard));
         data.ReadJobs();
+        data.ReadHousehold();
         Resources.Register("SaveAssetCatalog", () => data._catalog);
         return data;
     }
@@ -93,6 +98,88 @@ public sealed class FlatData
         go.AddComponent<BoxCollider>().size = new Vector3(size, 0.05f, size);
         if (falls) go.AddComponent<Rigidbody>();
     });
+
+    /// <summary>The household's items and effects, and recipes.tsv: the dishes the stations make.</summary>
+    private void ReadHousehold()
+    {
+        Drunk = Saved("Drunk", Effect("Drunk", StatusEffectLifetime.GameMinutes, 60, new StatusModifier(StatusParameter.HappinessSuccessChance, 1.3f), new StatusModifier(StatusParameter.MovementSpeed, 0.7f)));
+        High = Saved("High", Effect("High", StatusEffectLifetime.GameMinutes, 180, new StatusModifier(StatusParameter.HappinessWheelCount, 2f)));
+        Comedown = Saved("Comedown", Effect("Comedown", StatusEffectLifetime.GameMinutes, 240, new StatusModifier(StatusParameter.MaxHappyPoints, 0.5f)));
+        Tired = Saved("Tired", Effect("Tired muscles", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.MovementSpeed, 0.8f)));
+        Fresh = Saved("Fresh", Effect("Fresh", StatusEffectLifetime.GameMinutes, 180, new StatusModifier(StatusParameter.HappinessSuccessChance, 1.2f)));
+        Resources.Register("StatusEffects/BathFreshness", () => Fresh);
+        Hungry = Saved("Hungry", Effect("Hungry", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.HappinessSuccessChance, 0.7f)));
+        Caffeine = Saved("Caffeine", Effect("Caffeine", StatusEffectLifetime.GameMinutes, 120, new StatusModifier(StatusParameter.InteractionAnimationSpeed, 1.3f)));
+        Withdrawal = Saved("Withdrawal", Effect("Withdrawal", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.MovementSpeed, 0.6f)));
+
+        GameObject Prefab(string name, Vector3 size, System.Action<GameObject> build) =>
+            Items[name] = Saved("Item." + name, World.Asset(name, go => { Scenes.Body(go, size); build(go); }));
+        GameObject Ingredient(string name, IngredientType type, string action) => Prefab(name, new Vector3(0.2f, 0.15f, 0.2f), go =>
+        {
+            Scenes.MakeFood(go, action, 1f, null, null, true);
+            go.GetComponent<FoodItem>().ingredient = type;
+            go.GetComponent<SimpleFood>().Set("usingInteractType", InteractionType.EatableIngredient);
+        });
+        GameObject Dish(string name, string action) => Prefab(name, new Vector3(0.3f, 0.1f, 0.3f), go =>
+        {
+            Scenes.Item(go.AddComponent<PlateFood>(), solo: true, trigger: "trEat", use: InteractionType.Eatable).Set("foodActionId", action).Set("foodVarietyId", name);
+            go.AddComponent<FoodItem>().ingredient = IngredientType.HomemadeFood;
+        });
+        Ingredient("Vegetables", IngredientType.Products, "EatSalad");
+        Ingredient("Chopped vegetables", IngredientType.ChoppedProducts, "EatSalad");
+        var cup = Ingredient("Cup noodles", IngredientType.Noodles, "EatCupNoodles");
+        var noodleWrapper = Saved("NoodleWrapper", Trash("NoodleWrapper", 0.2f, true));
+        Prefab("Noodle pack", new Vector3(0.4f, 0.2f, 0.3f), go =>
+        {
+            Scenes.Item(go.AddComponent<FoodPack>(), solo: true, trigger: "trEat", use: InteractionType.None).Set("itemPrefab", cup)
+                .Set("contentsRoot", Kit.Go("Contents", go.transform).transform).Set("emptyTrashPrefab", noodleWrapper);
+            for (int i = 0; i < 3; i++) Kit.Go("Cup" + i, go.transform.Find("Contents"));
+        });
+        Dish("Vegetable soup", "EatHomemadeFood");
+        Dish("Vegetable stew", "EatHomemadeFood");
+        Dish("Noodle soup", "EatRichNoodles");
+        Cooking = ScriptableObject.CreateInstance<CookingDatabase>();
+        Cooking.recipes = Rows("recipes.tsv").Select(f => new Recipe
+        {
+            stations = System.Enum.Parse<StationType>(f[0]), ingredient = new List<IngredientType> { System.Enum.Parse<IngredientType>(f[1]) }, result = Items[f[2]]
+        }).ToList();
+
+        var shards = Saved("MugShards", Trash("MugShards", 0.2f, false));
+        var spill = Saved("CoffeeSpill", Trash("CoffeeSpill", 0.4f, false));
+        Mugs = new[] { "Mug", "Cat mug" }.Select(name => Prefab(name, new Vector3(0.12f, 0.15f, 0.12f), go =>
+            Scenes.Item(go.AddComponent<CoffeeMug>(), solo: true, trigger: "trEat", use: InteractionType.Drink).Set("statusEffect", Caffeine)
+                .Set("trashPrefab", shards).Set("spillPrefab", spill))).ToArray();
+        Prefab("Coffee pack", new Vector3(0.2f, 0.2f, 0.2f), go => Scenes.Item(go.AddComponent<CoffeePack>()));
+
+        var bottle = Saved("EmptyBottle", Trash("EmptyBottle", 0.1f, true));
+        foreach (var (name, action, minutes) in new[] { ("Beer", "DrinkBeer", 60), ("Wine", "DrinkWine", 90), ("Vodka", "DrinkVodka", 120) })
+            Prefab(name, new Vector3(0.1f, 0.3f, 0.1f), go => Scenes.Item(go.AddComponent<Alcohol>(), solo: true, trigger: "trDrink", use: InteractionType.AlcoholDrink)
+                .Set("alcoholEffect", Drunk).Set("durationMinutes", minutes).Set("actionId", action).Set("trashPrefab", bottle));
+        Prefab("Pills", new Vector3(0.1f, 0.1f, 0.1f), go => Scenes.Item(go.AddComponent<Drug>(), solo: true, trigger: "trEat", use: InteractionType.Eatable)
+            .Set("statusEffect", High));
+        Prefab("Dust", new Vector3(0.1f, 0.1f, 0.1f), go => Scenes.Item(go.AddComponent<Dust>(), solo: true, trigger: "trEat", use: InteractionType.Eatable)
+            .Set("wakeUpEffect", Withdrawal));
+        Prefab("Bath foam", new Vector3(0.1f, 0.25f, 0.1f), go => Scenes.Item(go.AddComponent<BathFoamBottle>()));
+
+        Prefab("Guitar", new Vector3(0.3f, 1f, 0.1f), go => Scenes.Item(go.AddComponent<Guitar>(), solo: true, trigger: "trGuitar", hold: HoldType.Guitar, socket: HoldSocket.Big));
+        Prefab("Mouse toy", new Vector3(0.15f, 0.1f, 0.2f), go => go.AddComponent<MouseToy>().Set("visual", Kit.Go("Squeak", go.transform).transform).gameObject.tag = "Interactable");
+        Prefab("Dumbbells", new Vector3(0.4f, 0.15f, 0.15f), go => Scenes.Item(go.AddComponent<Gantel>(), solo: true, trigger: "trEat", hold: HoldType.Gantel, socket: HoldSocket.Big)
+            .Set("miniGamePrefab", Scenes.WorkoutPrefab(Tired)));
+        Prefab("Paint can", new Vector3(0.25f, 0.3f, 0.25f), go =>
+        {
+            go.GetComponent<MeshRenderer>().materials = new[] { new Material(), new Material() };
+            Scenes.Item(go.AddComponent<PaintCan>(), hold: HoldType.Paint, socket: HoldSocket.Big, use: InteractionType.Paining).painColor = new Color(0.4f, 0.6f, 0.8f);
+        });
+
+        FurnitureBox Box(string name, string variant, InteractionType type) => Prefab(name, new Vector3(0.6f, 0.5f, 0.6f), go =>
+            Scenes.Item(go.AddComponent<FurnitureBox>(), hold: HoldType.Big, socket: HoldSocket.Big).Set("variantId", variant).Set("installType", type)).GetComponent<FurnitureBox>();
+        Chairs = new[] { ("Office chair", Box("Office chair box", "chair.office", InteractionType.ReplaceChair)), ("Armchair", Box("Armchair box", "chair.arm", InteractionType.ReplaceChair)) };
+        MugBoxes = new[] { ("mug.plain", Box("Plain mug box", "mug.plain", InteractionType.ReplaceMug)), ("mug.cat", Box("Cat mug box", "mug.cat", InteractionType.ReplaceMug)) };
+
+        var paper = Saved("Paper", Trash("Paper", 0.2f, true));
+        var seeds = Prefab("Seed pack", new Vector3(0.1f, 0.05f, 0.15f), go => Scenes.Item(go.AddComponent<SeedPack>()));
+        Prefab("Work box", new Vector3(0.5f, 0.4f, 0.4f), go => go.AddComponent<WorkBox>().Set("paperTrashPrefab", paper).Set("seedPackPrefab", seeds).gameObject.tag = "Interactable");
+    }
 
     /// <summary>jobs.tsv: the job listings, and the skill database of every skill (its icon named
     /// after it).</summary>
@@ -257,16 +344,38 @@ public sealed class FlatData
     };
     private static AnimatorTransitionData AtEnd(string to) => new AnimatorTransitionData { to = to, exitTime = 1f };
 
+    /// <summary>A repeated use (a strum, a squeeze): "Use" at 0.2 s, the next press welcome from the
+    /// combo window at 0.35 s.</summary>
+    private static AnimatorStateData Combo(string name)
+    {
+        var state = new AnimatorStateData { name = name, speedParameter = "InteractionSpeed", clip = Clip(name, 0.6f, (0.2f, "onAnimationEvent", "Use"), (0.35f, "ComboWindow", null)) };
+        state.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>().Set("allowCombo", true));
+        return state;
+    }
+
+    /// <summary>The workout dummy: the lift and the lowering its game drives.</summary>
+    public static RuntimeAnimatorController WorkoutController()
+    {
+        var controller = new RuntimeAnimatorController { name = "Workout" };
+        var layer = new AnimatorLayerData { name = "Base Layer" };
+        layer.states.Add(new AnimatorStateData { name = "Workout_Lift", clip = Clip("Workout_Lift", 1f) });
+        layer.states.Add(new AnimatorStateData { name = "Workout_Lower", clip = Clip("Workout_Lower", 1f) });
+        controller.layers.Add(layer);
+        return controller;
+    }
+
     /// <summary>
     /// Idle; Use (a fill of the target at 0.3 s); Throw (drop at 0.2 s); Eat (the item's own use,
-    /// "Use" at 0.3 s and "Finish" at 0.8 s); Sweep (the broom's use, "Use" at 0.4 s and "Finish"
-    /// at 0.9 s); OpenBox (the delivery box's use, "Use" at 0.4 s); Phone_Open (the phone in the hand at 0.1 s, handed to the UI at 0.3 s), Phone_Loop
+    /// "Use" at 0.3 s and "Finish" at 0.8 s); Drink (a bottle opened, then drunk: "Use" at 0.3 s and
+    /// 0.7 s, "Finish" at 1.1 s); Sweep (the broom's use, "Use" at 0.4 s and "Finish"
+    /// at 0.9 s); OpenBox (the delivery box's use, "Use" at 0.4 s); Guitar and Squeeze (repeated
+    /// uses); Phone_Open (the phone in the hand at 0.1 s, handed to the UI at 0.3 s), Phone_Loop
     /// and Phone_Call_Loop (a meow each 1.5 s of a call); WakeUp.
     /// </summary>
     public static RuntimeAnimatorController PlayerController()
     {
         var controller = new RuntimeAnimatorController { name = "Player" };
-        foreach (var trigger in new[] { "trUse", "trTrow", "trEat", "trBroom", "trBox", "trWakeup" })
+        foreach (var trigger in new[] { "trUse", "trTrow", "trEat", "trDrink", "trBroom", "trBox", "trGuitar", "trBSqush", "trWakeup" })
             controller.parameters.Add(new AnimatorControllerParameter { name = trigger, type = AnimatorControllerParameterType.Trigger });
         controller.parameters.Add(new AnimatorControllerParameter { name = "blPhone", type = AnimatorControllerParameterType.Bool });
         controller.parameters.Add(new AnimatorControllerParameter { name = "blPhoneCall", type = AnimatorControllerParameterType.Bool });
@@ -280,10 +389,14 @@ public sealed class FlatData
         var drop = new AnimatorStateData { name = "Throw", speedParameter = "InteractionSpeed", clip = Clip("Throw", 0.4f, (0.2f, "AnimationDrop", null)) };
         var eat = new AnimatorStateData { name = "Eat", speedParameter = "InteractionSpeed", clip = Clip("Eat", 1f, (0.3f, "onAnimationEvent", "Use"), (0.8f, "onAnimationEvent", "Finish")) };
         eat.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
+        var drink = new AnimatorStateData { name = "Drink", speedParameter = "InteractionSpeed", clip = Clip("Drink", 1.2f, (0.3f, "onAnimationEvent", "Use"), (0.7f, "onAnimationEvent", "Use"), (1.1f, "onAnimationEvent", "Finish")) };
+        drink.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
         var sweep = new AnimatorStateData { name = "Sweep", speedParameter = "InteractionSpeed", clip = Clip("Sweep", 1f, (0.4f, "onAnimationEvent", "Use"), (0.9f, "onAnimationEvent", "Finish")) };
         sweep.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
         var unbox = new AnimatorStateData { name = "OpenBox", speedParameter = "InteractionSpeed", clip = Clip("OpenBox", 0.8f, (0.4f, "onAnimationEvent", "Use"), (0.7f, "onAnimationEvent", "Finish")) };
         unbox.behaviours.Add(ScriptableObject.CreateInstance<SoloUseStateBehaviour>());
+        var play = Combo("Guitar");
+        var squeeze = Combo("Squeeze");
         var phone = new AnimatorStateData { name = "Phone_Open", clip = Clip("Phone_Open", 0.5f, (0.1f, "ActivateSmartPhone", null), (0.3f, "ActivateSmartPhoneUI", null)) };
         var phoneLoop = new AnimatorStateData { name = "Phone_Loop", clip = Clip("Phone_Loop", 1f) };
         phoneLoop.clip.isLooping = true;
@@ -293,14 +406,22 @@ public sealed class FlatData
         idle.transitions.Add(On("Use", "trUse"));
         idle.transitions.Add(On("Throw", "trTrow"));
         idle.transitions.Add(On("Eat", "trEat"));
+        idle.transitions.Add(On("Drink", "trDrink"));
         idle.transitions.Add(On("Sweep", "trBroom"));
         idle.transitions.Add(On("OpenBox", "trBox"));
+        idle.transitions.Add(On("Guitar", "trGuitar"));
+        idle.transitions.Add(On("Squeeze", "trBSqush"));
+        play.transitions.Add(On("Guitar", "trGuitar"));
+        squeeze.transitions.Add(On("Squeeze", "trBSqush"));
+        play.transitions.Add(AtEnd("Armature|Idle"));
+        squeeze.transitions.Add(AtEnd("Armature|Idle"));
         idle.transitions.Add(When("Phone_Open", "blPhone", true));
         layer.anyState.Add(On("WakeUp", "trWakeup"));
         use.transitions.Add(AtEnd("Armature|Idle"));
         drop.transitions.Add(AtEnd("Armature|Idle"));
         eat.transitions.Add(AtEnd("Armature|Idle"));
         sweep.transitions.Add(AtEnd("Armature|Idle"));
+        drink.transitions.Add(AtEnd("Armature|Idle"));
         unbox.transitions.Add(AtEnd("Armature|Idle"));
         phone.transitions.Add(When("Armature|Idle", "blPhone", false));
         phone.transitions.Add(AtEnd("Phone_Loop"));
@@ -308,7 +429,7 @@ public sealed class FlatData
         phoneLoop.transitions.Add(When("Phone_Call_Loop", "blPhoneCall", true));
         call.transitions.Add(When("Phone_Loop", "blPhoneCall", false));
         wake.transitions.Add(AtEnd("Armature|Idle"));
-        layer.states.AddRange(new[] { idle, use, drop, eat, sweep, unbox, phone, phoneLoop, call, wake });
+        layer.states.AddRange(new[] { idle, use, drop, eat, drink, sweep, unbox, play, squeeze, phone, phoneLoop, call, wake });
         controller.layers.Add(layer);
         return controller;
     }

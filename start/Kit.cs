@@ -20,6 +20,14 @@ public static class Kit
         return go;
     }
 
+    /// <summary>A prefab placed in the scene, under its own name as the editor places it.</summary>
+    public static GameObject Instantiate(GameObject prefab, Vector3 position)
+    {
+        var go = Object.Instantiate(prefab, position, Quaternion.identity);
+        go.name = prefab.name;
+        return go;
+    }
+
     public static RectTransform Rect(string name, Transform parent)
     {
         var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();

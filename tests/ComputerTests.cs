@@ -13,14 +13,15 @@ public abstract class ComputerTest : PhoneTest
     /// <summary>Sideways in short steps to the desk's side of the table.</summary>
     protected static void ToDeskSide()
     {
-        for (int i = 0; i < 60 && Mathf.Abs(Player.position.x - 4.3f) > 0.3f; i++)
-            Host.Hold("Player/Move", new Vector2(Mathf.Sign(4.3f - Player.position.x), 0f), 0.1f);
+        for (int i = 0; i < 120 && Mathf.Abs(Player.position.x - 4.1f) > 0.15f; i++)
+            Host.Hold("Player/Move", new Vector2(Mathf.Sign(4.1f - Player.position.x), 0f), 0.05f);
     }
 
     /// <summary>Round the table to the desk's chair, and sit down.</summary>
     protected static void SitDown()
     {
         ToDeskSide();
+        Assert.True(Mathf.Abs(Player.position.x - 4.1f) < 0.2f, Player.position.ToString());
         WalkTo(new Vector2(0f, 1f), "PCChair");
         Host.Press("Player/Use");
         Host.Wait(1.5f);

@@ -23,7 +23,7 @@ public abstract class DayTest : GameTest
     protected static void LieDown()
     {
         var way = new Vector3(-3f, 0f, -2.2f) - Player.position;
-        if (way.magnitude > 0.5f) Host.Hold("Player/Move", new Vector2(way.x, way.z).normalized, way.magnitude / 2.2f);
+        if (way.magnitude > 0.5f && Interact.objToInteract?.interactableObj.name != "SleepPoint") Host.Hold("Player/Move", new Vector2(way.x, way.z).normalized, way.magnitude / 2.2f);
         Assert.Equal("SleepPoint", Interact.objToInteract.interactableObj.name);
         Host.Press("Player/Use");
         Host.Wait(1f);
@@ -81,6 +81,8 @@ public class SleepTests : DayTest
         Assert.Contains("Usual bedtime: 23:00", Texts());
         Assert.Contains(Texts(), t => t.StartsWith("Sleep chance: 1"));
         int before = Clock;
+        for (int i = 0; i < 9; i++) Host.Press("MiniGames/Use1");
+        Random.InitState(5);
         FillSleepMeter();
         Assert.Equal(before + 30, Clock);
         Assert.False(GameManager.Instance.IsDayTransitionActive);

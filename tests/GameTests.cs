@@ -154,7 +154,8 @@ public class InteractTests : GameTest
         WalkToTable();
         var focus = Interact.objToInteract;
         Assert.NotNull(focus);
-        Assert.Equal(2, Object.FindObjectsByType<InteractUI>().Length);
+        Assert.Equal(new[] { "Apple", "Sandwich" }, ((System.Collections.Generic.List<TrackedInteractable>)Serialized.Get(Interact, "nearby"))
+            .Select(n => n.interactableObj.name).Where(n => n == "Apple" || n == "Sandwich").OrderBy(n => n));
         Assert.True(focus.uiComp.IsFocused);
 
         // The sandwich needs two presses: half a fill, then it is in the hand.

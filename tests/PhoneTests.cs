@@ -32,6 +32,11 @@ public abstract class PhoneTest : DayTest
     protected static void OpenApp(string app)
     {
         OpenPhone();
+        if (PhoneCallManager.HasActivity)
+        {
+            Host.Press("SmartPhone/Exit");
+            Host.Wait(1f);
+        }
         for (int i = 0; i < 12 && Report.Selected(Phone, "appsList") != app; i++)
             Step(i % 4 == 3 ? 0f : 1f, i % 4 == 3 ? -1f : 0f);
         Use(1f);
@@ -319,7 +324,7 @@ public class CallTests : PhoneTest
         Host.Press("SmartPhone/Close");
         Host.Wait(2.5f);
 
-        NextDay();
+        SleepThroughTheNight();
         WaitForCall();
         Host.Wait(21f);
         Assert.DoesNotContain("Incoming call", Texts());

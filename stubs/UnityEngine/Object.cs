@@ -165,7 +165,8 @@ namespace UnityEngine
             transform.name = name;
             this.components.Add(transform);
             isAsset = World.buildingAsset;
-            sceneRef = World.activeScene;
+            // As in Unity, a prefab asset belongs to no scene.
+            sceneRef = isAsset ? default : World.activeScene;
             if (!isAsset) World.objects.Add(this);
             if (components != null)
                 foreach (var t in components)

@@ -36,6 +36,10 @@ namespace UnityEngine
                 localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
             StandIn.World.HierarchyChanged(gameObject, wasActive);
+            // As in Unity, the moved object and everything under it hear that their parent changed.
+            if (!gameObject.isAsset)
+                foreach (var c in GetComponentsInChildren<Component>(true))
+                    if (c is Behaviour b && b.isActiveAndEnabled) StandIn.World.SendMessage(b, "OnTransformParentChanged");
         }
         private static float Div(float a, float b) => b == 0 ? a : a / b;
 
