@@ -15,7 +15,7 @@ public static partial class Scenes
         var module = Kit.EventSystem();
         var hud = Kit.Canvas("HUD");
         var game = Kit.Go("Game");
-        var sceneVariables = game.AddComponent<SceneVariables>();
+        var sceneVariables = game.AddComponent<SceneVariables>().Set("moneyDecay", 300f);
         var time = game.AddComponent<TimeManager>();
         var manager = game.AddComponent<GameManager>();
         var ui = game.AddComponent<UIManager>();
@@ -90,6 +90,9 @@ public static partial class Scenes
 
         // ---- the household ----
         BuildHousehold(data, game, hud.transform, player);
+
+        // ---- the endings ----
+        BuildEndings(data, game, hud.transform, player, module);
 
         // ---- developer tools: the debug keys (on the game object) and the font preview ----
         BuildFontPreview(hud.transform);

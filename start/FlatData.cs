@@ -25,6 +25,7 @@ public sealed class FlatData
     public GameObject DeliveryBox;
     public SkillDatabase Skills;
     public CookingDatabase Cooking;
+    public EndingsDefinition Endings;
     public StatusEffectDefinition Drunk, High, Comedown, Tired, Fresh, Hungry, Caffeine, Withdrawal;
     public GameObject[] Mugs;
     public (string id, FurnitureBox box)[] Chairs, MugBoxes;
@@ -87,6 +88,7 @@ public sealed class FlatData
         data.DeliveryBox = data.Saved("DeliveryBox", Scenes.DeliveryBoxPrefab(data.Cardboard));
         data.ReadJobs();
         data.ReadHousehold();
+        data.ReadEndings();
         Resources.Register("SaveAssetCatalog", () => data._catalog);
         return data;
     }
@@ -179,6 +181,34 @@ public sealed class FlatData
         var paper = Saved("Paper", Trash("Paper", 0.2f, true));
         var seeds = Prefab("Seed pack", new Vector3(0.1f, 0.05f, 0.15f), go => Scenes.Item(go.AddComponent<SeedPack>()));
         Prefab("Work box", new Vector3(0.5f, 0.4f, 0.4f), go => go.AddComponent<WorkBox>().Set("paperTrashPrefab", paper).Set("seedPackPrefab", seeds).gameObject.tag = "Interactable");
+    }
+
+    /// <summary>endings.tsv: the routes, the work route and the settings of the endings.</summary>
+    private void ReadEndings()
+    {
+        Endings = ScriptableObject.CreateInstance<EndingsDefinition>();
+        Endings.enableDebtorEnding = true;
+        foreach (var f in Rows("endings.tsv"))
+        {
+            if (f[0] == "setting")
+            {
+                typeof(EndingsDefinition).GetField(f[1]).SetValue(Endings, f[1] == "debtorBalanceThreshold" ? (object)Number(f[2]) : int.Parse(f[2], CultureInfo.InvariantCulture));
+                continue;
+            }
+            var rule = new EndingRule
+            {
+                id = f[1], title = f[2], minimumScore = int.Parse(f[3], CultureInfo.InvariantCulture), earlyScore = int.Parse(f[4], CultureInfo.InvariantCulture),
+                actions = f[5].Split(',').Select(a => new EndingActionWeight { actionId = a.Split(':')[0], weight = Number(a.Split(':')[1]) }).ToList()
+            };
+            if (f[0] == "work") Endings.work = rule; else Endings.habits.Add(rule);
+        }
+        foreach (var id in new[] { "depression", "debt", "medication", "work", "work_medium", "work_good", "cathub", "overeating", "drugs", "alcohol", "gambling", "fallback" })
+        {
+            var trophy = new Sprite { name = id };
+            Resources.Register("EndingTrophies/" + id, () => trophy);
+            if (EndingAchievementCatalog.ApiName(id) is string api && !Steamworks.SteamUserStats.Known.Contains(api))
+                Steamworks.SteamUserStats.Known.Add(api);
+        }
     }
 
     /// <summary>jobs.tsv: the job listings, and the skill database of every skill (its icon named
