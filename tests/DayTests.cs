@@ -217,7 +217,7 @@ public class MorningSaveTests : GameTest
         Assert.False(MorningSave.UnlockEnding(null));
         MorningSave.Reload();
         Assert.Equal(new[] { "casino" }, MorningSave.UnlockedEndings);
-        Assert.True(MorningSave.CanSyncSteamAchievements(7));
+        Assert.True(MorningSave.CanSyncSteamAchievements(Steamworks.SteamUser.LocalUserId));
         Assert.False(MorningSave.CanSyncSteamAchievements(8));
     }
 }
