@@ -91,8 +91,9 @@ public static partial class Scenes
         // ---- the household ----
         BuildHousehold(data, game, hud.transform, player);
 
-        // ---- the endings ----
+        // ---- the endings and the world outside ----
         BuildEndings(data, game, hud.transform, player, module);
+        BuildWorld(data, game, hud.transform);
 
         // ---- developer tools: the debug keys (on the game object) and the font preview ----
         BuildFontPreview(hud.transform);

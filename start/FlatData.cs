@@ -26,6 +26,7 @@ public sealed class FlatData
     public SkillDatabase Skills;
     public CookingDatabase Cooking;
     public EndingsDefinition Endings;
+    public EnvironmentEventsDefinition Events;
     public StatusEffectDefinition Drunk, High, Comedown, Tired, Fresh, Hungry, Caffeine, Withdrawal;
     public GameObject[] Mugs;
     public (string id, FurnitureBox box)[] Chairs, MugBoxes;
@@ -89,6 +90,7 @@ public sealed class FlatData
         data.ReadJobs();
         data.ReadHousehold();
         data.ReadEndings();
+        data.ReadEvents();
         Resources.Register("SaveAssetCatalog", () => data._catalog);
         return data;
     }
@@ -181,6 +183,41 @@ public sealed class FlatData
         var paper = Saved("Paper", Trash("Paper", 0.2f, true));
         var seeds = Prefab("Seed pack", new Vector3(0.1f, 0.05f, 0.15f), go => Scenes.Item(go.AddComponent<SeedPack>()));
         Prefab("Work box", new Vector3(0.5f, 0.4f, 0.4f), go => go.AddComponent<WorkBox>().Set("paperTrashPrefab", paper).Set("seedPackPrefab", seeds).gameObject.tag = "Interactable");
+    }
+
+    /// <summary>events.tsv: the events of the world, their prefabs and their times.</summary>
+    private void ReadEvents()
+    {
+        var paws = Saved("PawMarks", World.Asset("PawMarks", go => Kit.Text(Kit.Rect("Marks", go.transform), "PawMarks", text: "Paw marks on the doormat")));
+        var prefabs = new Dictionary<string, GameObject>
+        {
+            ["Talking"] = Scenes.NeighboursPrefab<TalkingNeighborsEvent>("TalkingNeighbours", 2, "Voices behind the door"),
+            ["Knocking"] = Scenes.NeighboursPrefab<KnockingNeighborEvent>("KnockingNeighbour", 1, "Someone knocks on the door"),
+            ["Party"] = Scenes.NeighboursPrefab<NeighborPartyEvent>("NeighbourParty", 2, "Music and voices next door"),
+            ["Visitor"] = Scenes.VisitorPrefab(paws),
+            ["Radio"] = Scenes.RadioPrefab()
+        };
+        EnvironmentEventTime Time(string text) => new EnvironmentEventTime(int.Parse(text.Split(':')[0], CultureInfo.InvariantCulture), int.Parse(text.Split(':')[1], CultureInfo.InvariantCulture));
+        Events = ScriptableObject.CreateInstance<EnvironmentEventsDefinition>();
+        Events.events = Rows("events.tsv").Select(f => new EnvironmentEventSettings
+        {
+            title = f[0], prefab = Saved("Event." + f[1], prefabs[f[1]].GetComponent<EnvironmentEvent>()), socketType = System.Enum.Parse<EnvironmentSocketType>(f[2]),
+            chance = Number(f[3]), earliestStart = Time(f[4]), latestStart = Time(f[5]),
+            durationMinutes = new Vector2Int(int.Parse(f[6].Split('-')[0], CultureInfo.InvariantCulture), int.Parse(f[6].Split('-')[1], CultureInfo.InvariantCulture)),
+            reactiveOnly = f[7] == "yes", canWakeSleepingPlayer = f[8] == "yes"
+        }).ToArray();
+    }
+
+    /// <summary>A neighbour's rig: talking (and the visitor's knock and stare) as bools.</summary>
+    public static RuntimeAnimatorController NeighbourController()
+    {
+        var controller = new RuntimeAnimatorController { name = "Neighbour" };
+        foreach (var flag in new[] { "blTalk_1", "blTalk_2" })
+            controller.parameters.Add(new AnimatorControllerParameter { name = flag, type = AnimatorControllerParameterType.Bool });
+        var layer = new AnimatorLayerData { name = "Base Layer" };
+        layer.states.Add(new AnimatorStateData { name = "Idle", clip = Clip("Idle", 1f) });
+        controller.layers.Add(layer);
+        return controller;
     }
 
     /// <summary>endings.tsv: the routes, the work route and the settings of the endings.</summary>

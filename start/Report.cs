@@ -78,6 +78,8 @@ public static class Report
         Pictures(output, "SkillGroup", "job needs");
         Pictures(output, "Arrows", "arrows");
         Pictures(output, "Slots", "typed");
+        var peephole = Object.FindAnyObjectByType<Peephole>();
+        if (peephole != null && peephole.IsViewing) output.WriteLine("  looking through the peephole");
         if (PauseController.Instance != null && PauseController.Instance.IsPaused) output.WriteLine("  paused");
     }
 }

@@ -17,7 +17,7 @@ public abstract class HouseholdTest : PhoneTest
             Host.Hold("Player/Move", new Vector2(Mathf.Sign(target.position.x - Player.position.x), 0f), 0.05f);
         for (int i = 0; i < 80 && Interact.objToInteract?.interactableObj.name != name; i++)
             Host.Hold("Player/Move", new Vector2(0f, Mathf.Sign(target.position.z - Player.position.z)), 0.05f);
-        Assert.Equal(name, Interact.objToInteract?.interactableObj.name);
+        Assert.True(Interact.objToInteract?.interactableObj.name == name, name + " not in focus at " + Player.position + ": " + Interact.objToInteract?.interactableObj.name);
     }
 
     /// <summary>Presses Use at the focused interactable until it is done (or the hand holds something new).</summary>
