@@ -208,14 +208,20 @@ public sealed class FlatData
         }).ToArray();
     }
 
-    /// <summary>A neighbour's rig: talking (and the visitor's knock and stare) as bools.</summary>
+    /// <summary>A neighbour's rig: talking (a knock at 0.3 s of each loop, which a knocking neighbour
+    /// and the visitor hear) and the visitor's stare, as bools.</summary>
     public static RuntimeAnimatorController NeighbourController()
     {
         var controller = new RuntimeAnimatorController { name = "Neighbour" };
         foreach (var flag in new[] { "blTalk_1", "blTalk_2" })
             controller.parameters.Add(new AnimatorControllerParameter { name = flag, type = AnimatorControllerParameterType.Bool });
         var layer = new AnimatorLayerData { name = "Base Layer" };
-        layer.states.Add(new AnimatorStateData { name = "Idle", clip = Clip("Idle", 1f) });
+        var idle = new AnimatorStateData { name = "Idle", clip = Clip("Idle", 1f) };
+        var talk = new AnimatorStateData { name = "Talk_Knock", clip = Clip("Talk_Knock", 1.2f, (0.3f, "Knock", null)) };
+        talk.clip.isLooping = true;
+        idle.transitions.Add(When("Talk_Knock", "blTalk_1", true));
+        talk.transitions.Add(When("Idle", "blTalk_1", false));
+        layer.states.AddRange(new[] { idle, talk });
         controller.layers.Add(layer);
         return controller;
     }

@@ -74,6 +74,8 @@ public static partial class Scenes
             neighbours.SetValue(neighbour, i);
         }
         go.AddComponent<T>().Set("neighbors", neighbours).Set("conversationSource", null).Set("doorNoiseOnStart", true);
+        if (typeof(T) == typeof(KnockingNeighborEvent))
+            go.GetComponentInChildren<Animator>().gameObject.AddComponent<KnockingNeighborAnimationEvents>();
     });
 
     internal static GameObject VisitorPrefab(GameObject pawMarks) => World.Asset("StrangeVisitor", go =>
@@ -83,6 +85,7 @@ public static partial class Scenes
             .Set("face", visitor.GetComponentInChildren<SideCharacterFaceController>()).Set("arrivalPoint", Kit.Go("Arrive", go.transform, new Vector3(3, 0, 1)).transform)
             .Set("doorPoint", Kit.Go("Door", go.transform, new Vector3(0.4f, 0, 0)).transform).Set("exitPoint", Kit.Go("Leave", go.transform, new Vector3(3, 0, -1)).transform)
             .Set("pawMarksPrefab", pawMarks).Set("knockGap", 1f).Set("waitForPlayer", 60f).Set("singleKnock", null);
+        visitor.GetComponentInChildren<Animator>().gameObject.AddComponent<SullivanAnimationEvents>().Set("encounter", go.GetComponent<SullivanNeighborEvent>());
     });
 
     internal static GameObject RadioPrefab() => World.Asset("RadioPlaying", go =>
