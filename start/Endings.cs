@@ -43,6 +43,11 @@ public static partial class Scenes
             if (EndingIds[i] == "drugs") signals.Add((0.3, "Twitch", stage.AddComponent<DrugEndingAudio>(), "PlayTwitchSound"));
             if (EndingIds[i] == "cathub") signals.Add((0.3, "Keyboard", stage.AddComponent<ShutInEndingAudio>(), "PlayKeyboardSound"));
             if (EndingIds[i] == "medication") signals.Add((0.3, "Breath", stage.AddComponent<CutsceneBreathingTremor>(), "PlayBreathTremor"));
+            if (EndingIds[i] == "alcohol" && Object.FindAnyObjectByType<BathWaterFeedback>() is BathWaterFeedback water)
+            {
+                signals.Add((0.8, "Splash", water, "PlaySplash"));
+                water.Set("director", director);
+            }
             director.playableAsset = Timeline(director, 4.0, signals);
             var scene = System.Activator.CreateInstance(sceneType);
             sceneType.GetField("endingId").SetValue(scene, EndingIds[i]);

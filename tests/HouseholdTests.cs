@@ -347,3 +347,27 @@ public class HouseholdRulesTests : HouseholdTest
         Assert.NotNull(GameObject.Find("Office chair box(Clone)"));
     }
 }
+
+public class MealAndDrinkRulesTests : HouseholdTest
+{
+    [Fact]
+    public void AFoodEatenOnFourDaysIsRepeatedAndDrinkingShortensTheDrunkenness()
+    {
+        StartNewGame();
+        var meals = Object.FindAnyObjectByType<MealManager>();
+        for (int day = 0; day < 3; day++)
+        {
+            meals.RecordFood("EatPizza");
+            Assert.False(SceneVariables.Instance.DidTodayAction("idRepeatFood"));
+            NextDay();
+        }
+        meals.RecordFood("EatPizza");
+        Assert.True(SceneVariables.Instance.DidTodayAction("idRepeatFood"));
+
+        var endings = Object.FindAnyObjectByType<EndingsManager>();
+        Assert.Equal(60, endings.GetAlcoholDuration("DrinkBeer", 60));
+        for (int i = 0; i < 18; i++) endings.RecordAction("DrinkBeer", 1f);
+        Assert.Equal(45, endings.GetAlcoholDuration("DrinkWine", 60));
+        Assert.Equal(90, endings.GetAlcoholDuration("DrinkVodka", 90));
+    }
+}
