@@ -112,7 +112,7 @@ public static partial class Scenes
         foreach (var name in new[] { "Hoodie", "Pyjamas", "Suit" })
             outfits.Add(new Outfit { outfitName = name, bodyObj = Kit.Go(name + "Body", player), headObj = Kit.Go(name + "Head", player) });
         wardrobe.AddComponent<Kamod>().Set("_getInteract", Point("WardrobeDoor", wardrobe.transform, new Vector3(0, -0.5f, 0.5f), InteractionType.Default)).outfitList = outfits;
-        player.gameObject.AddComponent<CharacterOutfit>();
+        player.gameObject.AddComponent<CharacterOutfit>().Set("outfits", outfits);
 
         Kit.Instantiate(data.Items["Paint can"], new Vector3(2.5f, 0.2f, -4.5f));
         var wall = Kit.Go("Wall", null, new Vector3(5.9f, 1f, -1f));
