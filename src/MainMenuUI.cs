@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
@@ -27,16 +26,14 @@ public sealed class MainMenuUI : MonoBehaviour
     private InputAction _cancel;
     private bool _leaving;
 
-    private static string VolumeKey => SteamReviewMode.VolumeKey;
-
     private void Awake()
     {
-        float volume = Mathf.Clamp01(PlayerPrefs.GetFloat(VolumeKey, 1f));
+        float volume = Mathf.Clamp01(PlayerPrefs.GetFloat(SteamReviewMode.VolumeKey, 1f));
         masterVolume.minValue = 0f;
         masterVolume.maxValue = 1f;
         masterVolume.SetValueWithoutNotify(volume);
         AudioListener.volume = volume;
-        masterVolume.onValueChanged.AddListener(SetMasterVolume);
+        masterVolume.onValueChanged.AddListener(PauseMenuUI.SetMasterVolume);
 
         _controls = ControlsSettingsUI.Attach(settingsPage, uiInputModule);
         MenuSettingsLayout.Attach(mainPage, settingsPage, masterVolume);
@@ -47,13 +44,13 @@ public sealed class MainMenuUI : MonoBehaviour
         if (_cancel != null) _cancel.performed += OnCancel;
         settingsPage.SetActive(false);
         RefreshSaveButtons();
-        Select(newGameButton.gameObject);
+        PauseMenuUI.Select(newGameButton.gameObject);
     }
 
     private void OnDestroy()
     {
         if (_cancel != null) _cancel.performed -= OnCancel;
-        masterVolume.onValueChanged.RemoveListener(SetMasterVolume);
+        masterVolume.onValueChanged.RemoveListener(PauseMenuUI.SetMasterVolume);
     }
 
     private void RefreshSaveButtons()
@@ -65,7 +62,7 @@ public sealed class MainMenuUI : MonoBehaviour
     public void NewGame()
     {
         if (_leaving || _difficulty.IsOpen) return;
-        _difficulty.Show(() => Play(null), () => Select(newGameButton.gameObject));
+        _difficulty.Show(() => Play(null), () => PauseMenuUI.Select(newGameButton.gameObject));
     }
 
     public void Continue() => Play(MorningSave.PrepareRestart);
@@ -91,7 +88,7 @@ public sealed class MainMenuUI : MonoBehaviour
         if (_leaving) return;
         mainPage.SetActive(false);
         settingsPage.SetActive(true);
-        Select(masterVolume.gameObject);
+        PauseMenuUI.Select(masterVolume.gameObject);
     }
 
     public void Back()
@@ -103,7 +100,7 @@ public sealed class MainMenuUI : MonoBehaviour
         mainPage.SetActive(true);
         PlayerPrefs.Save();
         MorningSave.SaveProfile();
-        Select(settingsButton.gameObject);
+        PauseMenuUI.Select(settingsButton.gameObject);
     }
 
     public void Quit()
@@ -115,16 +112,4 @@ public sealed class MainMenuUI : MonoBehaviour
     }
 
     private void OnCancel(InputAction.CallbackContext context) => Back();
-
-    private void SetMasterVolume(float value)
-    {
-        value = Mathf.Clamp01(value);
-        AudioListener.volume = value;
-        PlayerPrefs.SetFloat(VolumeKey, value);
-    }
-
-    private static void Select(GameObject target)
-    {
-        if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(target);
-    }
 }

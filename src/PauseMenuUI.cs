@@ -305,14 +305,14 @@ public class PauseMenuUI : MonoBehaviour
         _pressEventSystem = null;
     }
 
-    private void SetMasterVolume(float value)
+    internal static void SetMasterVolume(float value)
     {
         value = Mathf.Clamp01(value);
         AudioListener.volume = value;
         PlayerPrefs.SetFloat(VolumeKey, value);
     }
 
-    private static void Select(GameObject target)
+    internal static void Select(GameObject target)
     {
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(target);
     }
