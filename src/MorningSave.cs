@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,8 +9,8 @@ using UnityEngine.SceneManagement;
 /// <summary>
 /// Every morning of a run is saved: each IMorningSaveParticipant of the scene writes its JSON,
 /// in SaveOrder. A restart loads the latest morning, a rewind the earliest (and drops the later
-/// ones). After the scene loads the participants are restored in SaveOrder and the game manager
-/// completes the restore. The profile keeps the unlocked endings across runs.
+/// ones). Once the loaded scene's objects have started, the participants are restored in
+/// SaveOrder, gameplay input is turned back on and the game manager completes the restore. The profile keeps the unlocked endings across runs.
 /// </summary>
 public static class MorningSave
 {
@@ -216,6 +217,22 @@ public static class MorningSave
         foreach (var world in UnityEngine.Object.FindObjectsByType<WorldSaveState>(FindObjectsInactive.Include))
             if (world.gameObject.scene == scene) world.InitializeScene(scene);
         if (_pending == null || _pending.scene != scene.name) return;
+        // The scene's Start methods still see the load in progress; the restore runs after them.
+        new GameObject(nameof(MorningSave)).AddComponent<Restorer>();
+    }
+
+    private sealed class Restorer : MonoBehaviour
+    {
+        private IEnumerator Start()
+        {
+            yield return null;
+            Restore(gameObject.scene);
+            Destroy(gameObject);
+        }
+    }
+
+    private static void Restore(Scene scene)
+    {
         Morning morning = _pending;
         try
         {
@@ -233,6 +250,7 @@ public static class MorningSave
         }
         _pending = null;
         _consumed.Clear();
+        InputManager.ResetGameplay(true);
         if (GameManager.Instance != null) GameManager.Instance.CompleteMorningRestore();
         Changed?.Invoke();
     }

@@ -149,10 +149,14 @@ public class PauseTests : GameTest
         Host.Wait(0.5f);
         Assert.Contains("Restart the day?", Texts());
         Host.Click("Confirm");
-        Host.Wait(1f);
+        Host.Wait(3f);
         Assert.Equal(morning, TimeManager.Instance.currentHour * 60 + TimeManager.Instance.currentMinute);
         Assert.False(MorningSave.IsLoading);
-        Assert.True(Player.GetComponent<PlayerController>().enabled);
+        Assert.Contains("Eat something", Texts());
+        Assert.Contains("Sweep the floor", Texts());
+        Vector3 at = Player.transform.position;
+        Host.Hold("Player/Move", new Vector2(0f, 1f), 1f);
+        Assert.NotEqual(at, Player.transform.position);
     }
 }
 
