@@ -54,6 +54,7 @@ public static partial class Scenes
             .Set("appIcon", work.GetComponent<Image>());
         BuildWiki(wiki, screen.transform, hud, pc);
         BuildLeafGame(leaf, screen.transform, pc);
+        game.GetComponent<FatigueManager>().Set("leafGame", leaf);
         var catWindow = Kit.Rect("CatHubWindow", screen.transform);
         Kit.Text(catWindow, "Title", text: "CatHub: cat videos");
         catWindow.gameObject.SetActive(false);

@@ -96,7 +96,7 @@ public static partial class Scenes
             .Set("tapGroup", tap).Set("tapText", Kit.Text(tap.transform, "Tap"));
         var fatigue = game.AddComponent<FatigueManager>().Set("playerData", player.GetComponent<PlayerData>())
             .Set("playerController", player.GetComponent<PlayerController>()).Set("playerInteraction", player.GetComponent<PlayerInteractActive>())
-            .Set("miniGame", stayAwake).Set("casino", null).Set("leafGame", null);
+            .Set("miniGame", stayAwake);
         var energy = Kit.Group("EnergyBar", hud);
         Image Fill(string name) => Kit.Rect(name, energy.transform).gameObject.AddComponent<Image>();
         energy.gameObject.AddComponent<EnergyBarUI>().Set("manager", fatigue).Set("canvasGroup", energy)

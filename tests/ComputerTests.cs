@@ -177,6 +177,17 @@ public class LeafGameJobTests : ComputerTest
         Assert.Contains("Leaves left: 12", Texts());
         Assert.True(vars.DidTodayAction("PC_Game"));
     }
+
+    [Fact]
+    public void OvertiredTheStayAwakeGameInterruptsTheLeafGame()
+    {
+        StartNewGame();
+        PassHours(18);
+        SitDown();
+        OpenPcApp("LeafGameApp");
+        StayUpUntilTheEyesClose();
+        Assert.False(InputManager.Controls.SmartPhone.enabled);
+    }
 }
 
 public class CatHubTests : ComputerTest

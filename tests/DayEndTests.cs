@@ -19,6 +19,18 @@ public abstract class DayTest : GameTest
         Host.Wait(7f);
     }
 
+    /// <summary>Hours pass until the stay-awake game asks for taps.</summary>
+    protected static void StayUpUntilTheEyesClose()
+    {
+        bool Tapping() => Texts().Any(t => t.StartsWith("Tap "));
+        for (int i = 0; i < 40 && !Tapping(); i++)
+        {
+            Host.Key("space");
+            for (int step = 0; step < 32 && !Tapping(); step++) Host.Wait(0.25f);
+        }
+        Assert.True(Tapping());
+    }
+
     /// <summary>From where the player stands to the bed, and into it.</summary>
     protected static void LieDown()
     {
@@ -180,18 +192,6 @@ public class DailyPlansJobTests : DayTest
 
 public class FatigueTests : DayTest
 {
-    /// <summary>Hours pass until the stay-awake game asks for taps.</summary>
-    private static void StayUpUntilTheEyesClose()
-    {
-        bool Tapping() => Texts().Any(t => t.StartsWith("Tap "));
-        for (int i = 0; i < 40 && !Tapping(); i++)
-        {
-            Host.Key("space");
-            for (int step = 0; step < 32 && !Tapping(); step++) Host.Wait(0.25f);
-        }
-        Assert.True(Tapping());
-    }
-
     [Fact]
     public void PastEighteenHoursEnergyDrainsTappingWinsEnergyAndGivingUpEndsTheDay()
     {
