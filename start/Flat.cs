@@ -158,7 +158,7 @@ public static partial class Scenes
         food.AddComponent<SimpleFood>().Set("reqInteractType", InteractionType.Default).Set("mainObject", food)
             .Set("needInteractPoints", points).Set("baseScore", 5f).Set("HasSoloUse", true).Set("AnimationTrigger", "trEat")
             .Set("HoldType", HoldType.Small).Set("HoldSoc", HoldSocket.Small).Set("usingInteractType", InteractionType.Eatable)
-            .Set("foodActionId", actionId).Set("foodVarietyId", food.name).Set("countsAsMeal", meal).Set("trashPrefab", trash)
+            .Set("foodActionId", actionId).Set("countsAsMeal", meal).Set("trashPrefab", trash)
             .Set("consumptionEffect", effect).Set("effectDurationMinutes", effect != null ? effect.durationMinutes : 0);
     }
 

@@ -126,7 +126,7 @@ public sealed class FlatData
         });
         GameObject Dish(string name, string action) => Prefab(name, new Vector3(0.3f, 0.1f, 0.3f), go =>
         {
-            Scenes.Item(go.AddComponent<PlateFood>(), solo: true, trigger: "trEat", use: InteractionType.Eatable).Set("foodActionId", action).Set("foodVarietyId", name);
+            Scenes.Item(go.AddComponent<PlateFood>(), solo: true, trigger: "trEat", use: InteractionType.Eatable).Set("foodActionId", action);
             go.AddComponent<FoodItem>().ingredient = IngredientType.HomemadeFood;
         });
         Ingredient("Vegetables", IngredientType.Products, "EatSalad");

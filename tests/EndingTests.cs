@@ -5,15 +5,19 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>The endings: chosen from the run, played, shown with their results, unlocked and synced.</summary>
-public class EndingTests : PhoneTest
+public class EndingTests : HouseholdTest
 {
     [Fact]
     public void DebtEndsTheRunWithItsCutsceneResultsTrophyCreditsAndTheMainMenu()
     {
         StartNewGame();
+        PickUp("Sandwich", 2);
+        UseHeld(8f);
         SceneVariables.Instance.currentMoney = 200f;
         NextDay();
         Assert.Contains("In Debt", Texts());
+        Assert.Contains("Favourite food", Texts());
+        Assert.Contains("Sandwich", Texts());
         Assert.Contains("New trophy!", Texts());
         Assert.Contains("Trophies: 1 of 12", Texts());
         Assert.Equal(new[] { "debt" }, MorningSave.UnlockedEndings);
