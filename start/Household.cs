@@ -194,7 +194,9 @@ public static partial class Scenes
         var stars = new RectTransform[3];
         for (int i = 0; i < 3; i++) stars[i] = Kit.Text(win, "Star" + i, text: "*").rectTransform;
         var record = Kit.Text(win, "Record", text: "New record!").gameObject;
-        go.AddComponent<WorkoutMiniGameUI>().Set("fill", Picture("Fill", paper)).Set("zone", Picture("Zone", paper)).Set("pointer", Kit.Rect("Pointer", paper))
+        var zone = Picture("Zone", paper);
+        zone.rectTransform.sizeDelta = new Vector2(100, 30);
+        go.AddComponent<WorkoutMiniGameUI>().Set("fill", Picture("Fill", paper)).Set("zone", zone).Set("pointer", Kit.Rect("Pointer", paper))
             .Set("roundMarks", marks).Set("phaseLabel", Kit.Text(paper, "Phase")).Set("timerLabel", Kit.Text(paper, "Timer"))
             .Set("countdownImage", Picture("Countdown", go.transform)).Set("countdownSprites", new[] { new Sprite { name = "3" }, new Sprite { name = "2" }, new Sprite { name = "1" } })
             .Set("winScreen", win).Set("resultTimer", Kit.Text(win, "Time")).Set("resultStars", stars).Set("recordMark", record)

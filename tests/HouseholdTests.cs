@@ -250,11 +250,15 @@ public class HobbyTests : HouseholdTest
         PickUp("Dumbbells");
         UseHeld(1f);
         Assert.True(Object.FindAnyObjectByType<MiniGameManager>().IsPlaying);
+        bool penalty = false;
         for (int i = 0; i < 400 && Object.FindAnyObjectByType<MiniGameManager>().IsPlaying && !Texts().Contains("Workout done!"); i++)
         {
             Host.Press("MiniGames/Use1");
             Host.Wait(0.1f);
+            penalty |= Texts().Contains("+5 s");
         }
+        // Taps that drive the lowering pointer above the zone fail the round with the penalty.
+        Assert.True(penalty);
         Assert.Contains("Workout done!", Texts());
         Host.Wait(2f);
         Host.Press("MiniGames/Use1");
