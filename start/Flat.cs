@@ -39,7 +39,7 @@ public static partial class Scenes
         var table = Kit.Go("Table", null, new Vector3(2.5f, 0.4f, 1.5f));
         table.AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.8f, 0.8f);
         var data = FlatData.Load();
-        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, data.Full, null, true);
+        Food("Sandwich", new Vector3(2.3f, 0.9f, 1.5f), "EatSandwich", 2f, null, null, true);
         Food("Apple", new Vector3(2.8f, 0.9f, 1.5f), "EatSimpleFood", 1f, data.SugarRush, data.AppleCore, false);
         BuildBed(new Vector3(-4f, 0.3f, -3f), hud.transform, player);
 

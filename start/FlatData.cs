@@ -13,7 +13,7 @@ using UnityEngine;
 public sealed class FlatData
 {
     public ActionTimeDatabase Actions;
-    public StatusEffectDefinition SugarRush, SugarCrash, Full, AntiDepressant, SleepDeprivation, Dirty;
+    public StatusEffectDefinition SugarRush, SugarCrash, AntiDepressant, SleepDeprivation, Dirty;
     public List<DailyReportCategoryDatabase> Categories = new List<DailyReportCategoryDatabase>();
     public VacationPlans Vacation;
     public List<(string id, string title, List<string> actions)> Habits = new List<(string, string, List<string>)>();
@@ -70,11 +70,10 @@ public sealed class FlatData
         data.SugarCrash = Effect("Sugar crash", StatusEffectLifetime.GameMinutes, 60, new StatusModifier(StatusParameter.MovementSpeed, 0.5f));
         data.SugarRush = Effect("Sugar rush", StatusEffectLifetime.GameMinutes, 30, new StatusModifier(StatusParameter.MovementSpeed, 1.5f));
         data.SugarRush.afterExpiryEffect = data.SugarCrash;
-        data.Full = Effect("Full", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.InteractionPower, 2f));
         data.AntiDepressant = Effect("Antidepressant", StatusEffectLifetime.GameMinutes, 720, new StatusModifier(StatusParameter.MaxHappyPoints, 2f));
         data.SleepDeprivation = Effect("Sleep deprived", StatusEffectLifetime.GameMinutes, 240, new StatusModifier(StatusParameter.SleepChanceMultiplier, 1.5f), new StatusModifier(StatusParameter.MovementSpeed, 0.8f));
         data.Dirty = Effect("Dirty room", StatusEffectLifetime.UntilEndOfDay, 0, new StatusModifier(StatusParameter.HappinessSuccessChance, 0.8f));
-        foreach (var effect in new[] { data.SugarRush, data.SugarCrash, data.Full, data.AntiDepressant, data.SleepDeprivation, data.Dirty })
+        foreach (var effect in new[] { data.SugarRush, data.SugarCrash, data.AntiDepressant, data.SleepDeprivation, data.Dirty })
             data.Saved(effect.name, effect);
 
         data.AppleCore = data.Saved("AppleCore", Trash("AppleCore", 0.08f, true));
