@@ -84,10 +84,10 @@ public sealed class FlatData
         data.ReadContacts();
         data.Cardboard = data.Saved("Cardboard", Trash("Cardboard", 0.3f, false));
         data.Wrapper = data.Saved("SnackWrapper", Trash("SnackWrapper", 0.1f, false));
+        data.ReadHousehold();
         data.ReadShops();
         data.DeliveryBox = data.Saved("DeliveryBox", Scenes.DeliveryBoxPrefab(data.Cardboard));
         data.ReadJobs();
-        data.ReadHousehold();
         data.ReadEndings();
         data.ReadEvents();
         Resources.Register("SaveAssetCatalog", () => data._catalog);
@@ -155,9 +155,11 @@ public sealed class FlatData
         Prefab("Coffee pack", new Vector3(0.2f, 0.2f, 0.2f), go => Scenes.Item(go.AddComponent<CoffeePack>()));
 
         var bottle = Saved("EmptyBottle", Trash("EmptyBottle", 0.1f, true));
-        foreach (var (name, action, minutes) in new[] { ("Beer", "DrinkBeer", 60), ("Wine", "DrinkWine", 90), ("Vodka", "DrinkVodka", 120) })
+        AntiDepressant.afterExpiryEffect = Comedown;
+        foreach (var (name, action, minutes, effect) in new[] { ("Beer", "DrinkBeer", 60, Drunk), ("Wine", "DrinkWine", 90, Drunk), ("Vodka", "DrinkVodka", 120, Drunk),
+                     ("Antidepressants", "EatAntidepressants", 720, AntiDepressant) })
             Prefab(name, new Vector3(0.1f, 0.3f, 0.1f), go => Scenes.Item(go.AddComponent<Alcohol>(), solo: true, trigger: "trDrink", use: InteractionType.AlcoholDrink)
-                .Set("alcoholEffect", Drunk).Set("durationMinutes", minutes).Set("actionId", action).Set("trashPrefab", bottle));
+                .Set("alcoholEffect", effect).Set("durationMinutes", minutes).Set("actionId", action).Set("trashPrefab", bottle));
         Prefab("Pills", new Vector3(0.1f, 0.1f, 0.1f), go => Scenes.Item(go.AddComponent<Drug>(), solo: true, trigger: "trEat", use: InteractionType.Eatable)
             .Set("statusEffect", High));
         Prefab("Dust", new Vector3(0.1f, 0.1f, 0.1f), go => Scenes.Item(go.AddComponent<Dust>(), solo: true, trigger: "trEat", use: InteractionType.Eatable)
@@ -322,11 +324,11 @@ public sealed class FlatData
             product.isFastFood = f[5] == "yes";
             product.canBeDiscounted = f[6] == "yes";
             product.replacementFor = System.Enum.Parse<ReplacementItemKind>(f[8]);
-            product.itemPrefab = Items[f[2]] = Saved("Item." + f[2], World.Asset(f[2], go =>
+            product.itemPrefab = f[7] == "Item" ? Items[f[2]] : (Items[f[2]] = Saved("Item." + f[2], World.Asset(f[2], go =>
             {
                 if (f[7] == "Broom") Scenes.MakeBroom(go);
                 else Scenes.MakeFood(go, f[7].Substring(5), 1f, null, null, f[7].StartsWith("Food:Eat"));
-            }));
+            })));
             entry.products.Add(product);
         }
         foreach (var (category, products) in categories.Values) category.products = products.ToArray();

@@ -31,6 +31,58 @@ public class EndingTests : HouseholdTest
         Host.Wait(2f);
         Assert.Equal(Scenes.MainMenu, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
     }
+
+    [Fact]
+    public void DrinksBoughtInTheShopBuildToleranceAndTheFinalMonthEndsInTheBottle()
+    {
+        StartNewGame();
+        OpenApp("ShopApp");
+        for (int i = 0; i < 3; i++) Step(0f, -1f);
+        Use(1f);
+        Assert.Contains("Drinks", Texts());
+        // Three beers, four wines and three vodkas: 6 + 12 + 12 alcohol points, the route's minimum.
+        for (int i = 0; i < 3; i++) Use(0.3f);
+        Step(1f, 0f);
+        for (int i = 0; i < 4; i++) Use(0.3f);
+        Step(0f, -1f);
+        for (int i = 0; i < 3; i++) Use(0.3f);
+        Step(0f, -1f);
+        Use();
+        Use(1f);
+        Host.Press("SmartPhone/Close");
+        Host.Wait(2.5f);
+        FetchTheOrder();
+        for (int corner = 0; corner < 4; corner++)
+        {
+            for (int hit = 0; hit < 4; hit++) { Host.Press("MiniGames/Use1"); Host.Wait(0.15f); }
+            Host.Hold("MiniGames/Move", new Vector2(1f, 0f), 0.2f);
+            Host.Wait(0.2f);
+        }
+        Host.Wait(2f);
+        Host.Press("MiniGames/Use1");
+        Host.Wait(3f);
+        Alcohol[] Bought() => Object.FindObjectsByType<Alcohol>().Where(a => a.name.EndsWith("(Clone)")).ToArray();
+        Assert.Equal(10, Bought().Length);
+        // Each bottle in reach is picked up and drunk; else the player steps towards the nearest.
+        for (int i = 0; i < 300 && Bought().Length > 0; i++)
+        {
+            if (Interact.objToInteract?.interactableObj.GetComponent<Alcohol>() is Alcohol { name: var name } && name.EndsWith("(Clone)"))
+            {
+                Host.Press("Player/Use");
+                Host.Wait(1f);
+                UseHeld(8f);
+                continue;
+            }
+            var way = Bought().Select(a => a.transform.position - Player.position).OrderBy(v => v.sqrMagnitude).First();
+            Host.Hold("Player/Move", new Vector2(way.x, way.z).normalized, 0.1f);
+        }
+        Assert.Empty(Bought());
+        Assert.True(Object.FindAnyObjectByType<EndingsManager>().GetAlcoholDuration("DrinkWine", 90) < 90);
+
+        typeof(TimeManager).GetProperty("currentMonth").SetValue(TimeManager.Instance, 12);
+        NextDay();
+        Assert.Contains("alcohol", MorningSave.UnlockedEndings);
+    }
 }
 
 public class GameOverTests : PhoneTest

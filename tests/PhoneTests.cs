@@ -72,6 +72,18 @@ public abstract class PhoneTest : DayTest
         Host.Wait(12f);
     }
 
+    /// <summary>Three hours on, the box taken at the door, carried into the room and opened.</summary>
+    protected static void FetchTheOrder()
+    {
+        PassHours(3);
+        WalkTo(new Vector2(0.85f, -0.52f), "TakeOrder");
+        Host.Press("Player/Use");
+        Host.Wait(1f);
+        Host.Hold("Player/Move", new Vector2(-1f, 0f), 0.8f);
+        Host.Press("Player/Use");
+        Host.Wait(3f);
+    }
+
     /// <summary>Two products ordered from the first category: the first and the second.</summary>
     protected static void OrderTwo()
     {
@@ -234,14 +246,7 @@ public class DeliveryTests : PhoneTest
         Host.Press("SmartPhone/Close");
         Host.Wait(2.5f);
         Assert.False(GameObject.Find("TakeOrder"));
-        PassHours(3);
-        WalkTo(new Vector2(0.85f, -0.52f), "TakeOrder");
-        Host.Press("Player/Use");
-        Host.Wait(1f);
-        Assert.NotNull(Player.GetComponentInChildren<DeliveryBox>());
-        Host.Hold("Player/Move", new Vector2(-1f, 0f), 0.8f);
-        Host.Press("Player/Use");
-        Host.Wait(3f);
+        FetchTheOrder();
 
         var game = Object.FindAnyObjectByType<DeliveryBoxMiniGame>();
         var corners = (System.Collections.Generic.List<int>)Serialized.Get(game, "pointsHP");

@@ -44,6 +44,8 @@ public class WorldTests : HouseholdTest
     [Fact]
     public void GuitarAtNightBringsTheKnockingNeighbour()
     {
+        // A night without a party: a party at the door keeps the knocking neighbour away.
+        Random.InitState(3);
         StartNewGame();
         PassHours(14);
         PickUp("Guitar");
