@@ -248,6 +248,8 @@ namespace UnityEngine
                 foreach (var body in World.FindAll<Rigidbody>(false).ToList())
                 {
                     if (body.isKinematic || body.destroyed) continue;
+                    // As in Unity, a body falls again once nothing holds it up.
+                    if (body.grounded && !Supported(body, colliders)) body.grounded = false;
                     if (body.useGravity && !body.grounded) body.linearVelocity += gravity * dt;
                     if (body.linearVelocity.sqrMagnitude < 1e-10f) continue;
                     var from = body.transform.position;
@@ -291,6 +293,10 @@ namespace UnityEngine
                 if (pair.Item2 != null && !pair.Item2.destroyed) Send(pair.Item2.gameObject, message, pair.Item1);
             }
         }
+
+        private static bool Supported(Rigidbody body, List<Collider> colliders) =>
+            body.GetComponentsInChildren<Collider>().Where(c => c.Live && !c.isTrigger).Any(c => c.bounds.min.y <= 0.001f ||
+                colliders.Any(o => !o.isTrigger && !o.transform.IsChildOf(body.transform) && Overlap(new Bounds(c.bounds.center - new Vector3(0, 0.01f, 0), c.bounds.size), o.bounds)));
 
         private static bool Moves(Collider c) => c is CharacterController || c.attachedRigidbody != null;
 
