@@ -141,7 +141,7 @@ public static partial class Scenes
         var game = page.gameObject.AddComponent<Interview_Game>().Set("pC_Main", pc).Set("arrowSheet", sheet.gameObject)
             .Set("arrowContainer", Kit.Rect("Arrows", sheet)).Set("arrowSprites", new List<Sprite>(Sprites("Up", "Down", "Left", "Right")))
             .Set("arrowIconPrefab", Picture("ArrowIcon")).Set("dummy", dummy).Set("connectingScreen", connecting.gameObject)
-            .Set("connectingText", Kit.Text(connecting, "Connecting")).Set("inputScreen", input.gameObject).Set("inputSlotContainer", Kit.Rect("Slots", input))
+            .Set("connectingText", Kit.Text(connecting, "Connecting")).Set("inputScreen", input.gameObject).Set("inputSlotContainer", Kit.Rect("InputSlots", input))
             .Set("slotPrefab", slot).Set("attemptContainer", Kit.Rect("Attempts", input)).Set("attemptDotPrefab", Picture("Attempt"))
             .Set("arrowButtonSprites", new List<Sprite>(Sprites("Up", "Down", "Left", "Right"))).Set("emptyDot", new Sprite { name = "Used" })
             .Set("interviewScreen", talk.gameObject);

@@ -1,8 +1,8 @@
 // What `screen` adds after the visible texts: the player's place, the interactables in reach and
 // the one in focus, what is in the hand, the clock, happiness, money, status effects, the energy
-// left when overtired, the trash lying about, what the phone and the messenger have selected, the
-// corners of the unboxing game, the skills a job listing needs and the interview's arrows, shown
-// and typed.
+// left when overtired, the trash lying about, what the phone, the computer and the messenger have
+// selected, the corners of the unboxing game, the skills a job listing needs and the interview's
+// arrows, shown and typed.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -66,6 +66,9 @@ public static class Report
         var phone = Object.FindAnyObjectByType<SmartPhone_Main>();
         if (phone != null && !(bool)Serialized.Get(phone, "_appOpen"))
             output.WriteLine("  phone: " + Selected(phone, "appsList") + " selected");
+        var pc = Object.FindAnyObjectByType<PC_Main>();
+        if (pc != null && pc.IsOpen && !(bool)Serialized.Get(pc, "_appOpen"))
+            output.WriteLine("  computer: " + Selected(pc, "appsList") + " selected");
         var messenger = Object.FindAnyObjectByType<MessengerPrefab>();
         if (messenger != null)
             output.WriteLine("  messenger: " + Selected(messenger, "chatList") + ((bool)Serialized.Get(messenger, "_inChat") ? " open" : " selected"));
@@ -77,7 +80,7 @@ public static class Report
             output.WriteLine($"  wiki: learning {Mathf.FloorToInt(vars.wikiLearningProgress * 100f)}%; known skills: {vars.knownSkills.Count}");
         Pictures(output, "SkillGroup", "job needs");
         Pictures(output, "Arrows", "arrows");
-        Pictures(output, "Slots", "typed");
+        Pictures(output, "InputSlots", "typed");
         var peephole = Object.FindAnyObjectByType<Peephole>();
         if (peephole != null && peephole.IsViewing) output.WriteLine("  looking through the peephole");
         if (PauseController.Instance != null && PauseController.Instance.IsPaused) output.WriteLine("  paused");
