@@ -296,7 +296,8 @@ namespace UnityEngine
 
         private static bool Supported(Rigidbody body, List<Collider> colliders) =>
             body.GetComponentsInChildren<Collider>().Where(c => c.Live && !c.isTrigger).Any(c => c.bounds.min.y <= 0.001f ||
-                colliders.Any(o => !o.isTrigger && !o.transform.IsChildOf(body.transform) && Overlap(new Bounds(c.bounds.center - new Vector3(0, 0.01f, 0), c.bounds.size), o.bounds)));
+                colliders.Any(o => !o.isTrigger && !o.transform.IsChildOf(body.transform) && o.bounds.max.y <= c.bounds.min.y + 0.01f
+                    && Overlap(new Bounds(c.bounds.center - new Vector3(0, 0.01f, 0), c.bounds.size), o.bounds)));
 
         private static bool Moves(Collider c) => c is CharacterController || c.attachedRigidbody != null;
 
