@@ -10,7 +10,8 @@ using UnityEngine.SceneManagement;
 /// Every morning of a run is saved: each IMorningSaveParticipant of the scene writes its JSON,
 /// in SaveOrder. A restart loads the latest morning, a rewind the earliest (and drops the later
 /// ones). Once the loaded scene's objects have started, the participants are restored in
-/// SaveOrder, gameplay input is turned back on and the game manager completes the restore. The profile keeps the unlocked endings across runs.
+/// SaveOrder, gameplay input is turned back on and the game manager completes the restore. The
+/// profile keeps the unlocked endings across runs.
 /// </summary>
 public static class MorningSave
 {
