@@ -10,6 +10,9 @@ using UnityEngine.UI;
 
 public static partial class Scenes
 {
+    /// <summary>The floor's own layer, where unboxed products and cardboard land.</summary>
+    private const int GroundLayer = 3;
+
     private static void BuildFlat()
     {
         var module = Kit.EventSystem();
@@ -29,6 +32,7 @@ public static partial class Scenes
 
         // ---- world ----
         var floor = Kit.Go("Floor", null, new Vector3(0, -0.5f, 0));
+        floor.layer = GroundLayer;
         floor.AddComponent<BoxCollider>().size = new Vector3(12, 1, 10);
         foreach (var (name, position, size) in new[] { ("WallNorth", new Vector3(0, 1.5f, 5.1f), new Vector3(12.4f, 3, 0.2f)),
                      ("WallSouth", new Vector3(0, 1.5f, -5.1f), new Vector3(12.4f, 3, 0.2f)), ("WallWest", new Vector3(-6.1f, 1.5f, 0), new Vector3(0.2f, 3, 10.4f)),

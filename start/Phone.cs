@@ -262,7 +262,7 @@ public static partial class Scenes
         }
         go.AddComponent<DeliveryBoxMiniGame>().Set("dummyPositionsPoints", corners.transform).Set("pointBaseHP", 4)
             .Set("dummyMesh", Kit.Go("Dummy", go.transform)).Set("dummyAnimator", Kit.Go("DummyRig", go.transform).AddComponent<Animator>())
-            .Set("boxMesh", box.transform).Set("trashPrefab", cardboard).Set("groundLayer", (LayerMask)Physics.DefaultRaycastLayers).Set("uiPrefab", BoxGameUI())
+            .Set("boxMesh", box.transform).Set("trashPrefab", cardboard).Set("groundLayer", (LayerMask)(1 << GroundLayer)).Set("uiPrefab", BoxGameUI())
             .Set("countImages", new List<Sprite> { new Sprite { name = "3" }, new Sprite { name = "2" }, new Sprite { name = "1" } })
             .Set("segmentFills", new List<Image>()).Set("goldenColor", new Color(1f, 0.8f, 0.2f));
     });

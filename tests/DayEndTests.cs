@@ -281,6 +281,13 @@ public class CleanlinessTests : DayTest
         Host.Wait(1f);
         SleepThroughTheNight();
         Assert.Equal(GameObject.Find("BroomHome").transform.position, Object.FindAnyObjectByType<Broom>().transform.position);
+
+        // The player walks over the low dirt (under the controller's step) instead of stopping at it.
+        var dirt = GameObject.FindGameObjectsWithTag("Trash").First(t => t.name.StartsWith("Dirt") || t.name.StartsWith("Dust")).transform.position;
+        for (int i = 0; i < 60 && Mathf.Abs(Player.position.x - dirt.x) > 0.1f; i++)
+            Host.Hold("Player/Move", new Vector2(Mathf.Sign(dirt.x - Player.position.x), 0f), 0.05f);
+        Host.Hold("Player/Move", new Vector2(0f, 1f), 3f);
+        Assert.True(Player.position.z > dirt.z + 0.5f, "stopped at " + Player.position);
     }
 }
 

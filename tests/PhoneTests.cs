@@ -251,6 +251,7 @@ public class DeliveryTests : PhoneTest
         var game = Object.FindAnyObjectByType<DeliveryBoxMiniGame>();
         var corners = (System.Collections.Generic.List<int>)Serialized.Get(game, "pointsHP");
         Assert.Equal(new[] { 4, 4, 4, 4 }, corners);
+        Random.InitState(31); // a seed that throws a piece of cardboard under the box in the hands
         for (int corner = 0; corner < 4; corner++)
         {
             for (int hit = 0; hit < 4 && corners[corner] > 0; hit++)
@@ -274,6 +275,7 @@ public class DeliveryTests : PhoneTest
         Assert.NotNull(GameObject.Find("Pizza(Clone)"));
         Assert.NotNull(GameObject.Find("Burger(Clone)"));
         Assert.InRange(Mess("Cardboard"), 2, 4);
+        Assert.All(GameObject.FindGameObjectsWithTag("Trash"), t => Assert.Equal(0f, t.transform.position.y, 0.01f)); // on the floor
         Assert.True(SceneVariables.Instance.DidTodayAction("OpenDelivery"));
     }
 }

@@ -82,6 +82,7 @@ namespace UnityEngine
         [field: SerializeField] public float radius { get; set; } = 0.3f;
         [field: SerializeField] public float height { get; set; } = 2f;
         [field: SerializeField] public float skinWidth { get; set; } = 0.08f;
+        [field: SerializeField] public float stepOffset { get; set; } = 0.3f;
         public Vector3 velocity { get; private set; }
         public bool isGrounded { get; private set; } = true;
         internal override Vector3 LocalCenter => center;
@@ -175,11 +176,12 @@ namespace UnityEngine
         private static bool Matches(Collider c, int mask, QueryTriggerInteraction q) =>
             (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore);
 
-        internal static bool Blocked(Collider self)
+        // As in Unity, a controller steps over what is no higher than its step offset above its feet.
+        internal static bool Blocked(CharacterController self)
         {
             var b = self.bounds;
             return All().Any(c => c != self && !c.isTrigger && !(c is CharacterController) && c.GetComponentInParent<Rigidbody>() == null
-                && !c.transform.IsChildOf(self.transform) && Overlap(Shrink(b), c.bounds));
+                && !c.transform.IsChildOf(self.transform) && c.bounds.max.y > b.min.y + self.stepOffset && Overlap(Shrink(b), c.bounds));
         }
         private static Bounds Shrink(Bounds b) { b.extents = Vector3.Max(Vector3.zero, b.extents - Vector3.one * 0.01f); return b; }
         private static bool Overlap(Bounds a, Bounds b) =>
