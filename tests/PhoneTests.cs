@@ -311,6 +311,10 @@ public class CallTests : PhoneTest
     public void ACallIsAnsweredAnotherDeclinedAndTheNextDaysFirstRingsOut()
     {
         StartNewGame();
+        // The calls' minutes are drawn at random, and a call due in the hour that passes 20:00 never
+        // rings: the day's calls are drawn again with a fixed seed.
+        PhoneCallManager.Instance.Set("_random", new System.Random(1));
+        Object.FindAnyObjectByType<MessengerManager>().Calls.day = -1;
         WaitForCall();
         OpenPhone();
         Assert.Contains("Answer", Texts());

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's physics: axis-aligned boxes and spheres (rotation is ignored),
 // trigger enter/stay/exit, ray, line, sphere and overlap queries, gravity for non-kinematic
-// bodies with OnCollisionEnter on landing, and a CharacterController that moves its transform.
+// bodies with OnCollisionEnter on landing, and a CharacterController that moves its transform and steps over low colliders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
