@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's physics: axis-aligned boxes and spheres (rotation is ignored),
 // trigger enter/stay/exit, ray, line, sphere and overlap queries, gravity for non-kinematic
-// bodies with OnCollisionEnter on landing, and a CharacterController that moves its transform and steps over low colliders.
+// bodies with OnCollisionEnter on landing, and a CharacterController that moves its transform
+// and steps over low colliders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,7 +83,6 @@ namespace UnityEngine
         [field: SerializeField] public float radius { get; set; } = 0.3f;
         [field: SerializeField] public float height { get; set; } = 2f;
         [field: SerializeField] public float skinWidth { get; set; } = 0.08f;
-        [field: SerializeField] public float stepOffset { get; set; } = 0.3f;
         public Vector3 velocity { get; private set; }
         public bool isGrounded { get; private set; } = true;
         internal override Vector3 LocalCenter => center;
@@ -176,12 +176,14 @@ namespace UnityEngine
         private static bool Matches(Collider c, int mask, QueryTriggerInteraction q) =>
             (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore);
 
-        // As in Unity, a controller steps over what is no higher than its step offset above its feet.
-        internal static bool Blocked(CharacterController self)
+        // As in Unity, a controller steps over what is no higher than its step offset (Unity's
+        // default, 0.3) above its feet.
+        private const float StepOffset = 0.3f;
+        internal static bool Blocked(Collider self)
         {
             var b = self.bounds;
             return All().Any(c => c != self && !c.isTrigger && !(c is CharacterController) && c.GetComponentInParent<Rigidbody>() == null
-                && !c.transform.IsChildOf(self.transform) && c.bounds.max.y > b.min.y + self.stepOffset && Overlap(Shrink(b), c.bounds));
+                && !c.transform.IsChildOf(self.transform) && c.bounds.max.y > b.min.y + StepOffset && Overlap(Shrink(b), c.bounds));
         }
         private static Bounds Shrink(Bounds b) { b.extents = Vector3.Max(Vector3.zero, b.extents - Vector3.one * 0.01f); return b; }
         private static bool Overlap(Bounds a, Bounds b) =>
