@@ -71,7 +71,7 @@ public class DailyPlansManager : MonoBehaviour, IMorningSaveParticipant
 
         // The scene starter yields to the vacation calendar outside its own
         // day; a definition the game assigned always wins.
-        if (vacationPlans != null && definition == _sceneDefault)
+        if (vacationPlans != null && definition == _sceneDefault && active == definition)
         {
             // Actions from yesterday's tasks and today's habits are excluded so the calendar does
             // not offer them again.
