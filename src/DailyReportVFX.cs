@@ -59,7 +59,7 @@ public class DailyReportVFX : MonoBehaviour
     private TMP_Text _flying;
     private TMP_Text _vacation;
     /// <summary>
-    /// Bumped by ClearTransient so that a running Transfer coroutine sees the change and stops
+    /// Bumped by ClearTransient and each new Transfer so that a running Transfer coroutine sees the change and stops
     /// without destroying a newer label.
     /// </summary>
     private int _version;
@@ -132,7 +132,7 @@ public class DailyReportVFX : MonoBehaviour
             yield break;
 
         DestroyFlying();
-        int version = _version;
+        int version = ++_version;
         TMP_Text flying = _flying = CreateLabel("Score transfer", source);
         flying.text = GameLocalization.FormatScore(amount);
         flying.color = Tint(amount);
