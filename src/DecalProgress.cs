@@ -76,7 +76,8 @@ public sealed class DecalProgress : MonoBehaviour, IAnimationWindowPreview
             // assigned meanwhile is kept.
             if (_projector != null && _projector.material == instance)
                 _projector.material = _originalMaterial;
-            Destroy(instance);
+            if (Application.isPlaying) Destroy(instance);
+            else DestroyImmediate(instance);
         }
         _originalMaterial = null;
     }
