@@ -317,8 +317,10 @@ public static class InputManager
         }
 
         BlockUseFor();
-        Controls.Player.Enable();
         Controls.SmartPhone.Disable();
+        if (_gameplaySuspended)
+            SavedActions.RemoveAll(action => action.actionMap == Controls.SmartPhone.Get());
+        EnablePlayerControls();
     }
 
     public static void EnablePlayerControls()
