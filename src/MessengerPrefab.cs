@@ -61,6 +61,11 @@ public class MessengerPrefab : MonoBehaviour, IMorningSaveParticipant
       MessengerManager.Conversation conversation = manager.GetConversation(contact);
       if (conversation == null) throw new InvalidOperationException("Saved chat is not in contacts.");
       _chatComp.characterData = contact; _chatComp.SetHistory(conversation.History, manager.HistoryLimit);
+      if (_chatTransition.isAlive) _chatTransition.Stop();
+      RectTransform chatRt = chatObj.GetComponent<RectTransform>();
+      // Before Awake the chat panel has never been moved, so its resting position is still in place.
+      if (_controls != null) chatRt.anchoredPosition = _chatPosition;
+      chatRt.localScale = Vector3.one;
      }
      // Activating this object last lets OnEnable run after the fields above are set, so it
      // rebuilds the grid and outline from the restored position.
