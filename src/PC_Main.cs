@@ -200,6 +200,7 @@ public class PC_Main : MonoBehaviour
         if (_activeAppOwner != owner) return;
         _activeAppOwner = null;
         _cancelActiveApp = null;
+        _activeAppHandlesBack = false;
     }
 
     /// <summary>Stops a temporary app before its close animation can call the app owner.</summary>
@@ -210,6 +211,7 @@ public class PC_Main : MonoBehaviour
         System.Action cancel = _cancelActiveApp;
         _activeAppOwner = null;
         _cancelActiveApp = null;
+        _activeAppHandlesBack = false;
         _appOpen = false;
         cancel?.Invoke();
     }
