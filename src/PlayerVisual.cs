@@ -39,6 +39,7 @@ public class PlayerVisual : MonoBehaviour
             default:
                 break;
         }
+        _lastPose = _playerData.currentPose;
     }
     void LateUpdate()
     {
