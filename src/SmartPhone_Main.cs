@@ -338,7 +338,7 @@ public class SmartPhone_Main
 
     private void FadeUI() => Tween.Alpha(fadeUIImage, 0.5f, 1.5f);
 
-    private void UnFadeUI() => Tween.Alpha(fadeUIImage, 0, 0.5f);
+    private void UnFadeUI() { Tween.StopAll(fadeUIImage); Tween.Alpha(fadeUIImage, 0, 0.5f); }
 
     public void CloseApp() {
         _appClosedFrame = Time.frameCount;

@@ -120,6 +120,13 @@ public class PhoneGridTests : PhoneTest
         Host.Wait(2.5f);
         Assert.False(Phone.gameObject.activeSelf);
         Assert.True(InputManager.Controls.Player.Move.enabled);
+        // Put away while the screen still darkens, the phone leaves the screen clear.
+        Host.Press("Player/Smartphone");
+        Host.Wait(1f);
+        Host.Press("SmartPhone/Close");
+        Host.Wait(2.5f);
+        Assert.False(Phone.gameObject.activeSelf);
+        Assert.Equal(0f, GameObject.Find("PhoneFade").GetComponent<UnityEngine.UI.Image>().color.a);
     }
 }
 
