@@ -111,12 +111,16 @@ public class WheelOfHappy : MonoBehaviour
         float stopAngle;
         if (success)
         {
-            // The stop angle is kept between 10% and 90% of the success arc so the pointer never
-            // rests on a zone border. The gold band is the last bonusPercent degrees of that arc.
-            stopAngle = UnityEngine.Random.Range(percent * 0.1f, percent * 0.9f);
+            // The stop angle is kept between 10% and 90% of the chosen zone (green or gold) so the
+            // pointer never rests on a zone border. The gold band is the last bonusPercent degrees of the success arc.
             float bonusStart = percent - bonusPercent; // start of bonus zone at the end of success zone
-            if (stopAngle >= bonusStart)
+            if (bonusPercent > 0f && UnityEngine.Random.Range(0f, percent) >= bonusStart)
+            {
                 isBonus = true;
+                stopAngle = bonusStart + UnityEngine.Random.Range(bonusPercent * 0.1f, bonusPercent * 0.9f);
+            }
+            else
+                stopAngle = UnityEngine.Random.Range(bonusStart * 0.1f, bonusStart * 0.9f);
         }
         else
         {
