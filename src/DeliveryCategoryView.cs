@@ -40,19 +40,19 @@ public class DeliveryCategoryView : MonoBehaviour
   {
     // Show can run before Awake on an inactive object, so the colour is cached here too.
     this.CacheIconColor();
-    this.gameObject.SetActive((Object) category != (Object) null);
-    if ((Object) category == (Object) null)
+    this.gameObject.SetActive(category != null);
+    if (category == null)
       return;
-    if ((Object) this.title != (Object) null)
+    if (this.title != null)
       this.title.text = category.LocalizedTitle;
-    if ((Object) this.description != (Object) null)
+    if (this.description != null)
       this.description.text = category.LocalizedDescription;
-    if ((Object) this.icon != (Object) null)
+    if (this.icon != null)
     {
       this.icon.sprite = category.icon;
       this.icon.color = locked ? this.lockedIconColor : this._iconColor;
     }
-    if (!((Object) this.selection != (Object) null))
+    if (this.selection == null)
       return;
     // A locked category never shows the selection outline, even while it is the selected one.
     this.selection.SetActive(selected && !locked);
@@ -62,13 +62,9 @@ public class DeliveryCategoryView : MonoBehaviour
   {
     // Editor Reset fills the references from child objects with these exact names; renaming the
     // children breaks it.
-    Transform child1 = this.transform.Find("Title");
-    this.title = child1?.GetComponent<TMP_Text>();
-    Transform child2 = this.transform.Find("Descr");
-    this.description = child2?.GetComponent<TMP_Text>();
-    Transform child3 = this.transform.Find("Icon");
-    this.icon = child3?.GetComponent<Image>();
-    Transform child4 = this.transform.Find("Outliner");
-    this.selection = child4?.gameObject;
+    this.title = this.transform.Find("Title")?.GetComponent<TMP_Text>();
+    this.description = this.transform.Find("Descr")?.GetComponent<TMP_Text>();
+    this.icon = this.transform.Find("Icon")?.GetComponent<Image>();
+    this.selection = this.transform.Find("Outliner")?.gameObject;
   }
 }

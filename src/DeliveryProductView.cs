@@ -1,9 +1,7 @@
-using System;
 using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 #nullable disable
 /// <summary>
@@ -34,7 +32,7 @@ public class DeliveryProductView : MonoBehaviour
 
   public Transform QuantityTarget
   {
-    get => !((Object) this.quantityBadge != (Object) null) ? (Transform) null : this.quantityBadge.transform;
+    get => this.quantityBadge == null ? null : this.quantityBadge.transform;
   }
 
   /// <summary>
@@ -43,7 +41,7 @@ public class DeliveryProductView : MonoBehaviour
   /// </summary>
   public static string FormatMoney(decimal value)
   {
-    return value.ToString("0.##", (IFormatProvider) CultureInfo.InvariantCulture);
+    return value.ToString("0.##", CultureInfo.InvariantCulture);
   }
 
   private void Awake() => this.CacheIconColor();
@@ -67,33 +65,33 @@ public class DeliveryProductView : MonoBehaviour
   {
     // Show may run before Awake on an inactive tile, so the colour is cached before tinting.
     this.CacheIconColor();
-    this.gameObject.SetActive((Object) product != (Object) null);
-    if ((Object) product == (Object) null)
+    this.gameObject.SetActive(product != null);
+    if (product == null)
       return;
-    if ((Object) this.title != (Object) null)
+    if (this.title != null)
       this.title.text = product.LocalizedTitle;
-    if ((Object) this.cost != (Object) null)
+    if (this.cost != null)
       this.cost.text = DeliveryProductView.FormatMoney(state.GetPrice(product));
-    if ((Object) this.icon != (Object) null)
+    if (this.icon != null)
     {
       this.icon.sprite = product.icon;
       // The out-of-stock tint replaces the colour outright; the cached colour brings it back when
       // stock returns.
       this.icon.color = outOfStock ? this.outOfStockColor : this._iconColor;
     }
-    if ((Object) this.selection != (Object) null)
+    if (this.selection != null)
       this.selection.SetActive(selected);
     int discount = state.GetDiscount(product);
-    if ((Object) this.saleBadge != (Object) null)
+    if (this.saleBadge != null)
       this.saleBadge.SetActive(discount > 0);
     // The text is always set, but the badge holding it is only visible when the discount is above
     // zero.
-    if ((Object) this.saleText != (Object) null)
+    if (this.saleText != null)
       this.saleText.text = $"-{discount}%";
     int quantity = state.GetQuantity(product);
-    if ((Object) this.quantityBadge != (Object) null)
+    if (this.quantityBadge != null)
       this.quantityBadge.SetActive(quantity > 0);
-    if (!((Object) this.quantityText != (Object) null))
+    if (this.quantityText == null)
       return;
     // The count text is updated even at zero, while its badge stays hidden.
     this.quantityText.text = quantity.ToString();
@@ -101,21 +99,15 @@ public class DeliveryProductView : MonoBehaviour
 
   private void Reset()
   {
-    Transform child1 = this.transform.Find("Title");
-    this.title = child1?.GetComponent<TMP_Text>();
-    Transform child2 = this.transform.Find("Coin_Image/Cost");
-    this.cost = child2?.GetComponent<TMP_Text>();
-    Transform child3 = this.transform.Find("Icon");
-    this.icon = child3?.GetComponent<Image>();
-    Transform child4 = this.transform.Find("Chousen_Outline");
-    this.selection = child4?.gameObject;
-    Transform child5 = this.transform.Find("Sale");
-    this.saleBadge = child5?.gameObject;
+    this.title = this.transform.Find("Title")?.GetComponent<TMP_Text>();
+    this.cost = this.transform.Find("Coin_Image/Cost")?.GetComponent<TMP_Text>();
+    this.icon = this.transform.Find("Icon")?.GetComponent<Image>();
+    this.selection = this.transform.Find("Chousen_Outline")?.gameObject;
+    this.saleBadge = this.transform.Find("Sale")?.gameObject;
     // Both badge texts are searched with inactive children included, because the badges are often
     // hidden when Reset runs.
-    this.saleText = !((Object) this.saleBadge != (Object) null) ? (TMP_Text) null : this.saleBadge.GetComponentInChildren<TMP_Text>(true);
-    Transform child6 = this.transform.Find("BasketCount");
-    this.quantityBadge = child6?.gameObject;
-    this.quantityText = !((Object) this.quantityBadge != (Object) null) ? (TMP_Text) null : this.quantityBadge.GetComponentInChildren<TMP_Text>(true);
+    this.saleText = this.saleBadge == null ? null : this.saleBadge.GetComponentInChildren<TMP_Text>(true);
+    this.quantityBadge = this.transform.Find("BasketCount")?.gameObject;
+    this.quantityText = this.quantityBadge == null ? null : this.quantityBadge.GetComponentInChildren<TMP_Text>(true);
   }
 }

@@ -17,7 +17,7 @@ public class DeliveryShopApp : MonoBehaviour, IApp
     {
       // With the friend unlock required, the app counts as unavailable while no MessengerManager
       // exists.
-      return !this.requiresFriendUnlock || (Object) MessengerManager.Instance != (Object) null && MessengerManager.Instance.DarkShopUnlocked;
+      return !this.requiresFriendUnlock || MessengerManager.Instance != null && MessengerManager.Instance.DarkShopUnlocked;
     }
   }
 
@@ -37,14 +37,14 @@ public class DeliveryShopApp : MonoBehaviour, IApp
       this.smartphone?.PlaySound("Error");
       this.smartphone?.CloseApp();
     }
-    else if ((Object) this.shop != (Object) null)
+    else if (this.shop != null)
     {
       this.shop.Open();
     }
     else
     {
-      Debug.LogWarning((object) "DeliveryShopApp: assign the shop UI.", (Object) this);
-      if (!((Object) this.smartphone != (Object) null))
+      Debug.LogWarning("DeliveryShopApp: assign the shop UI.", this);
+      if (this.smartphone == null)
         return;
       this.smartphone.CloseApp();
     }

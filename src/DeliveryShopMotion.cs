@@ -22,7 +22,7 @@ public sealed class DeliveryShopMotion
 
   private bool CanAnimate
   {
-    get => this._target != (Object) null && this._target.gameObject.activeInHierarchy;
+    get => this._target != null && this._target.gameObject.activeInHierarchy;
   }
 
   /// <summary>Changes the resting scale, for example to mark a focused product.</summary>
@@ -39,17 +39,17 @@ public sealed class DeliveryShopMotion
     // time it is shown.
     if (!this.CanAnimate)
     {
-      if (!((Object) this._target != (Object) null))
+      if (this._target == null)
         return;
       this._target.localScale = this._baseScale * this._focus;
     }
     else
     {
-      Vector3 vector3 = this._baseScale * this._focus;
+      Vector3 focusedScale = this._baseScale * this._focus;
       // The scale is already close enough, within a squared distance of 1e-6, so no tween starts.
-      if ((this._target.localScale - vector3).sqrMagnitude <= 1E-06f)
+      if ((this._target.localScale - focusedScale).sqrMagnitude <= 1E-06f)
         return;
-      this._scale = PrimeTween.Tween.Scale(this._target, vector3, 0.14f, Ease.OutBack);
+      this._scale = PrimeTween.Tween.Scale(this._target, focusedScale, 0.14f, Ease.OutBack);
     }
   }
 
@@ -79,9 +79,9 @@ public sealed class DeliveryShopMotion
     // tween.
     this._target.localScale = this._baseScale * this._focus;
     this._target.localRotation = this._baseRotation;
-    if ((double) amount > 0.0)
+    if (amount > 0f)
       this._scale = PrimeTween.Tween.PunchScale(this._target, this._baseScale * amount, 0.24f, 2f);
-    if ((double) rotation <= 0.0)
+    if (rotation <= 0f)
       return;
     this._rotation = shake ? PrimeTween.Tween.ShakeLocalRotation(this._target, new Vector3(0.0f, 0.0f, rotation), 0.25f, 18f) : PrimeTween.Tween.PunchLocalRotation(this._target, new Vector3(0.0f, 0.0f, rotation), 0.24f, 2f);
   }
@@ -96,7 +96,7 @@ public sealed class DeliveryShopMotion
     // Focus goes back to 1 even when the target is destroyed, so a later Focus call is not
     // skipped.
     this._focus = 1f;
-    if ((Object) this._target == (Object) null)
+    if (this._target == null)
       return;
     this._target.localScale = this._baseScale;
     this._target.localRotation = this._baseRotation;
