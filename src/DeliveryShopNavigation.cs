@@ -21,15 +21,15 @@ public static class DeliveryShopNavigation
     bool footerAtTop = false)
   {
     // Item count on the current page: with 6 items, size 4, page 1, there are 2.
-    int num1 = Math.Max(0, Math.Min(size, total - page * size));
+    int count = Math.Max(0, Math.Min(size, total - page * size));
     // An empty page leaves only the footer to select.
-    if (num1 == 0)
+    if (count == 0)
     {
       footer = true;
     }
     else
     {
-      index = Math.Max(0, Math.Min(index, num1 - 1));
+      index = Math.Max(0, Math.Min(index, count - 1));
       if (footer)
       {
         if (footerAtTop)
@@ -45,17 +45,17 @@ public static class DeliveryShopNavigation
       }
       else if (y < 0)
       {
-        int num2 = index + 2;
+        int below = index + 2;
         // Row check: index + 2 falling below the last row either enters the bottom footer or does
         // nothing when the footer sits on top.
-        if (num2 / 2 > (num1 - 1) / 2)
+        if (below / 2 > (count - 1) / 2)
         {
           if (footerAtTop)
             return;
           footer = true;
         }
         else
-          index = Math.Min(num2, num1 - 1);
+          index = Math.Min(below, count - 1);
       }
       else if (y > 0)
       {
@@ -68,22 +68,22 @@ public static class DeliveryShopNavigation
       {
         if (x == 0)
           return;
-        int num3 = index + x;
+        int beside = index + x;
         // Sideways moves stay on the same row; leaving the row turns the page instead.
-        if (num3 >= 0 && num3 < num1 && num3 / 2 == index / 2)
+        if (beside >= 0 && beside < count && beside / 2 == index / 2)
         {
-          index = num3;
+          index = beside;
         }
         else
         {
-          int num4 = page + x;
-          if (num4 < 0 || num4 >= DeliveryShopNavigation.PageCount(total, size))
+          int nextPage = page + x;
+          if (nextPage < 0 || nextPage >= DeliveryShopNavigation.PageCount(total, size))
             return;
-          page = num4;
-          num1 = Math.Min(size, total - page * size);
+          page = nextPage;
+          count = Math.Min(size, total - page * size);
           // Keeps the row and enters at the near column: going left lands in the right column,
           // going right in the left one, clamped to the items on that page.
-          index = Math.Min(index / 2 * 2 + (x < 0 ? 1 : 0), num1 - 1);
+          index = Math.Min(index / 2 * 2 + (x < 0 ? 1 : 0), count - 1);
         }
       }
     }
