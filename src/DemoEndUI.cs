@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using PrimeTween;
 using TMPro;
@@ -48,7 +47,7 @@ public class DemoEndUI : MonoBehaviour
   private string _endingId;
   private string _fallbackTitle;
 
-  private void OnEnable() => GameLocalization.Changed += new Action(this.RefreshLocalizedTitle);
+  private void OnEnable() => GameLocalization.Changed += this.RefreshLocalizedTitle;
 
   private void Awake()
   {
@@ -56,7 +55,7 @@ public class DemoEndUI : MonoBehaviour
   }
 
   /// <summary>Shows the dialog and blocks game input until the button is pressed.</summary>
-  public void Show(string title) => this.Show(title, (string) null);
+  public void Show(string title) => this.Show(title, null);
 
   /// <summary>Shows the dialog for a specific ending and records it globally.</summary>
   public void Show(string title, string endingId)
@@ -71,7 +70,7 @@ public class DemoEndUI : MonoBehaviour
     // The ending is recorded before either display path, so it is saved even if the player never
     // confirms.
     bool newlyUnlocked = MorningSave.UnlockEnding(endingId);
-    if ((UnityEngine.Object) this.resultsUI != (UnityEngine.Object) null && this.resultsUI.isActiveAndEnabled)
+    if (this.resultsUI != null && this.resultsUI.isActiveAndEnabled)
     {
       // The shared results screen handles input and the return to the menu itself; this object
       // only freezes time and audio behind it.
@@ -86,9 +85,9 @@ public class DemoEndUI : MonoBehaviour
       this.content.alpha = 1f;
       this.content.interactable = this.content.blocksRaycasts = false;
       this.continueHint.SetActive(false);
-      if ((UnityEngine.Object) this.endingTitle != (UnityEngine.Object) null)
+      if (this.endingTitle != null)
         this.endingTitle.gameObject.SetActive(false);
-      this.resultsUI.Show(title, (UnityEngine.Object) this.endingsManager != (UnityEngine.Object) null ? this.endingsManager.CaptureStatistics() : new EndingStatistics(), endingId, newlyUnlocked);
+      this.resultsUI.Show(title, this.endingsManager != null ? this.endingsManager.CaptureStatistics() : new EndingStatistics(), endingId, newlyUnlocked);
     }
     else
     {
@@ -100,8 +99,8 @@ public class DemoEndUI : MonoBehaviour
       InputManager.Controls.UI.Disable();
       // With game and UI input off, only the Submit action enabled below can reach OnConfirm.
       this.uiInputModule.enabled = false;
-      if ((UnityEngine.Object) EventSystem.current != (UnityEngine.Object) null)
-        EventSystem.current.SetSelectedGameObject((GameObject) null);
+      if (EventSystem.current != null)
+        EventSystem.current.SetSelectedGameObject(null);
       // Time scale and audio pause are saved so OnDisable can restore them if the dialog closes
       // without loading the menu.
       this._timeScaleBeforeShow = Time.timeScale;
@@ -118,7 +117,7 @@ public class DemoEndUI : MonoBehaviour
       // Initial state check lets Submit notice a button already held when it is enabled;
       // WaitForConfirmation then waits for that press to be released.
       this._submit.wantsInitialStateCheck = true;
-      this._submit.performed += new Action<InputAction.CallbackContext>(this.OnConfirm);
+      this._submit.performed += this.OnConfirm;
       this._submit.Enable();
       // Unscaled time is needed because the time scale was just set to zero.
       this._revealTween = PrimeTween.Tween.Alpha(this.content, 1f, 0.4f, Ease.OutSine, useUnscaledTime: true);
@@ -128,19 +127,19 @@ public class DemoEndUI : MonoBehaviour
 
   private IEnumerator WaitForConfirmation()
   {
-    yield return (object) new WaitForSecondsRealtime(this.confirmDelay);
+    yield return new WaitForSecondsRealtime(this.confirmDelay);
     // Holding the button down from before the dialog opened cannot skip it; it must be released
     // first.
     while (this._submit.IsPressed())
-      yield return (object) null;
+      yield return null;
     this._canConfirm = true;
     this.continueHint.SetActive(true);
-    this._confirmRoutine = (Coroutine) null;
+    this._confirmRoutine = null;
   }
 
   private void RefreshLocalizedTitle()
   {
-    if (!this._shown || this._usingResults || (UnityEngine.Object) this.endingTitle == (UnityEngine.Object) null)
+    if (!this._shown || this._usingResults || this.endingTitle == null)
       return;
     this.endingTitle.text = GameLocalization.Text("ending.label") + "\n" + LocalizedEnding.Title(this._endingId, this._fallbackTitle);
   }
@@ -153,7 +152,7 @@ public class DemoEndUI : MonoBehaviour
     // again.
     if (!Application.CanStreamedLevelBeLoaded(this.mainMenuScene))
     {
-      Debug.LogError((object) ("Сцена '" + this.mainMenuScene + "' недоступна. Проверь название и список сцен сборки."));
+      Debug.LogError("Сцена '" + this.mainMenuScene + "' недоступна. Проверь название и список сцен сборки.");
     }
     else
     {
@@ -171,20 +170,20 @@ public class DemoEndUI : MonoBehaviour
 
   private void OnDisable()
   {
-    GameLocalization.Changed -= new Action(this.RefreshLocalizedTitle);
+    GameLocalization.Changed -= this.RefreshLocalizedTitle;
     if (this._revealTween.isAlive)
       this._revealTween.Stop();
     if (this._confirmRoutine != null)
     {
       this.StopCoroutine(this._confirmRoutine);
-      this._confirmRoutine = (Coroutine) null;
+      this._confirmRoutine = null;
     }
     if (this._submit != null)
     {
-      this._submit.performed -= new Action<InputAction.CallbackContext>(this.OnConfirm);
+      this._submit.performed -= this.OnConfirm;
       this._submit.Disable();
       this._submit.wantsInitialStateCheck = this._previousInitialStateCheck;
-      this._submit = (InputAction) null;
+      this._submit = null;
     }
     // Leaving through the menu load already reset time and audio, and the results path restores
     // its own, so only an early close restores the saved values.
