@@ -300,7 +300,7 @@ public class DeliveryBoxMiniGame : MonoBehaviour, IMiniGame
 
         UpdateCornerVisual(_currentIndex);
         PlayHitEffect();
-        UpdateHealhBar();
+        UpdateHealthBar();
         PlayIndicatorHitEffect();
 
         // On the final tear the box is hidden after items and trash are spawned from its position,
@@ -391,7 +391,7 @@ public class DeliveryBoxMiniGame : MonoBehaviour, IMiniGame
         _timerUI.text = $"{minutes:D2}:{seconds:D2}:{centiseconds:D2}";
     }
 
-    private void UpdateHealhBar()
+    private void UpdateHealthBar()
     {
         for (int i = 0; i < segmentFills.Count; i++)
         {

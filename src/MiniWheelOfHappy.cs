@@ -31,7 +31,7 @@ public class MiniWheelOfHappy : MonoBehaviour
 
     private RectTransform _wheelRect;
     private Vector2 _basePosition;
-    private int _lastrSectorIntex;
+    private int _lastSectorIndex;
     private AudioSource audioSource;
 
     private Color _greenBaseColor;
@@ -340,9 +340,9 @@ public class MiniWheelOfHappy : MonoBehaviour
         float sectorSize = 360f / _sectorsCount;
         int sectorIndex = Mathf.FloorToInt(Mathf.Abs(angle / sectorSize));
 
-        if (sectorIndex != _lastrSectorIntex)
+        if (sectorIndex != _lastSectorIndex)
         {
-            _lastrSectorIntex = sectorIndex;
+            _lastSectorIndex = sectorIndex;
         }
     }
 

@@ -33,7 +33,7 @@ public class WheelOfHappy : MonoBehaviour
     private RectTransform _wheelRect; // Cached RectTransform for UI anchoring
     private Vector2 _basePosition; // Anchored position in UI
     private float _lastAngle; // Last known spin angle
-    private int _lastrSectorIntex;
+    private int _lastSectorIndex;
     private AudioSource audioSource;
 
     private int _sectorsCount = 12;
@@ -166,9 +166,9 @@ public class WheelOfHappy : MonoBehaviour
         int currentSectorIndex = Mathf.FloorToInt(Mathf.Abs(angle / sectorAngle));
 
         // If you have moved to a new sector, play click
-        if (currentSectorIndex != _lastrSectorIntex)
+        if (currentSectorIndex != _lastSectorIndex)
         {
-            _lastrSectorIntex = currentSectorIndex;
+            _lastSectorIndex = currentSectorIndex;
             PlayPointerTick();
         }
     }
