@@ -343,7 +343,8 @@ public sealed class EndingCutsceneController : MonoBehaviour
             // Example: loop (12, 16) with time 16.5 wraps to 12 + 0.5 % 4 = 12.5, keeping the
             // overshoot.
             double duration = loop.y - loop.x;
-            // Hold keeps the director on its last frame, so a loop ending at the duration still wraps.
+            // Hold keeps the director on its last frame, so a loop ending at the duration still
+            // wraps.
             director.extrapolationMode = DirectorWrapMode.Hold;
             // Runs until the director is destroyed or the component is disabled; OnDisable stops
             // it.

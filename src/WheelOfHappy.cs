@@ -112,7 +112,8 @@ public class WheelOfHappy : MonoBehaviour
         if (success)
         {
             // The stop angle is kept between 10% and 90% of the chosen zone (green or gold) so the
-            // pointer never rests on a zone border. The gold band is the last bonusPercent degrees of the success arc.
+            // pointer never rests on a zone border. The gold band is the last bonusPercent degrees
+            // of the success arc.
             float bonusStart = percent - bonusPercent; // start of bonus zone at the end of success zone
             if (bonusPercent > 0f && UnityEngine.Random.Range(0f, percent) >= bonusStart)
             {
