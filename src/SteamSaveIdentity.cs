@@ -6,7 +6,7 @@ internal static class SteamSaveIdentity
 {
     public const bool Supported = true;
 
-    private const uint AppId = 0u; // placeholder: the game's Steam app id
+    private const uint AppId = 480u; // the game's Steam app id
 
     /// <summary>
     /// Returns 0 whenever no account id is available; callers must treat 0 as "no account".
